@@ -294,13 +294,13 @@ namespace Shared.Utility
         /// </summary>
         public static DirectoryInfo GetMaxVersionInDirs(IEnumerable<DirectoryInfo> directories)
         {
-            Version max = null;
+            System.Version max = null;
             DirectoryInfo maxDir = null;
 
             foreach (var dir in directories)
             {
-                Version maybeVersion;
-                if (Version.TryParse(dir.Name, out maybeVersion))
+                System.Version maybeVersion;
+                if (System.Version.TryParse(dir.Name, out maybeVersion))
                 {
                     if (maybeVersion > max)
                     {

@@ -74,7 +74,7 @@ namespace Shared.Client.App
         private static void SetShimLogging()
         {
             // Native logging is hooked up only at debug level or more verbose.
-            if (Log.Level > LogLevel.LogDebug)
+            if (Log.Level > LogLevel.Debug)
             {
                 return;
             }

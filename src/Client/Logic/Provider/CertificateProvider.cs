@@ -4,7 +4,6 @@ using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Spa;
 using Shared.Client.Tokens;
-using Shared.Client.Types.RsaKey;
 using Shared.Http.Exceptions;
 using Shared.Ssl.Exceptions;
 using Log = Shared.Debug.Log;

@@ -26,7 +26,6 @@ using Shared.Ssl.Exceptions;
 using Shared.Utility.Json;
 using Shared.Client.App.Interfaces;
 using Shared.Extensions;
-using Shared.Net.Utility;
 using Shared.Client.Logic.Provider;
 
 namespace Shared.Client.Logic.Components.Controller

@@ -18,7 +18,6 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
-using Shared.Public.Logic.Components.ClientApps.Types;
 using Shared.Utility.Json;
 using static Shared.Client.Logic.Components.Session.SessionLogic;
 using static Shared.Client.Logic.Components.Setup.SetupLogic;

@@ -1,14 +1,8 @@
 using System;
 using System.Threading.Tasks;
-using Shared.Client.App.Connection.LiveApps.Empower.UI;
-using Shared.Client.App.Connection.LiveApps.Empower.View;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.App.Connection.LiveApps.Empower.ClientApi;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.App.KeyboardServices;
-using Shared.Client.App.LocationServices.View;
-using Shared.Client.Logic.Compontents.Rest.EntitlementResources.Dto;
 using Shared.Debug;
 using StreamJsonRpc;
 using Shared.Client.DeviceClaims;
