@@ -11,7 +11,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
 {
     /// <summary>
     /// Owns the JsonRpc connection it is given. Connection starts as Connected and only ever moves
-    /// to Disconnected, on a lost link or on Dispose.
+    /// to Closed, on a lost link or on Dispose.
     /// </summary>
     public class ControlChannelClient : IControlChannelClient, IDisposable
     {
@@ -61,7 +61,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         /// <summary>
         /// Unsubscribing first stops the handler from running through the event while the
         /// connection is disposed. The direct call with null args skips the lost-connection log and
-        /// just marks the state Disconnected.
+        /// just marks the state Closed.
         /// </summary>
         public void Dispose()
         {
@@ -248,7 +248,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                     Log.Warn(msg);
                 }
             }
-            Connection = Connection.Disconnected;
+            Connection = Connection.Closed;
         }
     }
 }

@@ -62,7 +62,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
 
         // OS address-change notifications reset the check timer, so a change is seen sooner than
         // the regular interval.
-        _networkChangeSubscription = new NetworkChangeSubscription(ResetTimer);
+        _networkChangeSubscription = new NetworkChangeSubscription(() => ResetTimeout());
     }
 
     /// <summary>
@@ -235,12 +235,12 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
 
         return false;
     }
-    private void ResetTimer()
+    public void ResetTimeout(int? addSeconds = null)
     {
         _checkDeviceNetworkRetryTimer.Reset();
-        // The buffer of 3 is added after the reset, which gives the network a short time to settle
+        // The buffer (3 unless given) is added after the reset, which gives the network a short time to settle
         // before the check.
-        _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(3);
+        _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(addSeconds ?? 3);
     }
     public void Dispose()
     {

@@ -28,6 +28,16 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private bool _switchUser;
         private bool _blockRetry;
 
+        public ConnectOidcLoginHandler(Ui.Interfaces.IActionCenter actionCenter,
+            Controller.Interfaces.IControllerLoginApi controllerLoginApi, LoginData loginData,
+            App.AppSettings appSettings, ISecureStorage secureStorageApi, ProviderHandlerFactory handlerFactory)
+            : base(actionCenter, controllerLoginApi, loginData, appSettings)
+        {
+            _secureStorageApi = secureStorageApi;
+            _handlerFactory = handlerFactory;
+            _oidcProvider = (OidcProvider)loginData.IdentityProvider;
+        }
+
         /// <summary>
         /// Sets the action's auto-login flag and requests input with authenticating set, which is
         /// not suppressed during auto-login. Callers rethrow afterwards so the failure reaches the

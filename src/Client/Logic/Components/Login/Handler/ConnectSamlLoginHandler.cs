@@ -24,6 +24,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private ProviderHandler _providerHandler;
         private bool _tryProviderLogin;
 
+        public ConnectSamlLoginHandler(Ui.Interfaces.IActionCenter actionCenter,
+            Controller.Interfaces.IControllerLoginApi controllerLoginApi, LoginData loginData,
+            App.AppSettings appSettings, ProviderHandlerFactory handlerFactory)
+            : base(actionCenter, controllerLoginApi, loginData, appSettings)
+        {
+            _handlerFactory = handlerFactory;
+            _samlProvider = (SamlProvider)loginData.IdentityProvider;
+        }
+
         private void HandleExceptionsThatCanBeRetried(ExternalLoginAction action)
         {
             action.AutoLoginOngoing = true;

@@ -1,0 +1,34 @@
+using System.Security;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// The PIN of the chosen certificate, or (CancelPin) the user declined to give it.
+/// </summary>
+public class LoginCertificatePinContractLogic(LoginCertificateContract contract) : ContractLogic<LoginCertificateContract>(contract)
+{
+    public override object Execute(StatusProvider statusProvider)
+    {
+        return SubmitLogin<CertificateLoginAction>(statusProvider, action =>
+        {
+            if (Contract.CancelPin)
+            {
+                action.SetCancelPin();
+                return;
+            }
+
+            var pin = new SecureString();
+            foreach (var c in Contract.Pin ?? "")
+            {
+                pin.AppendChar(c);
+            }
+
+            pin.MakeReadOnly();
+            action.CancelPinUi = false;
+            action.Pin = pin;
+        }, withProcessing: false);
+    }
+}

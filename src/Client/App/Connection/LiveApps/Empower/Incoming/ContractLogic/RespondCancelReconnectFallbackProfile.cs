@@ -1,0 +1,15 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// The user declines reconnecting with the fallback profile.
+/// </summary>
+public class RespondCancelReconnectFallbackProfile(RespondGenericContract contract) : ContractLogic<RespondGenericContract>(contract)
+{
+    public override object Execute(StatusProvider statusProvider)
+    {
+        return CancelUserAction(statusProvider, Contract.Id);
+    }
+}

@@ -1,0 +1,16 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// Answer a second-factor request with the FIDO2 key and its PIN.
+/// </summary>
+public class RespondMfaFido2PinContractLogic(RespondMfaContract contract) : ContractLogic<RespondMfaContract>(contract)
+{
+    public override object Execute(StatusProvider statusProvider)
+    {
+        return Respond<OtpAction>(statusProvider, Contract.Id, action => action.Fido2Pin = Contract.Pin);
+    }
+}

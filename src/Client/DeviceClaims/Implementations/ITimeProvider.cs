@@ -1,0 +1,9 @@
+using System;
+
+namespace Shared.Client.DeviceClaims.Implementations
+{
+    public interface ITimeProvider
+    {
+        DateTime UtcNow { get; }
+    }
+}

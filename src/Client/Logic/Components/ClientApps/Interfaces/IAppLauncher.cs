@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ClientApps.Interfaces;
+
+public interface IAppLauncher
+{
+    void Launch(string uri, string source);
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts
+{
+    public class AppsContract
+    {
+        [JsonPropertyName("apps")]
+        public Dictionary<string, AppContract> Apps { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts
+{
+    public class PasswordWarningContract
+    {
+        [JsonPropertyName("message")]
+        public string Message { get; set; }
+
+        [JsonPropertyName("expires")]
+        public DateTime Expires { get; set; }
+    }
+}

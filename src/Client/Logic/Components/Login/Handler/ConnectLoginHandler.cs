@@ -1,0 +1,65 @@
+using System.Threading.Tasks;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Resources;
+
+namespace Shared.Client.Logic.Components.Login.Handler
+{
+    /// <summary>
+    /// A login handler that signs in at the controller (ControllerLoginApi) with the session's LoginData.
+    /// </summary>
+    public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, ILoginAction, new()
+    {
+        protected ConnectLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
+            LoginData loginData, AppSettings appSettings)
+            : base(actionCenter)
+        {
+            ControllerLoginApi = controllerLoginApi;
+            LoginData = loginData;
+            AppSettings = appSettings;
+        }
+
+        protected IControllerLoginApi ControllerLoginApi { get; }
+        protected AppSettings AppSettings { get; }
+        protected LoginData LoginData { get; }
+
+        /// <summary>
+        /// The texts of this provider kind (external providers by default).
+        /// </summary>
+        protected virtual AuthenticationDisplayMessages AuthenticationMessages =>
+            new(DisplayMessages.SamlFailed);
+
+        /// <summary>
+        /// The controller's current description of the identity provider; an unknown provider is an error.
+        /// </summary>
+        protected ProviderNameObject FetchProviderDetails()
+        {
+            var details = ControllerLoginApi.GetProviderDetails(LoginData.IdentityProvider.Name);
+            if (details == null)
+            {
+                throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
+            }
+
+            return details;
+        }
+
+        /// <summary>
+        /// Claims token, entitlement tokens and VPN certificate; throws ErrorMessageException (shown to the user)
+        /// or OnBoardingOtpException (the controller wants an on-boarding OTP).
+        /// </summary>
+        protected Task LoginAsync()
+        {
+            return ControllerLoginApi.LoginAsync(LoginData, AuthenticationMessages);
+        }
+
+        protected IOtpSeed InitializeOnBoardingOtpSeed()
+        {
+            return ControllerLoginApi.InitializeOnBoardingOtpSeed();
+        }
+    }
+}

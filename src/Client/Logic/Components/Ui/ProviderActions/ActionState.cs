@@ -1,0 +1,10 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+public enum ActionState
+{
+    Created,
+    WaitingForUserInput,
+    Submitted,
+    Cancelled,
+    Finished
+}

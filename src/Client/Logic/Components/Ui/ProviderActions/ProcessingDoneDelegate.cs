@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+public delegate void ProcessingDoneDelegate();

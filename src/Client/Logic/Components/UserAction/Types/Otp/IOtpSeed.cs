@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
+
+/// <summary>
+/// What the controller answered to an OTP initialization: the kind of second factor and what it needs.
+/// </summary>
+public interface IOtpSeed
+{
+}

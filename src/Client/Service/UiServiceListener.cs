@@ -1,0 +1,97 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Shared.Client.App.Connection;
+using Shared.Client.App.Connection.LiveApps.Empower;
+using Shared.Client.Logic.Factory;
+using Shared.Debug;
+using Shared.Service;
+
+namespace Shared.Client.Service;
+
+/// <summary>
+/// Accepts UI connections on a Unix domain socket and hands each to the LiveAppHandler. A rejected
+/// connection is closed at once; an accepted one lives until either side ends it. OnShutdown is raised when
+/// the LiveAppHandler asks for shutdown (the last UI connection stayed lost).
+/// </summary>
+public class UiServiceListener : IServiceListener
+{
+    private readonly UnixSocketServerCommunicationFactory _server;
+    private readonly LiveAppHandler _liveAppHandler;
+    private readonly CancellationTokenSource _cancellation = new();
+
+    public UiServiceListener(string socketPath, EmpowerLiveAppFactory liveAppFactory)
+    {
+        _server = new UnixSocketServerCommunicationFactory(socketPath);
+        _liveAppHandler = new LiveAppHandler(liveAppFactory, App.App.DefaultQuitOnConnectionLost, RequestShutdown);
+    }
+
+    public event Action OnShutdown;
+
+    public Task<bool> PingAsync(int timeoutMilliseconds)
+    {
+        return _liveAppHandler.PingAsync(timeoutMilliseconds);
+    }
+
+    public void Start()
+    {
+        _server.Start();
+        _ = Task.Run(AcceptConnectionsAsync);
+    }
+
+    public void Dispose()
+    {
+        _cancellation.Cancel();
+        _liveAppHandler.Dispose(killConnections: true);
+        _server.Dispose();
+    }
+
+    private async Task AcceptConnectionsAsync()
+    {
+        while (!_cancellation.IsCancellationRequested)
+        {
+            SocketTextMessageCommunication communication;
+            try
+            {
+                communication = await _server.AcceptAsync(_cancellation.Token);
+            }
+            catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException)
+            {
+                return;
+            }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                if (_cancellation.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                Log.Warn($"Accepting a UI connection failed: {e.Message}");
+                continue;
+            }
+
+            Serve(communication);
+        }
+    }
+
+    private void Serve(SocketTextMessageCommunication communication)
+    {
+        var liveApp = _liveAppHandler.CreateLiveApp(communication);
+        if (liveApp == null)
+        {
+            communication.Dispose();
+            return;
+        }
+
+        communication.Closed.ContinueWith(_ => liveApp.Dispose(), TaskScheduler.Default);
+        if (liveApp is EmpowerLiveApp empowerLiveApp)
+        {
+            empowerLiveApp.OnDisconnect += communication.Dispose;
+        }
+    }
+
+    private void RequestShutdown()
+    {
+        OnShutdown?.Invoke();
+    }
+}
