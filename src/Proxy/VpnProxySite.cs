@@ -545,7 +545,7 @@ namespace Shared.Proxy
                     // this fragment. Adding this fragment's data gives everything still
                     // outstanding, so on the first fragment it is the full message length.
                     uint total_length = GetUInt32(packet, 6);
-                    uint fragment_length = (uint)(payloadLength - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    uint fragment_length = (uint)(payloadLength - CTRL_FRAGMENT_HDR_SIZE);
                     long announced_length = (long)total_length + fragment_length;
 
                     // new fragment sequence ?

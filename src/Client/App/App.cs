@@ -103,13 +103,13 @@ namespace Shared.Client.App
         }
 
         /// <summary>
-        /// The listener starts only after the business logic is ready. This then blocks until the
-        /// logic task ends.
+        /// The listener starts first, because the business logic waits for the UI's ready. This then
+        /// blocks until the logic task ends.
         /// </summary>
         public async Task RunUntilExit()
         {
-            await StartBusinessLogic();
             RestartServiceListener();
+            await StartBusinessLogic();
             WaitForBusinessLogicThread();
         }
     }

@@ -5,7 +5,7 @@ namespace Shared.Client.Logic.IdentityProviders;
 
 /// <summary>
 /// User name and password. The credentials stay after sign-in (OTP remedies and renewals may send the password
-/// again) and are dropped only when the controller rejects them.
+/// again); the password is dropped when the controller rejects it, the user name stays for a renewal.
 /// </summary>
 public class CredentialProvider(ProviderNameObject providerNameObject) : IdentityProvider(providerNameObject)
 {
@@ -17,7 +17,7 @@ public class CredentialProvider(ProviderNameObject providerNameObject) : Identit
     {
         if (discardCredentials)
         {
-            Credentials = null;
+            Credentials = Credentials == null ? null : new Credentials(Credentials.Username, (string)null);
         }
     }
 

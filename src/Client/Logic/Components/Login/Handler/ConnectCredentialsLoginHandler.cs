@@ -99,8 +99,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 Log.Info($"Sign-in with credentials failed: {e.Message}");
                 action.ErrorMessage = e.ErrorMessage;
-                // A 401 discards the provider's credentials: stored ones that were rejected are forgotten too.
-                if (action.UseStoredCredentials && _credentialProvider.Credentials == null)
+                // A 401 discards the provider's password: stored credentials that were rejected are forgotten too.
+                if (action.UseStoredCredentials && string.IsNullOrEmpty(_credentialProvider.Credentials?.Password))
                 {
                     _secureStorage.RemoveCredentials(_profileId);
                     action.UseStoredCredentials = false;
