@@ -37,7 +37,17 @@ public class HeadlessConnectionFactory(ConfigureParser configureParser, ServiceU
                     continue;
                 }
 
-                var reply = Handle(line, workingDirectory);
+                ConfiguratorReply reply;
+                try
+                {
+                    reply = Handle(line, workingDirectory);
+                }
+                catch (IOException e)
+                {
+                    // Storing the configuration failed; the connection itself is fine.
+                    reply = ConfiguratorReply.Failed(e.Message);
+                }
+
                 await communication.SendMessageAsync(Serializer.ToJson(reply) + "\n");
             }
         }

@@ -77,7 +77,8 @@ public class LogicFactory
         }
 
         var sessionLogicFactory = new SessionLogicFactory(secureStorage, settingsManager, systemInformationProvider, setup,
-            AppSettings, LogPackageHandler, CreateVpnDriver(driver), _sessionCollection, StatusProvider);
+            AppSettings, LogPackageHandler, CreateVpnDriver(driver), _sessionCollection, StatusProvider,
+            Path.Combine(DataDirectory, "certificates"));
         _sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, _sessionCollection, new ClientIdleLogic());
         StatusProvider.SessionCollectionLogic = _sessionCollectionLogic;
 

@@ -18,7 +18,12 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
+using Shared.Client.Resources;
+using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Factory;
@@ -38,6 +43,7 @@ public class SessionLogicFactory
     private readonly IVpnDriver _vpnDriver;
     private readonly SessionCollection _sessionCollection;
     private readonly StatusProvider _statusProvider;
+    private readonly string _certificatesDirectory;
 
     public SessionLogicFactory(
         ISecureStorage secureStorage,
@@ -48,7 +54,8 @@ public class SessionLogicFactory
         LogPackageHandler logPackageHandler,
         IVpnDriver vpnDriver,
         SessionCollection sessionCollection,
-        StatusProvider statusProvider)
+        StatusProvider statusProvider,
+        string certificatesDirectory)
     {
         _secureStorage = secureStorage;
         _settingsManager = settingsManager;
@@ -59,6 +66,7 @@ public class SessionLogicFactory
         _vpnDriver = vpnDriver;
         _sessionCollection = sessionCollection;
         _statusProvider = statusProvider;
+        _certificatesDirectory = certificatesDirectory;
     }
 
     public Task<ISessionLogic> CreateAsync(Profile profile)
@@ -76,7 +84,9 @@ public class SessionLogicFactory
             _setup, deviceClaimsHandler, new OverrideSrcIpProvider(), _settingsManager.TimeoutSettings.ControllerConnectionTimeout);
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, _secureStorage, tokenProvider,
             _settingsManager.ProtectionProfileMode);
-        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter, controllerApi, tokenProvider, _settingsManager);
+        var providerHandlerFactory = new ProviderHandlerFactory(actionCenter, _secureStorage);
+        var userActionLifeCycleLogic = new UserActionLifeCycleLogic(actionCenter, controllerApi, controllerApi,
+            tokenProvider, providerHandlerFactory, _settingsManager);
         var siteStatusProvider = new SiteStatusProvider(tokenProvider, certificateProvider);
         var gatewayLogicFactory = new GatewayLogicFactory((ITextMessageCommunicationFactory)_vpnDriver, tokenProvider,
             deviceClaimsHandler, siteStatusProvider, userActionLifeCycleLogic, _logPackageHandler);
@@ -84,9 +94,26 @@ public class SessionLogicFactory
             siteStatusProvider, certificateProvider);
         var deviceNetworkLogic = new DeviceNetworkLogic(tokenProvider, siteStatusProvider, _systemInformationProvider);
 
-        ILoginHandler CreateLoginHandler(LoginData loginData, bool onBoardingOtp) =>
-            LoginHandlerFactory.Create(loginData, onBoardingOtp, actionCenter, controllerLoginApi, _secureStorage, _appSettings,
-                _settingsManager, profile.ExtractedId);
+        ILoginHandler CreateLoginHandler(LoginData loginData, bool onBoardingOtp)
+        {
+            if (onBoardingOtp)
+            {
+                return new ConnectOnBoardingOtpLoginHandler(actionCenter, controllerLoginApi, loginData, _appSettings);
+            }
+
+            return loginData.IdentityProvider switch
+            {
+                CredentialProvider => new ConnectCredentialsLoginHandler(actionCenter, controllerLoginApi, loginData,
+                    _appSettings, _secureStorage, profile.ExtractedId),
+                IdentityProviders.CertificateProvider => new ConnectCertificateLoginHandler(actionCenter, controllerLoginApi,
+                    loginData, _appSettings, _certificatesDirectory),
+                SamlProvider => new ConnectSamlLoginHandler(actionCenter, controllerLoginApi, loginData, _appSettings,
+                    providerHandlerFactory),
+                OidcProvider => new ConnectOidcLoginHandler(actionCenter, controllerLoginApi, loginData, _appSettings,
+                    _secureStorage, providerHandlerFactory),
+                _ => throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider)
+            };
+        }
 
         ISessionLogic sessionLogic = new SessionLogic(
             profile,

@@ -187,9 +187,11 @@ namespace Shared.Client.Logic.Components.Controller
             }
             catch (HttpUnauthorizedException)
             {
+                // The rejected sign-in is dropped; a provider that can ask the user again renews.
+                _identityProvider.DiscardToken(true);
                 if (_identityProvider.RequireUiAction)
                 {
-                    Log.Info("The identity provider's sign-in is no longer accepted. Starting token renewal.");
+                    Log.Info("The sign-in is no longer accepted. Starting token renewal.");
                     _tokenUpdateStatus = TokenUpdateStatus.StartTokenRenewal;
                     return;
                 }

@@ -17,6 +17,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
@@ -43,22 +44,27 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     private readonly IActionCenter _actionCenter;
     private readonly IControllerApi _controllerApi;
     private readonly IRemedyActionHandler _remedyActionHandler;
-    private readonly IdentityProvider _identityProvider;
     private readonly ProviderHandlerFactory _providerHandlerFactory;
     private readonly ISettingsManager _settingsManager;
     private ProviderHandler _providerHandler;
 
     public UserActionLifeCycleLogic(IActionCenter actionCenter, IControllerApi controllerApi,
-        IRemedyActionHandler remedyActionHandler, IdentityProvider identityProvider,
+        IRemedyActionHandler remedyActionHandler, ITokenProvider tokenProvider,
         ProviderHandlerFactory providerHandlerFactory, ISettingsManager settingsManager)
     {
         _actionCenter = actionCenter;
+        // A new claims token ends a pending renewal.
+        tokenProvider.OnClaimsTokenUpdated += _ => TokenRenewalResult(null);
         _controllerApi = controllerApi;
         _remedyActionHandler = remedyActionHandler;
-        _identityProvider = identityProvider;
         _providerHandlerFactory = providerHandlerFactory;
         _settingsManager = settingsManager;
     }
+
+    /// <summary>
+    /// The session's identity provider, known once the controller is set up (the session sets it then).
+    /// </summary>
+    public IdentityProvider IdentityProvider { get; set; }
 
     /// <summary>
     /// The session's browser sign-in handler (SAML, OIDC; null for the other providers), shared by token
@@ -179,7 +185,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     public Task HandleEnterPasswordAsync(RemedyEnterPassword enterPassword)
     {
         var remedyProperties = enterPassword.RemedyProperties;
-        UiUserAction action = _identityProvider switch
+        UiUserAction action = IdentityProvider switch
         {
             CredentialProvider => new EnterPasswordCredentialsAction(remedyProperties, enterPassword.Message),
             CertificateProvider { SecureCertificate: { } certificate } certificateProvider
@@ -188,7 +194,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
                     pin => certificateProvider.CreateSignedData(pin)),
             CertificateProvider certificateProvider => new EnterPasswordCertificateAction(remedyProperties,
                 enterPassword.Message, () => certificateProvider.CreateSignedData()),
-            _ => new EnterPasswordExternalAction(remedyProperties, enterPassword.Message, _identityProvider.Name)
+            _ => new EnterPasswordExternalAction(remedyProperties, enterPassword.Message, IdentityProvider.Name)
         };
         if (!string.IsNullOrEmpty(enterPassword.GroupId))
         {
@@ -211,7 +217,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
             }
 
             // The reason goes to the controller like an OTP (WIRE.md: gateway "reason" remedy).
-            await _remedyActionHandler.ValidateOtpAsync(_identityProvider,
+            await _remedyActionHandler.ValidateOtpAsync(IdentityProvider,
                 new OtpRequestInformation(action.RemedyProperties, action.Reason), () => false);
             Done(action);
         });
@@ -267,7 +273,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         };
         try
         {
-            await _remedyActionHandler.ValidateOtpAsync(_identityProvider, info, () => action.Stopped);
+            await _remedyActionHandler.ValidateOtpAsync(IdentityProvider, info, () => action.Stopped);
         }
         catch (RadiusReinitializeException e)
         {
@@ -306,7 +312,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
                     signedData: certificatePin.CreateSignedDataFunction(pin)));
                 break;
             case EnterPasswordExternalAction external:
-                var handler = CreateProviderHandler(_identityProvider, false)
+                var handler = CreateProviderHandler(IdentityProvider, false)
                               ?? throw new ErrorMessageException(DisplayMessages.SamlFailed);
                 System.Action onInput = () => Run(action, () =>
                 {
@@ -325,9 +331,9 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
 
     private void ValidateExternalToken(EnterPasswordExternalAction action)
     {
-        var samlToken = (_identityProvider as SamlProvider)?.Token;
-        var idToken = (_identityProvider as OidcProvider)?.IdToken;
-        _identityProvider.DiscardToken();
+        var samlToken = (IdentityProvider as SamlProvider)?.Token;
+        var idToken = (IdentityProvider as OidcProvider)?.IdToken;
+        IdentityProvider.DiscardToken();
         if (string.IsNullOrEmpty(samlToken) && string.IsNullOrEmpty(idToken))
         {
             Retry(action, new ErrorMessage(DisplayMessages.SamlFailed));
@@ -353,16 +359,24 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     private void StartTokenRenewal(TokenRenewalConsumable tokenRenewal)
     {
         const string expired = "Your session has expired.";
-        var (type, message) = _identityProvider switch
+        var (type, message) = IdentityProvider switch
         {
             CredentialProvider => ("renewCredentials", $"{expired} Enter your password to renew it."),
             CertificateProvider { SecureCertificate: { } certificate } when CertificateProvider.NeedsPin(certificate) =>
                 ("renewCertificatePin", $"{expired} Enter the PIN of your certificate to renew it."),
             CertificateProvider => ("renewCertificate", $"{expired} Confirm to renew it with your certificate."),
-            _ => ("renewExternal", $"{expired} Sign in with {_identityProvider.Name} to renew it.")
+            _ => ("renewExternal", $"{expired} Sign in with {IdentityProvider.Name} to renew it.")
         };
+        // A renewal asked for again after the user answered means the answer was not accepted.
+        var answered = _actionCenter.GetPendingConsumerActions().OfType<TokenRenewalAction>()
+            .Any(pending => pending.State == ActionState.Submitted);
         RemoveRequests(typeof(TokenRenewalAction));
         var action = new TokenRenewalAction(type, message);
+        if (answered)
+        {
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.LoginFailed);
+        }
+
         Show(action, () =>
         {
             AnswerTokenRenewal(action, tokenRenewal.AuthenticationExpiredAction);
@@ -377,7 +391,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     private void AnswerTokenRenewal(TokenRenewalAction action, System.Action authenticated)
     {
         action.RemoveErrorMessage();
-        switch (_identityProvider)
+        switch (IdentityProvider)
         {
             case CredentialProvider credentialProvider:
                 if (string.IsNullOrEmpty(action.Password))
@@ -401,7 +415,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
                 authenticated();
                 break;
             default:
-                var handler = CreateProviderHandler(_identityProvider, false)
+                var handler = CreateProviderHandler(IdentityProvider, false)
                               ?? throw new ErrorMessageException(DisplayMessages.SamlFailed);
                 if (handler.RenewToken(authenticated, null, false, false))
                 {
@@ -416,7 +430,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         IOtpSeed seed;
         try
         {
-            seed = await Task.Run(() => _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider));
+            seed = await Task.Run(() => _controllerApi.InitializeOnBoardingOtpSeed(IdentityProvider));
         }
         catch (Exception e) when (e is ErrorMessageException or CertificateInvalidException)
         {
@@ -444,7 +458,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         PostAuthenticationResponse response;
         try
         {
-            response = await _controllerApi.ValidateOnBoardingOtpAsync(_identityProvider, action.Seed, otp,
+            response = await _controllerApi.ValidateOnBoardingOtpAsync(IdentityProvider, action.Seed, otp,
                 () => action.Stopped);
         }
         catch (OnBoardingLoginException)
@@ -455,7 +469,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         }
         catch (RadiusReinitializeException e)
         {
-            action.ApplySeed(await Task.Run(() => _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider)));
+            action.ApplySeed(await Task.Run(() => _controllerApi.InitializeOnBoardingOtpSeed(IdentityProvider)));
             Retry(action, new ErrorMessage(e.ErrorMessage ?? DisplayMessages.LoginFailed));
             return;
         }
@@ -522,7 +536,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     private async Task<IOtpSeed> InitializeOtpSeedAsync(RemedyProperties remedyProperties)
     {
         var seed = await Task.Run(() =>
-            _remedyActionHandler.InitializeOtpSeed(_identityProvider, remedyProperties.ProviderId, out var otpSeed)
+            _remedyActionHandler.InitializeOtpSeed(IdentityProvider, remedyProperties.ProviderId, out var otpSeed)
                 ? otpSeed
                 : null);
         if (seed == null)
@@ -558,7 +572,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     /// </summary>
     private void Show(UiUserAction action, Func<Task> answer)
     {
-        if (IsPending(action) || answer == null)
+        if (IsPending(action))
         {
             _actionCenter.RequestNewInput(action.GroupIds.Count > 0 ? action : _actionCenter.GetUserActionFromId(action.Id));
             return;
@@ -623,10 +637,18 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         _actionCenter.RequestNewInput(action);
     }
 
-    private Task Done(UiUserAction action)
+    private void Done(UiUserAction action)
     {
         _actionCenter.RemoveRequest(action);
-        return Task.CompletedTask;
+    }
+
+    private Func<Task> DoneOnSubmit(UiUserAction action)
+    {
+        return () =>
+        {
+            Done(action);
+            return Task.CompletedTask;
+        };
     }
 
     private static string Minutes(int seconds)

@@ -69,7 +69,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
             if (status == null || status.SiteState == SiteState.Disconnected ||
                 (status.GatewayId != null && status.GatewayId != _gatewayName))
             {
-                throw new IOException($"No tunnel to site '{_siteId}' through gateway '{_gatewayName}' yet.");
+                throw new IOException($"No tunnel to site '{_siteId}' through gateway '{_gatewayName}' yet");
             }
 
             lock (_lock)

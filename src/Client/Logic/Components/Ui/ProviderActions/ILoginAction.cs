@@ -11,7 +11,4 @@ public interface ILoginAction : IProcessingAction
 
     event System.Action OnUserInput;
     event System.Action OnCancel;
-
-    void Cancel();
-    void RemoveErrorMessage();
 }

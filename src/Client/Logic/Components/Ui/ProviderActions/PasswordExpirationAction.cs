@@ -3,14 +3,14 @@ using System;
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 /// <summary>
-/// Warns that the user's password expires soon. Submit acknowledges it.
+/// Warns that the user's password expires soon; acknowledged like any displayed message (respondMessage).
 /// </summary>
-public class PasswordExpirationAction : UserAction
+public class PasswordExpirationAction : DisplayMessageAction
 {
     private const string FixedId = "password-expiration";
 
     public PasswordExpirationAction(string message, DateTime expires)
-        : base(FixedId, message, null!, null!, false)
+        : base(FixedId, message, null)
     {
         Expires = expires;
     }

@@ -26,7 +26,7 @@ public class EmpowerOutgoingContractLogic : IDisposable
 
     private static readonly JsonSerializerOptions ActionOptions = new()
     {
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        PropertyNamingPolicy = new LeadingCapitalsLowerCase(),
         Converters = { new JsonStringEnumConverter() },
         TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { LeaveOutSecrets } }
     };
@@ -180,6 +180,24 @@ public class EmpowerOutgoingContractLogic : IDisposable
             {
                 typeInfo.Properties.Remove(property);
             }
+        }
+    }
+
+    /// <summary>
+    /// camelCase that lowers a whole leading abbreviation: FIDO2 -> fido2, FIDO2PinRequired -> fido2PinRequired.
+    /// </summary>
+    private sealed class LeadingCapitalsLowerCase : JsonNamingPolicy
+    {
+        public override string ConvertName(string name)
+        {
+            var run = 0;
+            while (run < name.Length && !char.IsLower(name[run]))
+            {
+                run++;
+            }
+
+            var end = run == name.Length || run <= 1 ? run : run - 1;
+            return name[..end].ToLowerInvariant() + name[end..];
         }
     }
 }
