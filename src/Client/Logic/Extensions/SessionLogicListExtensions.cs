@@ -20,10 +20,10 @@ public static class SessionLogicListExtensions
     private static readonly TimeSpan RetryUnavailableAfter = TimeSpan.FromMinutes(5);
 
     /// <summary>
-    /// A single session is returned as it is. In a group, the sessions that are not marked
-    /// unavailable (or were marked long enough before now) are tried in weighted random order and the first whose controller answers
-    /// wins; when none answers, the one marked unavailable longest ago is tried as well, and the
-    /// last resort is a pick on weight. Throws OperationCanceledException when cancelled.
+    /// A single session is returned as it is. In a group, the sessions not marked unavailable (or
+    /// marked long enough before now) are tried in weighted random order, then the others, oldest
+    /// mark first; the first whose controller answers wins, and the last resort is a pick on
+    /// weight. Throws OperationCanceledException when cancelled.
     /// </summary>
     public static async Task<ISessionLogic> SelectSessionLogicAsync(this List<ISessionLogic> sessionLogics,
         DateTimeOffset now, CancellationToken cancellationToken)
