@@ -1,0 +1,72 @@
+using Hosts;
+using Shared.Client.App;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Factory;
+using Shared.Client.Service;
+using Shared.Debug;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests.Support;
+
+/// <summary>
+/// The stand-in hosts and the client in UI mode, joined as the start joins them (LogicFactory, App,
+/// the UI socket listener), in temporary folders; a UiClient connected to it.
+/// </summary>
+public sealed class ClientHarness : IDisposable
+{
+    private readonly Task _appTask;
+    private readonly App _app;
+
+    public ClientHarness(string driver = LogicFactory.ProxyDriver, HostsConfig config = null, bool isWeb = false, bool startHosts = true)
+    {
+        Root = Directory.CreateTempSubdirectory("sdp-test-").FullName;
+        DataDirectory = Path.Combine(Root, "client");
+        Directory.CreateDirectory(DataDirectory);
+        Log.Initialize(Path.Combine(DataDirectory, "logs", "application"));
+        if (startHosts)
+        {
+            config ??= HostsConfig.Load(Path.Combine(AppContext.BaseDirectory, "hosts.json"));
+            config.DriverSocket = Path.Combine(DataDirectory, "driver.sock");
+            Hosts = StandInHosts.Start(Path.Combine(Root, "hosts"), config);
+        }
+        Factory = new LogicFactory(DataDirectory, isWeb ? ClientType.Web : ClientType.Desktop, driver);
+        _app = new App(Factory, new UiServiceListenerFactory(Path.Combine(DataDirectory, "ui.sock"), Factory.StatusProvider, isWeb));
+        _appTask = Task.Run(() => _app.RunUntilExit());
+        Ui = new UiClient(Path.Combine(DataDirectory, "ui.sock"));
+    }
+
+    public string Root { get; }
+    public string DataDirectory { get; }
+    public StandInHosts Hosts { get; }
+    public LogicFactory Factory { get; }
+    public UiClient Ui { get; }
+    public Task AppTask => _appTask;
+
+    /// <summary>ready, the stand-ins' profile URL, then user name and password: until the sites are connected.</summary>
+    public async Task<System.Text.Json.Nodes.JsonNode> SignInAsync(string username = "alice", string password = null)
+    {
+        await Ui.CallAsync("ready");
+        await Ui.CallAsync("setProvidedUrl", new { url = Hosts.ProfileUrl });
+        await Ui.WaitForModelAsync(m => UiClient.HasPending(m, "credentialsLogin"));
+        await Ui.CallAsync("loginCredentials", new { username, password = password ?? username + "-password" });
+        return await Ui.WaitForModelAsync(m => (string)m["connectionStatus"] == "Connected" &&
+            m["sites"]!.AsArray().Count > 0 && m["sites"]!.AsArray().All(s => (string)s!["status"] == "connected"));
+    }
+
+    public void Dispose()
+    {
+        Factory.StatusProvider.Shutdown();
+        _appTask.Wait(TimeSpan.FromSeconds(20));
+        _app.Dispose();
+        Ui.Dispose();
+        Hosts?.Dispose();
+        try
+        {
+            Directory.Delete(Root, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
