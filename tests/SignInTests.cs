@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Tests.Support;
 using Xunit;
 
@@ -15,4 +16,36 @@ public class SignInTests
         var login = await harness.Hosts.WaitForAsync("gateway.login", r => r.Data?["error"] == null);
         Assert.Equal("alice", login.User);
     }
+
+    [Theory]
+    [InlineData("alice", "wrong", "The user name or password is incorrect.")]
+    [InlineData("dave", "dave-password", "The controller has no free user licence. Please contact your administrator.")]
+    public async Task RefusedSignInShowsTheErrorOnTheLoginAction(string username, string password, string error)
+    {
+        using var harness = new ClientHarness();
+        await harness.OpenProfileAsync();
+        await harness.Ui.CallAsync("loginCredentials", new { username, password });
+        var model = await harness.Ui.WaitForModelAsync(m => Login(m)?["errorMessage"] != null);
+        Assert.Equal(error, (string)Login(model)!["errorMessage"]!["message"]);
+        Assert.NotEqual("Connected", (string)model["connectionStatus"]);
+    }
+
+    [Fact]
+    public async Task RememberedCredentialsSignInAgainAfterLogout()
+    {
+        using var harness = new ClientHarness();
+        await harness.OpenProfileAsync();
+        await harness.Ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password", rememberMe = true });
+        await harness.WaitForConnectedAsync();
+        await harness.Ui.CallAsync("setKeepCredentials", new { enabled = true });
+        harness.Ui.Forget();
+        await harness.Ui.CallAsync("logout");
+        var model = await harness.Ui.WaitForModelAsync(m => Login(m) != null);
+        Assert.True((bool)Login(model)!["useStoredCredentials"]);
+        await harness.Ui.CallAsync("loginCredentials", new { username = "", password = "", useStoredCredentials = true });
+        await harness.WaitForConnectedAsync();
+        Assert.Equal(2, harness.Hosts.Find("controller.authentication").Count(r => r.User == "alice"));
+    }
+
+    private static JsonNode Login(JsonNode model) => model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == "credentialsLogin");
 }

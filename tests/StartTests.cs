@@ -18,4 +18,35 @@ public class StartTests
         await harness.Ui.CallAsync("quit");
         Assert.True(harness.AppTask.Wait(TimeSpan.FromSeconds(20)));
     }
+
+    [Fact]
+    public async Task PingReachesTheConnectedUi()
+    {
+        using var harness = new ClientHarness(startHosts: false);
+        await harness.Ui.CallAsync("ready");
+        await harness.App.RestartServiceListenerIfNeededAsync();
+        await harness.Ui.WaitAsync(() => harness.Ui.Notifications("ping").FirstOrDefault(), "ping");
+        Assert.True((bool)(await harness.Ui.CallAsync("verifyUserApproval"))["result"]);
+    }
+
+    [Fact]
+    public async Task OneUiAtATimeAndLosingTheLastQuitsAfterTenSeconds()
+    {
+        using var harness = new ClientHarness(startHosts: false);
+        var socket = Path.Combine(harness.DataDirectory, "ui.sock");
+        await harness.Ui.CallAsync("ready");
+        harness.Ui.Dispose();
+        await Task.Delay(3000);
+        using var second = new UiClient(socket);
+        using var refused = new UiClient(socket);
+        await refused.WaitAsync(() => refused.Closed ? "closed" : null, "refusal", 5);
+        await Task.Delay(9000);
+        Assert.False(harness.AppTask.IsCompleted);
+        Assert.Null((await second.CallAsync("ready"))["error"]);
+
+        second.Dispose();
+        await Task.Delay(6000);
+        Assert.False(harness.AppTask.IsCompleted);
+        Assert.True(harness.AppTask.Wait(TimeSpan.FromSeconds(10)));
+    }
 }

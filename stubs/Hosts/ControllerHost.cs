@@ -365,7 +365,7 @@ internal sealed class ControllerHost : IAsyncDisposable
                     ["name"] = route, ["host"] = route, ["policyNames"] = new JsonArray($"{s.Name} access")
                 })])
             })]),
-            ["ringfenceRules"] = new JsonArray(),
+            ["ringfenceRules"] = new JsonArray(), ["proxyAutoConfigUrl"] = Config.ProxyAutoConfigUrl,
             ["messageOfTheDay"] = user.MessageOfTheDay
         });
     }

@@ -42,16 +42,34 @@ public sealed class ClientHarness : IDisposable
     public LogicFactory Factory { get; }
     public UiClient Ui { get; }
     public Task AppTask => _appTask;
+    public App App => _app;
 
-    /// <summary>ready, the stand-ins' profile URL, then user name and password: until the sites are connected.</summary>
-    public async Task<System.Text.Json.Nodes.JsonNode> SignInAsync(string username = "alice", string password = null)
+    /// <summary>ready, then the stand-ins' profile URL with that identity provider: until its login action is pending.</summary>
+    public async Task<System.Text.Json.Nodes.JsonNode> OpenProfileAsync(string provider = "local", string pending = "credentialsLogin")
     {
         await Ui.CallAsync("ready");
-        await Ui.CallAsync("setProvidedUrl", new { url = Hosts.ProfileUrl });
-        await Ui.WaitForModelAsync(m => UiClient.HasPending(m, "credentialsLogin"));
+        await Ui.CallAsync("setProvidedUrl", new { url = Hosts.ProfileUrl.Replace("provider=local", "provider=" + provider) });
+        return await Ui.WaitForModelAsync(m => UiClient.HasPending(m, pending));
+    }
+
+    /// <summary>The profile, then user name and password: until the sites are connected.</summary>
+    public async Task<System.Text.Json.Nodes.JsonNode> SignInAsync(string username = "alice", string password = null)
+    {
+        await OpenProfileAsync();
         await Ui.CallAsync("loginCredentials", new { username, password = password ?? username + "-password" });
-        return await Ui.WaitForModelAsync(m => (string)m["connectionStatus"] == "Connected" &&
-            m["sites"]!.AsArray().Count > 0 && m["sites"]!.AsArray().All(s => (string)s!["status"] == "connected"));
+        return await WaitForConnectedAsync();
+    }
+
+    public Task<System.Text.Json.Nodes.JsonNode> WaitForConnectedAsync() => Ui.WaitForModelAsync(m => (string)m["connectionStatus"] == "Connected" &&
+        m["sites"]!.AsArray().Count > 0 && m["sites"]!.AsArray().All(s => (string)s!["status"] == "connected"));
+
+    /// <summary>SignInAsync, then until the gateway has a session for every site.</summary>
+    public async Task<System.Text.Json.Nodes.JsonNode> SignInAtGatewayAsync(string username = "alice")
+    {
+        var model = await SignInAsync(username);
+        foreach (var site in model["sites"]!.AsArray().Select(s => (string)s!["name"]))
+            await Hosts.WaitForAsync("gateway.login", r => r.User == username && (string)r.Data?["site"] == site && r.Data?["error"] == null);
+        return model;
     }
 
     public void Dispose()

@@ -50,11 +50,17 @@ public sealed class UiClient : IDisposable
         return await WaitAsync(() => Received().FirstOrDefault(m => (int?)m["id"] == id), $"answer to {method}");
     }
 
+    /// <summary>Drops what was received so far: later waits see only what comes after.</summary>
+    public void Forget()
+    {
+        lock (_received) _received.Clear();
+    }
+
     public void Notify(string method) => Send(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method });
 
-    /// <summary>Waits for a setModel whose state matches.</summary>
-    public Task<JsonNode> WaitForModelAsync(Func<JsonNode, bool> match, int seconds = 30) =>
-        WaitAsync(() => Notifications("setModel").Select(n => Unwrap(n["params"])).LastOrDefault(m => m != null && match(m)), "model", seconds);
+    /// <summary>Waits for a setModel whose state matches (among those after the first <paramref name="after"/>).</summary>
+    public Task<JsonNode> WaitForModelAsync(Func<JsonNode, bool> match, int seconds = 30, int after = 0) =>
+        WaitAsync(() => Notifications("setModel").Skip(after).Select(n => Unwrap(n["params"])).LastOrDefault(m => m != null && match(m)), "model", seconds);
 
     public async Task<T> WaitAsync<T>(Func<T> probe, string what, int seconds = 30) where T : class
     {

@@ -60,6 +60,7 @@ namespace Shared.Base.Types
         /// </summary>
         public void RestartTimer(Time currentTime, Behavior? behavior = null)
         {
+            var retrying = TimeoutBehavior == Behavior.Normal;
             if (behavior.HasValue)
             {
                 TimeoutBehavior = behavior.Value;
@@ -69,7 +70,7 @@ namespace Shared.Base.Types
                 TimeoutBehavior = Behavior.Normal;
             }
 
-            _timeoutAt = currentTime + NextTimeout() + _pendingBuffer;
+            _timeoutAt = currentTime + NextTimeout(retrying) + _pendingBuffer;
             _pendingBuffer = 0;
         }
 
@@ -105,6 +106,6 @@ namespace Shared.Base.Types
         /// <summary>
         /// The wait that RestartTimer starts.
         /// </summary>
-        protected virtual TimePassed NextTimeout() => _timeout;
+        protected virtual TimePassed NextTimeout(bool retrying) => _timeout;
     }
 }

@@ -1,8 +1,8 @@
 namespace Shared.Base.Types
 {
     /// <summary>
-    /// A retry timer whose wait doubles on every restart, from minTimeout up to maxTimeout, and falls
-    /// back to minTimeout on Reset.
+    /// A retry timer whose wait doubles on every restart while it is retrying (Normal), from minTimeout
+    /// up to maxTimeout; it starts again from minTimeout on Reset or when restarted from another behavior.
     /// </summary>
     public class RetryTimerIncreasing : RetryTimer
     {
@@ -24,10 +24,10 @@ namespace Shared.Base.Types
             _currentTimeout = _minTimeout;
         }
 
-        protected override TimePassed NextTimeout()
+        protected override TimePassed NextTimeout(bool retrying)
         {
-            var timeout = _currentTimeout;
-            var doubled = _currentTimeout.Seconds * 2;
+            var timeout = retrying ? _currentTimeout : _minTimeout;
+            var doubled = timeout.Seconds * 2;
             _currentTimeout = doubled > _maxTimeout.Seconds ? _maxTimeout : doubled;
             return timeout;
         }

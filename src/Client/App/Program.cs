@@ -14,6 +14,8 @@ namespace Shared.Client.App;
 /// </summary>
 public static class Program
 {
+    private static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(30);
+
     public static async Task<int> Main(string[] args)
     {
         var mode = args.FirstOrDefault();
@@ -36,6 +38,8 @@ public static class Program
         if (mode == "ui")
         {
             using var app = new App(logicFactory, new UiServiceListenerFactory(Path.Combine(dataDirectory, "ui.sock"), statusProvider, isWeb));
+            // Pings the UI now and then; a UI that no longer answers gets a new listener.
+            using var watchdog = new Timer(_ => _ = app.RestartServiceListenerIfNeededAsync(), null, PingInterval, PingInterval);
             await app.RunUntilExit();
         }
         else

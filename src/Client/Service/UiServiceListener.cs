@@ -19,6 +19,7 @@ public class UiServiceListener : IServiceListener
     private readonly UnixSocketServerCommunicationFactory _server;
     private readonly LiveAppHandler _liveAppHandler;
     private readonly CancellationTokenSource _cancellation = new();
+    private int _connections;
 
     public UiServiceListener(string socketPath, EmpowerLiveAppFactory liveAppFactory)
     {
@@ -28,9 +29,10 @@ public class UiServiceListener : IServiceListener
 
     public event Action OnShutdown;
 
+    /// <summary>Without a UI connected there is nothing to ping, and the listener counts as alive.</summary>
     public Task<bool> PingAsync(int timeoutMilliseconds)
     {
-        return _liveAppHandler.PingAsync(timeoutMilliseconds);
+        return _connections == 0 ? Task.FromResult(true) : _liveAppHandler.PingAsync(timeoutMilliseconds);
     }
 
     public void Start()
@@ -83,7 +85,12 @@ public class UiServiceListener : IServiceListener
             return;
         }
 
-        communication.Closed.ContinueWith(_ => liveApp.Dispose(), TaskScheduler.Default);
+        Interlocked.Increment(ref _connections);
+        communication.Closed.ContinueWith(_ =>
+        {
+            Interlocked.Decrement(ref _connections);
+            liveApp.Dispose();
+        }, TaskScheduler.Default);
         if (liveApp is EmpowerLiveApp empowerLiveApp)
         {
             empowerLiveApp.OnDisconnect += communication.Dispose;

@@ -22,12 +22,11 @@ namespace Shared.Client.DeviceClaims.Implementations
         );
 
 
-        /// <summary>
-        /// A new object is built on every access, so each read gets a different random DeviceId.
-        /// </summary>
+        private readonly string _deviceId = System.Guid.NewGuid().ToString();
+
         public DeviceInfo DeviceInfo => new DeviceInfo
         {
-            DeviceId = System.Guid.NewGuid().ToString(),
+            DeviceId = _deviceId,
             MachineName = null,
             Platform = "all"
         };

@@ -59,6 +59,8 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         _remedyActionHandler = remedyActionHandler;
         _providerHandlerFactory = providerHandlerFactory;
         _settingsManager = settingsManager;
+        // respondMotd: a confirmed message of the day is not shown again.
+        actionCenter.OnMessageOfTheDayConfirmed += settingsManager.AddOrUpdateConfirmedMessageOfTheDay;
     }
 
     /// <summary>

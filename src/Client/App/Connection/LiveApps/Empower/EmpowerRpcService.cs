@@ -501,7 +501,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
         }
 
         /// <summary>
-        /// Throwing RemoteInvocationException makes StreamJsonRpc send the caller an error response
+        /// Throwing LocalRpcException makes StreamJsonRpc send the caller an error response
         /// with code -10 and the message "Not allowed". Callers run this after their log line and
         /// before any contract call, so a refused call is still logged but changes nothing.
         /// </summary>
@@ -510,7 +510,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             // For non-web clients this is a no-op, and the guarded call goes ahead.
             if (!_isWeb) return;
             Log.Warn("Web Client attempted an API that is not allowed.");
-            throw new RemoteInvocationException("Not allowed", -10, null);
+            throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
         }
     }
 }

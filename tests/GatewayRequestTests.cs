@@ -1,0 +1,78 @@
+using System.Text.Json.Nodes;
+using Tests.Support;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>Job 12: the gateway's requests reach the user as actions; the UI's answers go back.</summary>
+public class GatewayRequestTests
+{
+    private const string MfaProvider = "6f1d2c4e-0b5a-4c1e-9a57-1a2b3c4d5e05";
+
+    [Theory]
+    [InlineData("otp-authentication", "respondMfaCode", "pin", "135790", "controller.otp")]
+    [InlineData("password-authentication", "respondEnterPassword", "password", "carol-password", "controller.enter-password")]
+    [InlineData("reason", "respondReason", "reason", "Quarterly audit", "controller.otp")]
+    public async Task RemedyAnswerBringsANewClaimsTokenToTheGateway(string request, string respond, string field, string answer, string record)
+    {
+        using var harness = new ClientHarness();
+        await harness.SignInAtGatewayAsync("carol");
+        await harness.Hosts.SendToClientAsync(request, new JsonObject
+        {
+            ["providerId"] = MfaProvider, ["message"] = "Site A needs more.", ["claimSuffix"] = "extra",
+            ["actionIdentifier"] = "t1", ["name"] = "", ["displayName"] = "Extra"
+        }, "carol");
+        await harness.Ui.WaitForModelAsync(m => Has(m, "t1"));
+        var seen = harness.Ui.Notifications("setModel").Count;
+
+        Assert.True((bool)(await harness.Ui.CallAsync(respond, new Dictionary<string, string> { ["id"] = "t1", [field] = answer }))["result"]);
+        Assert.True((bool)(await harness.Hosts.WaitForAsync(record, r => (string)r.Data["claimSuffix"] == "extra")).Data["accepted"]);
+        await harness.Hosts.WaitForAsync("gateway.update-tokens", r => r.Data["mfa"]!.AsArray().Any(s => (string)s == "extra"));
+        await harness.Ui.WaitForModelAsync(m => !Has(m, "t1"), after: seen);
+    }
+
+    [Fact]
+    public async Task NoticesAndOneOfGroupsShowUntilAcknowledged()
+    {
+        using var harness = new ClientHarness();
+        await harness.SignInAtGatewayAsync();
+        var claimsTokenId = (string)harness.Hosts.Find("gateway.login")[0].Data["claimsTokenId"];
+        (string method, string json)[] requests =
+        [
+            ("display-message", """{"message":"Maintenance tonight.","actionIdentifier":"notice-1"}"""),
+            ("token-renewal-notification", $$"""{"id":"{{claimsTokenId}}","timeLeft":120}"""),
+            ("token-revocation", $$"""{"id":"{{claimsTokenId}}","reason":"policy change","timeLeft":60}"""),
+            ("session-removed", """{"reason":"removed by admin"}"""),
+            ("remedy-actions-one-of", """{"groupId":"g1","displayName":"Access","actions":[{"type":"display-message","message":"Call the desk.","actionIdentifier":"d1"},{"type":"reason","message":"Why?","actionIdentifier":"r1","claimSuffix":"why"}]}""")
+        ];
+        foreach (var (method, json) in requests)
+            Assert.Null((await harness.Hosts.SendToClientAsync(method, JsonNode.Parse(json), "alice"))["error"]);
+        string[] notices = ["notice-1", "token-renewal-notification", "token-revocation", "session-removed", "d1"];
+        var model = await harness.Ui.WaitForModelAsync(m => notices.Append("r1").All(id => Has(m, id)));
+        JsonNode Action(string id) => model["pendingActions"]!.AsArray().First(a => (string)a!["id"] == id);
+        Assert.All(notices, id => Assert.Equal("displayMessage", (string)Action(id)["type"]));
+        Assert.Equal(["g1"], Action("r1")["groupIds"]!.AsArray().Select(g => (string)g));
+        Assert.Contains("2 minutes", (string)Action("token-renewal-notification")["message"]);
+        Assert.Contains("policy change", (string)Action("token-revocation")["message"]);
+        Assert.Contains("removed by admin", (string)Action("session-removed")["message"]);
+        var seen = harness.Ui.Notifications("setModel").Count;
+
+        foreach (var id in notices)
+            Assert.True((bool)(await harness.Ui.CallAsync("respondMessage", new { id }))["result"]);
+        await harness.Ui.WaitForModelAsync(m => !notices.Append("r1").Any(id => Has(m, id)), after: seen);
+        Assert.Empty(harness.Hosts.Find("controller.otp"));
+    }
+
+    [Fact]
+    public async Task SendLogsUploadsALogPackage()
+    {
+        using var harness = new ClientHarness();
+        await harness.SignInAtGatewayAsync();
+        var answer = await harness.Hosts.SendToClientAsync("send-logs", new JsonObject { ["id"] = "log-7", ["hostname"] = "127.0.0.1" }, "alice");
+        Assert.Null(answer["error"]);
+        var upload = await harness.Hosts.WaitForAsync("controller.logs", r => (string)r.Data["id"] == "log-7");
+        Assert.True(new FileInfo((string)upload.Data["path"]).Length > 0);
+    }
+
+    internal static bool Has(JsonNode model, string id) => model["pendingActions"]!.AsArray().Any(a => (string)a!["id"] == id);
+}

@@ -1,0 +1,61 @@
+using System.Text.Json.Nodes;
+using Tests.Support;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>Job 8: sign out, cancel, remove the error, cancel the automatic sign-in, suspend and resume.</summary>
+public class SessionControlTests
+{
+    [Fact]
+    public async Task SuspendAndResumeTheSitesThenLogOutAtTheController()
+    {
+        using var harness = new ClientHarness();
+        await harness.SignInAsync();
+        var claimsTokenId = (string)(await harness.Hosts.WaitForAsync("gateway.login")).Data!["claimsTokenId"];
+        harness.Ui.Forget();
+        Assert.Null((await harness.Ui.CallAsync("suspendAsync"))["error"]);
+        await harness.Ui.WaitForModelAsync(m => (bool)m["suspended"] && m["sites"]!.AsArray().All(s => (string)s!["status"] == "disconnected"));
+        harness.Ui.Forget();
+        await harness.Ui.CallAsync("resume");
+        Assert.False((bool)(await harness.WaitForConnectedAsync())["suspended"]);
+        harness.Ui.Forget();
+        await harness.Ui.CallAsync("logout");
+        await harness.Ui.WaitForModelAsync(m => UiClient.HasPending(m, "credentialsLogin") && (string)m["connectionStatus"] == "Idle");
+        Assert.Equal(claimsTokenId, (string)(await harness.Hosts.WaitForAsync("controller.logout")).Data!["tokenId"]);
+    }
+
+    [Fact]
+    public async Task RemoveLoginErrorAndCancelLoginReturnToTheCredentials()
+    {
+        using var harness = new ClientHarness();
+        await harness.OpenProfileAsync();
+        await harness.Ui.CallAsync("loginCredentials", new { username = "bob", password = "wrong" });
+        await harness.Ui.WaitForModelAsync(m => Login(m, "credentialsLogin")?["errorMessage"] != null);
+        harness.Ui.Forget();
+        await harness.Ui.CallAsync("removeLoginError");
+        await harness.Ui.WaitForModelAsync(m => Login(m, "credentialsLogin") is { } a && a["errorMessage"] == null);
+        await harness.Ui.CallAsync("loginCredentials", new { username = "bob", password = "bob-password" });
+        await harness.Ui.WaitForModelAsync(m => Login(m, "onBoardingOtp") != null);
+        harness.Ui.Forget();
+        await harness.Ui.CallAsync("cancelLogin");
+        await harness.Ui.WaitForModelAsync(m => Login(m, "credentialsLogin") != null && Login(m, "onBoardingOtp") == null);
+    }
+
+    [Fact]
+    public async Task CancelledAutomaticSignInIsNotStartedForTheNextProfile()
+    {
+        using var harness = new ClientHarness();
+        await harness.Ui.CallAsync("setAutoSaml", new { autoSaml = true });
+        await harness.OpenProfileAsync("oidc", "externalLogin");
+        await harness.Ui.WaitAsync(() => harness.Ui.Notifications("webLink").FirstOrDefault(), "automatic sign-in link");
+        Assert.True((bool)(await harness.Ui.CallAsync("cancelAutoLogin"))["result"]);
+        harness.Ui.Forget();
+        await harness.Ui.CallAsync("setProvidedUrl", new { url = harness.Hosts.ProfileUrl.Replace("provider=local", "provider=saml") });
+        await harness.Ui.WaitForModelAsync(m => Login(m, "externalLogin") is { } a && (string)a["provider"] == "saml" && !(bool)a["processing"]);
+        Assert.Empty(harness.Ui.Notifications("samlLink"));
+        Assert.DoesNotContain(harness.Ui.Notifications("setModel"), n => n.ToJsonString().Contains("\"autoLoginOngoing\":true"));
+    }
+
+    private static JsonNode Login(JsonNode model, string type) => model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == type);
+}

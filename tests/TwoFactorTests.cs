@@ -1,0 +1,53 @@
+using System.Text.Json.Nodes;
+using Hosts;
+using Tests.Support;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>Job 7: two-factor on-boarding sign-in (one-time code, push, FIDO2 key with PIN).</summary>
+public class TwoFactorTests
+{
+    [Fact]
+    public async Task OneTimeCodeFromTheEnrolledSecretSignsInAfterAWrongCode()
+    {
+        using var harness = new ClientHarness();
+        var action = await StartAsync(harness, "bob");
+        await harness.Ui.CallAsync("loginMfaCode", new { pin = "000000" });
+        await harness.Ui.WaitForModelAsync(m => Action(m)?["errorMessage"] != null);
+        await harness.Ui.CallAsync("loginMfaCode", new { pin = StandInHosts.Totp((string)action["secret"]) });
+        await harness.WaitForConnectedAsync();
+        Assert.Equal("bob", Assert.Single(harness.Hosts.Find("controller.on-boarding")).User);
+    }
+
+    [Fact]
+    public async Task PushSignsIn()
+    {
+        using var harness = new ClientHarness();
+        Assert.True((bool)(await StartAsync(harness, "pat"))["push"]);
+        await harness.Ui.CallAsync("loginMfaPush");
+        await harness.WaitForConnectedAsync();
+        Assert.Equal("pat", (await harness.Hosts.WaitForAsync("controller.on-boarding")).User);
+    }
+
+    [Fact]
+    public async Task SecurityKeyAsksForItsPinThenSignsIn()
+    {
+        using var harness = new ClientHarness();
+        await StartAsync(harness, "fido");
+        await harness.Ui.CallAsync("loginMfaFido2");
+        await harness.Ui.WaitForModelAsync(m => Action(m) is { } a && (bool)a["fido2PinRequired"]);
+        await harness.Ui.CallAsync("loginMfaFido2Pin", new { pin = "1234" });
+        await harness.WaitForConnectedAsync();
+        Assert.Equal("fido", (await harness.Hosts.WaitForAsync("controller.on-boarding")).User);
+    }
+
+    private static async Task<JsonNode> StartAsync(ClientHarness harness, string user)
+    {
+        await harness.OpenProfileAsync();
+        await harness.Ui.CallAsync("loginCredentials", new { username = user, password = user + "-password" });
+        return Action(await harness.Ui.WaitForModelAsync(m => Action(m) != null));
+    }
+
+    private static JsonNode Action(JsonNode model) => model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == "onBoardingOtp");
+}
