@@ -16,7 +16,7 @@ public class CertificateSignInTests
         File.Copy(Path.Combine(harness.Hosts.Dir, "user-certificates", "alice.p12"), file);
         var thumbprint = X509CertificateLoader.LoadPkcs12FromFile(file, null).Thumbprint;
         var model = await harness.OpenProfileAsync("certificate", "certificateLogin");
-        Assert.Contains(thumbprint, Action(model)!["certificates"]!.AsArray().Select(c => (string)c!["id"]));
+        Assert.Contains(thumbprint, UiClient.Pending(model, "certificateLogin")!["certificates"]!.AsArray().Select(c => (string)c!["id"]));
         await harness.Ui.CallAsync("loginCertificate", new { thumbprint });
         await harness.WaitForConnectedAsync();
         var login = await harness.Hosts.WaitForAsync("controller.authentication");
@@ -45,8 +45,6 @@ public class CertificateSignInTests
     {
         harness.Ui.Forget();
         await harness.Ui.CallAsync(method, parameters);
-        await harness.Ui.WaitForModelAsync(m => Action(m) is { } a && (string)a["state"] == "WaitingForUserInput" && until(a));
+        await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "certificateLogin") is { } a && (string)a["state"] == "WaitingForUserInput" && until(a));
     }
-
-    private static JsonNode Action(JsonNode model) => model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == "certificateLogin");
 }

@@ -128,7 +128,6 @@ public class ControllerRulesTests
         });
     }
 
-    /// <summary>ControllerLoginApi initialized with the profile's CA ("current") over a stand-in ControllerApi.</summary>
     private static (ControllerLoginApi Api, string Fingerprint) Initialize(Func<string, object> controller, string nextFingerprint = null)
     {
         ISecureStorage storage = Fake<ISecureStorage>.Create(_ => null);

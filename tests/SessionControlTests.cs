@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Tests.Support;
 using Xunit;
 
@@ -31,15 +30,15 @@ public class SessionControlTests
         using var harness = new ClientHarness();
         await harness.OpenProfileAsync();
         await harness.Ui.CallAsync("loginCredentials", new { username = "bob", password = "wrong" });
-        await harness.Ui.WaitForModelAsync(m => Login(m, "credentialsLogin")?["errorMessage"] != null);
+        await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "credentialsLogin")?["errorMessage"] != null);
         harness.Ui.Forget();
         await harness.Ui.CallAsync("removeLoginError");
-        await harness.Ui.WaitForModelAsync(m => Login(m, "credentialsLogin") is { } a && a["errorMessage"] == null);
+        await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "credentialsLogin") is { } a && a["errorMessage"] == null);
         await harness.Ui.CallAsync("loginCredentials", new { username = "bob", password = "bob-password" });
-        await harness.Ui.WaitForModelAsync(m => Login(m, "onBoardingOtp") != null);
+        await harness.Ui.WaitForModelAsync(m => UiClient.HasPending(m, "onBoardingOtp"));
         harness.Ui.Forget();
         await harness.Ui.CallAsync("cancelLogin");
-        await harness.Ui.WaitForModelAsync(m => Login(m, "credentialsLogin") != null && Login(m, "onBoardingOtp") == null);
+        await harness.Ui.WaitForModelAsync(m => UiClient.HasPending(m, "credentialsLogin") && !UiClient.HasPending(m, "onBoardingOtp"));
     }
 
     [Fact]
@@ -52,10 +51,8 @@ public class SessionControlTests
         Assert.True((bool)(await harness.Ui.CallAsync("cancelAutoLogin"))["result"]);
         harness.Ui.Forget();
         await harness.Ui.CallAsync("setProvidedUrl", new { url = harness.Hosts.ProfileUrl.Replace("provider=local", "provider=saml") });
-        await harness.Ui.WaitForModelAsync(m => Login(m, "externalLogin") is { } a && (string)a["provider"] == "saml" && !(bool)a["processing"]);
+        await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "externalLogin") is { } a && (string)a["provider"] == "saml" && !(bool)a["processing"]);
         Assert.Empty(harness.Ui.Notifications("samlLink"));
         Assert.DoesNotContain(harness.Ui.Notifications("setModel"), n => n.ToJsonString().Contains("\"autoLoginOngoing\":true"));
     }
-
-    private static JsonNode Login(JsonNode model, string type) => model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == type);
 }

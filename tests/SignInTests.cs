@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Tests.Support;
 using Xunit;
 
@@ -25,8 +24,8 @@ public class SignInTests
         using var harness = new ClientHarness();
         await harness.OpenProfileAsync();
         await harness.Ui.CallAsync("loginCredentials", new { username, password });
-        var model = await harness.Ui.WaitForModelAsync(m => Login(m)?["errorMessage"] != null);
-        Assert.Equal(error, (string)Login(model)!["errorMessage"]!["message"]);
+        var model = await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "credentialsLogin")?["errorMessage"] != null);
+        Assert.Equal(error, (string)UiClient.Pending(model, "credentialsLogin")!["errorMessage"]!["message"]);
         Assert.NotEqual("Connected", (string)model["connectionStatus"]);
     }
 
@@ -40,12 +39,10 @@ public class SignInTests
         await harness.Ui.CallAsync("setKeepCredentials", new { enabled = true });
         harness.Ui.Forget();
         await harness.Ui.CallAsync("logout");
-        var model = await harness.Ui.WaitForModelAsync(m => Login(m) != null);
-        Assert.True((bool)Login(model)!["useStoredCredentials"]);
+        var model = await harness.Ui.WaitForModelAsync(m => UiClient.HasPending(m, "credentialsLogin"));
+        Assert.True((bool)UiClient.Pending(model, "credentialsLogin")!["useStoredCredentials"]);
         await harness.Ui.CallAsync("loginCredentials", new { username = "", password = "", useStoredCredentials = true });
         await harness.WaitForConnectedAsync();
         Assert.Equal(2, harness.Hosts.Find("controller.authentication").Count(r => r.User == "alice"));
     }
-
-    private static JsonNode Login(JsonNode model) => model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == "credentialsLogin");
 }

@@ -14,7 +14,7 @@ public class TwoFactorTests
         using var harness = new ClientHarness();
         var action = await StartAsync(harness, "bob");
         await harness.Ui.CallAsync("loginMfaCode", new { pin = "000000" });
-        await harness.Ui.WaitForModelAsync(m => Action(m)?["errorMessage"] != null);
+        await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "onBoardingOtp")?["errorMessage"] != null);
         await harness.Ui.CallAsync("loginMfaCode", new { pin = StandInHosts.Totp((string)action["secret"]) });
         await harness.WaitForConnectedAsync();
         Assert.Equal("bob", Assert.Single(harness.Hosts.Find("controller.on-boarding")).User);
@@ -36,7 +36,7 @@ public class TwoFactorTests
         using var harness = new ClientHarness();
         await StartAsync(harness, "fido");
         await harness.Ui.CallAsync("loginMfaFido2");
-        await harness.Ui.WaitForModelAsync(m => Action(m) is { } a && (bool)a["fido2PinRequired"]);
+        await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "onBoardingOtp") is { } a && (bool)a["fido2PinRequired"]);
         await harness.Ui.CallAsync("loginMfaFido2Pin", new { pin = "1234" });
         await harness.WaitForConnectedAsync();
         Assert.Equal("fido", (await harness.Hosts.WaitForAsync("controller.on-boarding")).User);
@@ -46,8 +46,6 @@ public class TwoFactorTests
     {
         await harness.OpenProfileAsync();
         await harness.Ui.CallAsync("loginCredentials", new { username = user, password = user + "-password" });
-        return Action(await harness.Ui.WaitForModelAsync(m => Action(m) != null));
+        return UiClient.Pending(await harness.Ui.WaitForModelAsync(m => UiClient.HasPending(m, "onBoardingOtp")), "onBoardingOtp");
     }
-
-    private static JsonNode Action(JsonNode model) => model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == "onBoardingOtp");
 }

@@ -73,11 +73,12 @@ public sealed class UiClient : IDisposable
         throw new TimeoutException($"No {what} within {seconds} s. Last model: {LastModel?.ToJsonString()}");
     }
 
-    public static string PendingId(JsonNode model, string type) =>
-        (string)model["pendingActions"]!.AsArray().First(a => (string)a!["type"] == type)!["id"];
+    public static JsonNode Pending(JsonNode model, string type) =>
+        model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == type);
 
-    public static bool HasPending(JsonNode model, string type) =>
-        model["pendingActions"]!.AsArray().Any(a => (string)a!["type"] == type);
+    public static string PendingId(JsonNode model, string type) => (string)Pending(model, type)!["id"];
+
+    public static bool HasPending(JsonNode model, string type) => Pending(model, type) != null;
 
     public void Dispose() => _socket.Dispose();
 
