@@ -30,7 +30,8 @@ public class DeviceClaimsTests
         var atGateway = (await h.Hosts.WaitForAsync("gateway.login", r => r.Data["deviceClaims"] != null)).Data["deviceClaims"]!;
         Assert.Equal("1.0", (string)atController["clientVersion"]);
         Assert.Equal("custom1", (string)atController["custom"]!["custom"]);
-        Assert.NotNull(atController["onDemand"]);
+        Assert.True((bool)atController["onDemand"]!["hostsFile"]);
+        Assert.True((bool)atGateway["onDemand"]!["hostsFile"]);
         Assert.Equal((string)atController["deviceId"], (string)atGateway["deviceId"]);
     }
 

@@ -329,7 +329,7 @@ internal sealed class ControllerHost : IAsyncDisposable
     private JsonObject AuthResponse(UserConfig user, string provider, List<string> mfa, string onBoardingCookie = null) => new()
     {
         ["claimsToken"] = _hosts.IssueClaimsToken(user, provider, mfa),
-        ["onDemandClaims"] = new JsonArray(), ["deviceScriptChecksums"] = new JsonArray(), ["verifiedDnsNamesJwts"] = new JsonArray(),
+        ["onDemandClaims"] = Config.OnDemandClaims.DeepClone(), ["deviceScriptChecksums"] = new JsonArray(), ["verifiedDnsNamesJwts"] = new JsonArray(),
         ["onBoardingCookie"] = onBoardingCookie,
         ["dnsServers"] = Strings(Config.DnsServers), ["dnsSearchDomains"] = Strings(Config.DnsSearchDomains),
         ["blockLocalDnsRequests"] = false, ["enforceWindowsNetworkProfileAsDomain"] = false,

@@ -23,6 +23,8 @@ public class HostsConfig
     public string AddressPrefix { get; set; } = "100.64.0.";
     public List<string> DnsServers { get; set; } = [];
     public List<string> DnsSearchDomains { get; set; } = [];
+    /// <summary>The on-demand claims the controller asks the client to evaluate after sign-in.</summary>
+    public JsonArray OnDemandClaims { get; set; } = [];
     /// <summary>The PAC script URL the controller hands out (null = none).</summary>
     public string ProxyAutoConfigUrl { get; set; }
     public List<ProviderConfig> Providers { get; set; } = [];
