@@ -25,6 +25,7 @@ public class ServiceUiHandler : IDisposable
     private readonly IConfiguratorManager _configuratorManager;
     private readonly IPlatformTools _platformTools;
     private readonly object _lock = new();
+    private bool _configurationChanged;
 
     public ServiceUiHandler(StatusProvider statusProvider, IConfiguratorManager configuratorManager, IPlatformTools platformTools)
     {
@@ -48,11 +49,7 @@ public class ServiceUiHandler : IDisposable
     public void ConfigurationChanged()
     {
         _configuratorManager.ReloadConfiguration();
-        foreach (var action in PendingLoginActions())
-        {
-            action.RemoveErrorMessage();
-        }
-
+        _configurationChanged = true;
         AnswerPendingActions();
     }
 
@@ -89,8 +86,21 @@ public class ServiceUiHandler : IDisposable
 
         lock (_lock)
         {
-            foreach (var action in PendingLoginActions().Where(a => !a.Processing && !a.ErrorMessage.HasError()))
+            // A failed sign-in is tried again once the configuration has changed, also when the change came
+            // while that sign-in was still being processed.
+            foreach (var action in PendingLoginActions().Where(a => !a.Processing))
             {
+                if (action.ErrorMessage.HasError())
+                {
+                    if (!_configurationChanged)
+                    {
+                        continue;
+                    }
+
+                    action.RemoveErrorMessage();
+                }
+
+                _configurationChanged = false;
                 Answer(action);
             }
         }
