@@ -33,7 +33,7 @@ public class VpnProxySiteTests
             site = (VpnProxySite)GCHandle.FromIntPtr(proxy.Gateways.Values.Single(g => g.Name == "Site A").CtrlParam).Target!;
         var notification = new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "unreachable-sites", ["params"] = new JsonObject { ["sites"] = new JsonArray(big), ["version"] = 1 } };
         Assert.True(site.SendTo(notification.ToJsonString()));
-        await harness.Hosts.WaitForAsync("gateway.unreachable-sites", r => (string)r.Data?["sites"]?[0] == big, TimeSpan.FromSeconds(10));
+        await harness.Hosts.WaitForAsync("gateway.unreachable-sites", r => (string)r.Data?["sites"]?.AsArray().FirstOrDefault() == big, TimeSpan.FromSeconds(10));
     }
 
     [Theory]

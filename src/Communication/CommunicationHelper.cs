@@ -4,7 +4,7 @@ namespace Shared.Communication
 {
     public static class CommunicationHelper
     {
-        public const int DefaultTimeoutMilliseconds = 30_000;
+        private const int DefaultTimeoutMilliseconds = 30_000;
 
         /// <summary>
         /// A token source that cancels itself after the timeout; 0 (or less) takes the default of

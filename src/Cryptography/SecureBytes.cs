@@ -37,7 +37,5 @@ namespace Shared.Cryptography
         {
             Array.Clear(_bytes);
         }
-
-        public override string ToString() => "********";
     }
 }

@@ -10,8 +10,6 @@ namespace Shared.Debug
     /// </summary>
     public static class Log
     {
-        public const string LogFileName = "application.log";
-
         private static readonly object Lock = new object();
         private static LogLevel _level = LogLevel.Info;
         private static string _logFile;
@@ -45,7 +43,7 @@ namespace Shared.Debug
             Directory.CreateDirectory(logDirectory);
             lock (Lock)
             {
-                _logFile = Path.Combine(logDirectory, LogFileName);
+                _logFile = Path.Combine(logDirectory, "application.log");
             }
         }
 

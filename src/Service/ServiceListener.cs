@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Base.Stream.Interfaces;
 using Shared.Debug;
 using Shared.Service.Headless;
 using Shared.Service.Interfaces;
@@ -23,8 +25,7 @@ public class ServiceListener(
 
     public void Start()
     {
-        communicationServerFactory.Start();
-        _ = Task.Run(AcceptConnectionsAsync);
+        StartAccepting(communicationServerFactory, Serve, _cancellation.Token);
     }
 
     public void Dispose()
@@ -42,27 +43,47 @@ public class ServiceListener(
         }
     }
 
-    private async Task AcceptConnectionsAsync()
+    /// <summary>
+    /// Starts the server and hands each accepted connection to serve until cancelled or the server is closed.
+    /// </summary>
+    internal static void StartAccepting(IServiceServerCommunicationFactory server, Action<ITextMessageCommunication> serve,
+        CancellationToken cancellation)
     {
-        while (!_cancellation.IsCancellationRequested)
+        server.Start();
+        _ = Task.Run(async () =>
         {
-            try
+            while (!cancellation.IsCancellationRequested)
             {
-                var communication = await communicationServerFactory.AcceptAsync(_cancellation.Token);
-                lock (_connections)
+                ITextMessageCommunication communication;
+                try
                 {
-                    _connections.RemoveAll(c => c is SocketTextMessageCommunication { Closed.IsCompleted: true });
-                    _connections.Add(connectionFactory.Create(communication, workingDirectory));
+                    communication = await server.AcceptAsync(cancellation);
                 }
+                catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException)
+                {
+                    return;
+                }
+                catch (SocketException e)
+                {
+                    if (!cancellation.IsCancellationRequested)
+                    {
+                        Log.Warn($"Accepting a connection failed: {e.Message}");
+                    }
+
+                    continue;
+                }
+
+                serve(communication);
             }
-            catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException)
-            {
-                return;
-            }
-            catch (System.Net.Sockets.SocketException e)
-            {
-                Log.Warn($"Accepting a configurator connection failed: {e.Message}");
-            }
+        });
+    }
+
+    private void Serve(ITextMessageCommunication communication)
+    {
+        lock (_connections)
+        {
+            _connections.RemoveAll(c => c is SocketTextMessageCommunication { Closed.IsCompleted: true });
+            _connections.Add(connectionFactory.Create(communication, workingDirectory));
         }
     }
 }

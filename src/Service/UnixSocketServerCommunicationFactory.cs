@@ -41,16 +41,10 @@ public class UnixSocketServerCommunicationFactory(string socketPath) : IServiceS
         Log.Info($"Listening on '{socketPath}'.");
     }
 
-    public async Task<SocketTextMessageCommunication> AcceptAsync(CancellationToken cancellationToken)
+    public async Task<ITextMessageCommunication> AcceptAsync(CancellationToken cancellationToken)
     {
         var socket = _socket ?? throw new ObjectDisposedException(nameof(UnixSocketServerCommunicationFactory));
-        var client = await socket.AcceptAsync(cancellationToken);
-        return new SocketTextMessageCommunication(client);
-    }
-
-    async Task<ITextMessageCommunication> IServiceServerCommunicationFactory.AcceptAsync(CancellationToken cancellationToken)
-    {
-        return await AcceptAsync(cancellationToken);
+        return new SocketTextMessageCommunication(await socket.AcceptAsync(cancellationToken));
     }
 
     public void Dispose()

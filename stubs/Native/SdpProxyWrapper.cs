@@ -1,6 +1,6 @@
 // STAND-IN for the native local proxy library (Shared.Proxy.SdpProxyWrapper) that ProxyVpnDevice drives.
-// A plain stand-in: it records what it is given (listen settings, gateways, routes, DNS servers and search
-// domains, DNS rewriter, PAC script, default proxy) for the tests to query through the internal accessors,
+// A plain stand-in: it records the gateways, routes, DNS servers and search domains, DNS rewriter and PAC
+// script it is given for the tests to query through the internal accessors,
 // reads each registered gateway's tunnel and hands the control packets (type 250) to the gateway's control
 // callback, and calls the close callback when the tunnel closes. It does not proxy traffic.
 using System;
@@ -33,7 +33,7 @@ namespace Shared.Proxy
         internal sealed class Gateway
         {
             public long Id;
-            public string Name, Ip4, Ip6;
+            public string Name, Ip4;
             public uint Tunnel;
             public volatile bool Removed;
             public VpnCtrlCallback CtrlCallback;
@@ -47,22 +47,16 @@ namespace Shared.Proxy
         /// </summary>
         internal sealed class ProxyState
         {
-            public string ListenHost, PacListenHost, CurrentPacScript, DefaultProxy, RewriterDnsServers, RewriterSearchDomains;
-            public ushort ListenPort, PacListenPort;
-            public sbyte MaxListenPorts, MaxPacListenPorts;
-            public int LogLevel;
+            public string CurrentPacScript, RewriterDnsServers, RewriterSearchDomains;
             public ProxyLogCallback LogCallback;
             public ProxyErrorCallback ErrorCallback;
             public IntPtr ErrorParam;
-            public ProxyPacCallback PacCallback;
-            public readonly List<string> NoProxyRegexps = new List<string>();
             public readonly Dictionary<long, Gateway> Gateways = new Dictionary<long, Gateway>();
             public readonly List<Route> Routes = new List<Route>();
             public readonly List<Route> ExcludedRoutes = new List<Route>();
             public readonly List<string> DnsServers = new List<string>();
             public readonly List<string> DnsSearchDomains = new List<string>();
             public readonly ManualResetEventSlim Stopped = new ManualResetEventSlim();
-            public volatile bool Running;
         }
 
         private static readonly ConcurrentDictionary<IntPtr, ProxyState> Proxies = new ConcurrentDictionary<IntPtr, ProxyState>();
@@ -112,10 +106,8 @@ namespace Shared.Proxy
                 return -1;
             }
 
-            state.Running = true;
             Note(state, "proxy running (stand-in: traffic is not proxied)");
             state.Stopped.Wait();
-            state.Running = false;
             return 0;
         }
 
@@ -140,31 +132,30 @@ namespace Shared.Proxy
             state.RewriterDnsServers = state.RewriterSearchDomains = null;
         });
 
-        public static void sdp_proxy_set_listen_host(IntPtr proxy, string host) => Update(proxy, s => s.ListenHost = host);
+        // Listen, PAC-serving, no-proxy and default-proxy settings: the stand-in serves no traffic, so they are not kept.
+        public static void sdp_proxy_set_listen_host(IntPtr proxy, string host) { }
 
-        public static void sdp_proxy_set_pac_listen_host(IntPtr proxy, string host) => Update(proxy, s => s.PacListenHost = host);
+        public static void sdp_proxy_set_pac_listen_host(IntPtr proxy, string host) { }
 
-        public static void sdp_proxy_set_listen_port_range(IntPtr proxy, ushort port, sbyte maxPorts) =>
-            Update(proxy, s => (s.ListenPort, s.MaxListenPorts) = (port, maxPorts));
+        public static void sdp_proxy_set_listen_port_range(IntPtr proxy, ushort port, sbyte maxPorts) { }
 
-        public static void sdp_proxy_set_pac_listen_port_range(IntPtr proxy, ushort port, sbyte maxPorts) =>
-            Update(proxy, s => (s.PacListenPort, s.MaxPacListenPorts) = (port, maxPorts));
+        public static void sdp_proxy_set_pac_listen_port_range(IntPtr proxy, ushort port, sbyte maxPorts) { }
+
+        public static void sdp_proxy_set_paccallback(IntPtr proxy, ProxyPacCallback callback) { }
+
+        public static void sdp_proxy_set_default_proxy(IntPtr proxy, string hostPort) { }
+
+        public static void sdp_proxy_add_noproxy_regexp(IntPtr proxy, string regexp) { }
 
         public static void sdp_proxy_set_logcallback(IntPtr proxy, ProxyLogCallback callback, int level) =>
-            Update(proxy, s => (s.LogCallback, s.LogLevel) = (callback, level));
+            Update(proxy, s => s.LogCallback = callback);
 
         public static void sdp_proxy_set_errorcallback(IntPtr proxy, ProxyErrorCallback callback, IntPtr param) =>
             Update(proxy, s => (s.ErrorCallback, s.ErrorParam) = (callback, param));
 
-        public static void sdp_proxy_set_paccallback(IntPtr proxy, ProxyPacCallback callback) => Update(proxy, s => s.PacCallback = callback);
-
         public static void sdp_proxy_set_current_pac_script(IntPtr proxy, string script) => Update(proxy, s => s.CurrentPacScript = script);
 
         public static void sdp_proxy_update_current_pac_script(IntPtr proxy, string script) => Update(proxy, s => s.CurrentPacScript = script);
-
-        public static void sdp_proxy_set_default_proxy(IntPtr proxy, string hostPort) => Update(proxy, s => s.DefaultProxy = hostPort);
-
-        public static void sdp_proxy_add_noproxy_regexp(IntPtr proxy, string regexp) => Update(proxy, s => s.NoProxyRegexps.Add(regexp));
 
         /// <summary>
         /// Registers the gateway of a site on its tunnel (a SslWrapper handle) and starts reading it.
@@ -180,7 +171,7 @@ namespace Shared.Proxy
 
             var gateway = new Gateway
             {
-                Id = Interlocked.Increment(ref _lastGateway), Name = name, Ip4 = ip4, Ip6 = ip6, Tunnel = tunnel,
+                Id = Interlocked.Increment(ref _lastGateway), Name = name, Ip4 = ip4, Tunnel = tunnel,
                 CtrlCallback = ctrlCallback, CtrlParam = ctrlParam, CloseCallback = closeCallback, CloseParam = closeParam
             };
             lock (state)

@@ -56,8 +56,6 @@ public sealed class UiClient : IDisposable
         lock (_received) _received.Clear();
     }
 
-    public void Notify(string method) => Send(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method });
-
     /// <summary>Waits for a setModel whose state matches (among those after the first <paramref name="after"/>).</summary>
     public Task<JsonNode> WaitForModelAsync(Func<JsonNode, bool> match, int seconds = 30, int after = 0) =>
         WaitAsync(() => Notifications("setModel").Skip(after).Select(n => Unwrap(n["params"])).LastOrDefault(m => m != null && match(m)), "model", seconds);
@@ -75,8 +73,6 @@ public sealed class UiClient : IDisposable
 
     public static JsonNode Pending(JsonNode model, string type) =>
         model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == type);
-
-    public static string PendingId(JsonNode model, string type) => (string)Pending(model, type)!["id"];
 
     public static bool HasPending(JsonNode model, string type) => Pending(model, type) != null;
 

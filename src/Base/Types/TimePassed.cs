@@ -1,12 +1,9 @@
-using System;
-using System.Globalization;
-
 namespace Shared.Base.Types
 {
     /// <summary>
     /// A duration in seconds.
     /// </summary>
-    public readonly struct TimePassed : IEquatable<TimePassed>, IComparable<TimePassed>
+    public readonly struct TimePassed
     {
         public TimePassed(double seconds)
         {
@@ -18,18 +15,7 @@ namespace Shared.Base.Types
         public static implicit operator TimePassed(double seconds) => new TimePassed(seconds);
 
         public static TimePassed operator +(TimePassed a, TimePassed b) => new TimePassed(a.Seconds + b.Seconds);
-        public static TimePassed operator -(TimePassed a, TimePassed b) => new TimePassed(a.Seconds - b.Seconds);
-        public static bool operator <(TimePassed a, TimePassed b) => a.Seconds < b.Seconds;
-        public static bool operator >(TimePassed a, TimePassed b) => a.Seconds > b.Seconds;
         public static bool operator <=(TimePassed a, TimePassed b) => a.Seconds <= b.Seconds;
         public static bool operator >=(TimePassed a, TimePassed b) => a.Seconds >= b.Seconds;
-        public static bool operator ==(TimePassed a, TimePassed b) => a.Seconds == b.Seconds;
-        public static bool operator !=(TimePassed a, TimePassed b) => a.Seconds != b.Seconds;
-
-        public bool Equals(TimePassed other) => Seconds.Equals(other.Seconds);
-        public override bool Equals(object obj) => obj is TimePassed other && Equals(other);
-        public override int GetHashCode() => Seconds.GetHashCode();
-        public int CompareTo(TimePassed other) => Seconds.CompareTo(other.Seconds);
-        public override string ToString() => Seconds.ToString("0.###", CultureInfo.InvariantCulture) + "s";
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using System.Security;
+using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
@@ -117,14 +117,10 @@ public class FileConfiguratorManager : IConfiguratorManager
                 return null;
             }
 
-            var pin = new SecureString();
-            foreach (var character in _document.CertificatePassword ?? "")
+            return new SecureCertificate(_document.CertificateId, _document.CertificateName, _document.CertificatePath)
             {
-                pin.AppendChar(character);
-            }
-
-            pin.MakeReadOnly();
-            return new SecureCertificate(_document.CertificateId, _document.CertificateName, _document.CertificatePath) { Pin = pin };
+                Pin = new NetworkCredential("", _document.CertificatePassword).SecurePassword
+            };
         }
     }
 
@@ -133,15 +129,7 @@ public class FileConfiguratorManager : IConfiguratorManager
         lock (_lock)
         {
             change(_document);
-            var temporary = _path + ".tmp";
-            File.WriteAllText(temporary, "");
-            if (!OperatingSystem.IsWindows())
-            {
-                File.SetUnixFileMode(temporary, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-            }
-
-            File.WriteAllText(temporary, Serializer.ToJson(_document));
-            File.Move(temporary, _path, true);
+            FileSecureStorage.WriteOwnerOnly(_path, Serializer.ToJson(_document));
         }
     }
 

@@ -216,18 +216,26 @@ public class FileSecureStorage : ISecureStorage
         lock (_lock)
         {
             change();
-            var temporary = _path + ".tmp";
-            File.WriteAllText(temporary, "");
-            if (!OperatingSystem.IsWindows())
-            {
-                File.SetUnixFileMode(temporary, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-            }
-
-            File.WriteAllText(temporary, Serializer.ToJson(_sections));
-            File.Move(temporary, _path, true);
+            WriteOwnerOnly(_path, Serializer.ToJson(_sections));
         }
 
         OnChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// Writes a temporary file readable by the owner only, then moves it over the path.
+    /// </summary>
+    internal static void WriteOwnerOnly(string path, string text)
+    {
+        var temporary = path + ".tmp";
+        File.WriteAllText(temporary, "");
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(temporary, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        }
+
+        File.WriteAllText(temporary, text);
+        File.Move(temporary, path, true);
     }
 
     private class StoredCredentials

@@ -87,9 +87,7 @@ public class FileSettingsManager : ISettingsManager
         lock (_lock)
         {
             change(_document);
-            var temporary = _path + ".tmp";
-            File.WriteAllText(temporary, Serializer.ToJson(_document));
-            File.Move(temporary, _path, true);
+            FileSecureStorage.WriteOwnerOnly(_path, Serializer.ToJson(_document));
         }
 
         OnChanged?.Invoke();

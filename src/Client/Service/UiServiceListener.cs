@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Connection.LiveApps.Empower;
 using Shared.Client.Logic.Factory;
-using Shared.Debug;
 using Shared.Service;
 
 namespace Shared.Client.Service;
@@ -37,8 +36,8 @@ public class UiServiceListener : IServiceListener
 
     public void Start()
     {
-        _server.Start();
-        _ = Task.Run(AcceptConnectionsAsync);
+        ServiceListener.StartAccepting(_server, communication => Serve((SocketTextMessageCommunication)communication),
+            _cancellation.Token);
     }
 
     public void Dispose()
@@ -46,34 +45,6 @@ public class UiServiceListener : IServiceListener
         _cancellation.Cancel();
         _liveAppHandler.Dispose(killConnections: true);
         _server.Dispose();
-    }
-
-    private async Task AcceptConnectionsAsync()
-    {
-        while (!_cancellation.IsCancellationRequested)
-        {
-            SocketTextMessageCommunication communication;
-            try
-            {
-                communication = await _server.AcceptAsync(_cancellation.Token);
-            }
-            catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException)
-            {
-                return;
-            }
-            catch (System.Net.Sockets.SocketException e)
-            {
-                if (_cancellation.IsCancellationRequested)
-                {
-                    return;
-                }
-
-                Log.Warn($"Accepting a UI connection failed: {e.Message}");
-                continue;
-            }
-
-            Serve(communication);
-        }
     }
 
     private void Serve(SocketTextMessageCommunication communication)

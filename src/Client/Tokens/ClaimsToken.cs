@@ -14,6 +14,4 @@ public class ClaimsToken
     public string Token { get; }
 
     public ClaimsTokenInfo Info { get; }
-
-    public override string ToString() => Info?.ToString() ?? string.Empty;
 }

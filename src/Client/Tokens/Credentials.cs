@@ -30,6 +30,4 @@ public class Credentials
     public SecureBytes SecurePassword => Password == null ? null : new SecureBytes(Password);
 
     public bool IsNullOrEmpty() => string.IsNullOrEmpty(Username) || string.IsNullOrEmpty(Password);
-
-    public override string ToString() => $"{Username} / ********";
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Shared.Utility.Json;
 
 namespace Shared.Client.Tokens;
 
@@ -15,6 +14,4 @@ public class DeviceClaimsToken
     }
 
     public IDictionary<string, object> Claims { get; }
-
-    public override string ToString() => Serializer.ToJson(Claims);
 }

@@ -17,6 +17,4 @@ public class EntitlementToken
     public EntitlementTokenInfo TokenInfo { get; }
 
     public SiteInfo SiteInfo { get; }
-
-    public override string ToString() => $"Site: {SiteInfo?.Name}, {TokenInfo}";
 }

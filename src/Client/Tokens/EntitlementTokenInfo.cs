@@ -25,7 +25,4 @@ public readonly struct EntitlementTokenInfo
     /// </summary>
     [JsonIgnore]
     public DateTime ExpirationTime => TokenParser.ToLocalTime(Expiration);
-
-    public override string ToString() =>
-        $"Id: {TokenId}, Expires: {ExpirationTime:yyyy-MM-dd HH:mm:ss}, IPv4: {AllocatedIpv4}, IPv6: {AllocatedIpv6}";
 }

@@ -28,11 +28,6 @@ public class OidcRefreshToken
     /// </summary>
     public static OidcRefreshToken CreateFromJson(string json)
     {
-        if (string.IsNullOrEmpty(json))
-        {
-            return null;
-        }
-
         try
         {
             return Serializer.ToObject<OidcRefreshToken>(json);

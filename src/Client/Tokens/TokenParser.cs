@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Text;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
@@ -54,7 +55,7 @@ public static class TokenParser
     public static T ParseJwt<T>(string jwt, string publicKey)
     {
         var parts = Split(jwt);
-        var header = Deserialize<JwtHeader>(Base64UrlDecode(parts[0]));
+        var header = Deserialize<JwtHeader>(Base64Url.DecodeFromChars(parts[0]));
         if (header?.Algorithm != "RS256")
         {
             throw new CryptographicException($"Unsupported JWT algorithm '{header?.Algorithm}'.");
@@ -63,13 +64,13 @@ public static class TokenParser
         using var rsa = RSA.Create();
         rsa.ImportFromPem(publicKey);
         var signedPart = Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]);
-        if (!rsa.VerifyData(signedPart, Base64UrlDecode(parts[2]), HashAlgorithmName.SHA256,
+        if (!rsa.VerifyData(signedPart, Base64Url.DecodeFromChars(parts[2]), HashAlgorithmName.SHA256,
                 RSASignaturePadding.Pkcs1))
         {
             throw new CryptographicException("JWT signature verification failed.");
         }
 
-        return Deserialize<T>(Base64UrlDecode(parts[1]));
+        return Deserialize<T>(Base64Url.DecodeFromChars(parts[1]));
     }
 
     /// <summary>
@@ -84,13 +85,13 @@ public static class TokenParser
         };
         var header = JsonSerializer.SerializeToUtf8Bytes(new JwtHeader { Algorithm = "none", Type = "JWT" });
         var payload = JsonSerializer.SerializeToUtf8Bytes(claims);
-        return Base64UrlEncode(header) + "." + Base64UrlEncode(payload) + ".";
+        return Base64Url.EncodeToString(header) + "." + Base64Url.EncodeToString(payload) + ".";
     }
 
     internal static DateTime ToLocalTime(long unixSeconds) =>
         unixSeconds <= 0 ? DateTime.MaxValue : DateTimeOffset.FromUnixTimeSeconds(unixSeconds).LocalDateTime;
 
-    private static T ReadPayload<T>(string jwt) => Deserialize<T>(Base64UrlDecode(Split(jwt)[1]));
+    private static T ReadPayload<T>(string jwt) => Deserialize<T>(Base64Url.DecodeFromChars(Split(jwt)[1]));
 
     private static string[] Split(string jwt)
     {
@@ -114,16 +115,6 @@ public static class TokenParser
             throw new FormatException($"Invalid JWT content. {e.Message}", e);
         }
     }
-
-    private static byte[] Base64UrlDecode(string value)
-    {
-        var base64 = value.Replace('-', '+').Replace('_', '/');
-        base64 = base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
-        return Convert.FromBase64String(base64);
-    }
-
-    private static string Base64UrlEncode(byte[] value) =>
-        Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private class JwtHeader
     {

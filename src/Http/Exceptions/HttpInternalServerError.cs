@@ -1,11 +1,8 @@
 namespace Shared.Http.Exceptions
 {
-    /// <summary>
-    /// HTTP 500 Internal Server Error.
-    /// </summary>
     public class HttpInternalServerError : HttpException
     {
-        public HttpInternalServerError(string body, string message = null) : base(500, body, message ?? "HTTP 500 Internal Server Error")
+        public HttpInternalServerError(string body) : base(500, body, "HTTP 500 Internal Server Error")
         {
         }
     }

@@ -1,11 +1,11 @@
 namespace Shared.Http.Exceptions
 {
     /// <summary>
-    /// HTTP 406 Not Acceptable (API version not supported).
+    /// The API version is not supported.
     /// </summary>
     public class HttpNotAcceptableException : HttpException
     {
-        public HttpNotAcceptableException(string body, string message = null) : base(406, body, message ?? "HTTP 406 Not Acceptable")
+        public HttpNotAcceptableException(string body) : base(406, body, "HTTP 406 Not Acceptable")
         {
         }
     }

@@ -1,11 +1,8 @@
 namespace Shared.Http.Exceptions
 {
-    /// <summary>
-    /// HTTP 405 Method Not Allowed.
-    /// </summary>
     public class HttpNotAllowedException : HttpException
     {
-        public HttpNotAllowedException(string body, string message = null) : base(405, body, message ?? "HTTP 405 Method Not Allowed")
+        public HttpNotAllowedException(string body) : base(405, body, "HTTP 405 Method Not Allowed")
         {
         }
     }

@@ -1,11 +1,8 @@
 namespace Shared.Http.Exceptions
 {
-    /// <summary>
-    /// HTTP 404 Not Found.
-    /// </summary>
     public class HttpNotFoundException : HttpException
     {
-        public HttpNotFoundException(string body, string message = null) : base(404, body, message ?? "HTTP 404 Not Found")
+        public HttpNotFoundException(string body) : base(404, body, "HTTP 404 Not Found")
         {
         }
     }

@@ -1,11 +1,8 @@
 namespace Shared.Http.Exceptions
 {
-    /// <summary>
-    /// HTTP 412 Precondition Failed.
-    /// </summary>
     public class HttpPreconditionFailedException : HttpException
     {
-        public HttpPreconditionFailedException(string body, string message = null) : base(412, body, message ?? "HTTP 412 Precondition Failed")
+        public HttpPreconditionFailedException(string body) : base(412, body, "HTTP 412 Precondition Failed")
         {
         }
     }

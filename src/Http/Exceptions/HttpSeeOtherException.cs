@@ -1,11 +1,8 @@
 namespace Shared.Http.Exceptions
 {
-    /// <summary>
-    /// HTTP 303 See Other.
-    /// </summary>
     public class HttpSeeOtherException : HttpException
     {
-        public HttpSeeOtherException(string body, string message = null) : base(303, body, message ?? "HTTP 303 See Other")
+        public HttpSeeOtherException(string body) : base(303, body, "HTTP 303 See Other")
         {
         }
     }

@@ -1,11 +1,8 @@
 namespace Shared.Http.Exceptions
 {
-    /// <summary>
-    /// HTTP 401 Unauthorized.
-    /// </summary>
     public class HttpUnauthorizedException : HttpException
     {
-        public HttpUnauthorizedException(string body, string message = null) : base(401, body, message ?? "HTTP 401 Unauthorized")
+        public HttpUnauthorizedException(string body) : base(401, body, "HTTP 401 Unauthorized")
         {
         }
     }

@@ -10,7 +10,7 @@ namespace Shared.Utility.Json
     /// </summary>
     public static class Serializer
     {
-        public static readonly JsonSerializerOptions Options = new JsonSerializerOptions
+        private static readonly JsonSerializerOptions Options = new JsonSerializerOptions
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             PropertyNameCaseInsensitive = true,

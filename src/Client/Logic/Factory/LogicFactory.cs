@@ -27,31 +27,31 @@ public class LogicFactory
 
     private readonly SessionCollection _sessionCollection = new();
     private readonly SessionCollectionLogic _sessionCollectionLogic;
+    private readonly FileSecureStorage _secureStorage;
 
     /// <param name="dataDirectory">Holds the settings, the secure storage, the logs and the sockets.</param>
     /// <param name="clientType">Web makes a web client (web system information, stored-settings blob).</param>
     /// <param name="driver">"proxy" (ProxyVpnDriver) or "service" (the VPN driver service on DIR/driver.sock).</param>
     public LogicFactory(string dataDirectory, ClientType clientType, string driver)
     {
-        DataDirectory = Path.GetFullPath(dataDirectory);
-        Directory.CreateDirectory(DataDirectory);
-        var logsDirectory = Path.Combine(DataDirectory, "logs");
+        dataDirectory = Path.GetFullPath(dataDirectory);
+        Directory.CreateDirectory(dataDirectory);
+        var logsDirectory = Path.Combine(dataDirectory, "logs");
         Directory.CreateDirectory(logsDirectory);
         var isWeb = clientType == ClientType.Web;
 
-        var settingsManager = new FileSettingsManager(Path.Combine(DataDirectory, "settings.json"), isWeb,
-            Path.Combine(DataDirectory, "scripts"));
-        var secureStorage = new FileSecureStorage(Path.Combine(DataDirectory, "secure-storage.json"), settingsManager);
+        var settingsManager = new FileSettingsManager(Path.Combine(dataDirectory, "settings.json"), isWeb,
+            Path.Combine(dataDirectory, "scripts"));
+        _secureStorage = new FileSecureStorage(Path.Combine(dataDirectory, "secure-storage.json"), settingsManager);
         SettingsManager = settingsManager;
-        SecureStorage = secureStorage;
-        ConfiguratorManager = new FileConfiguratorManager(Path.Combine(DataDirectory, "configurator.json"), settingsManager,
-            secureStorage);
+        ConfiguratorManager = new FileConfiguratorManager(Path.Combine(dataDirectory, "configurator.json"), settingsManager,
+            _secureStorage);
         ISystemInformationProvider systemInformationProvider = isWeb
             ? new WebSystemInformationProvider(logsDirectory)
             : new NullSystemInformationProvider();
         OsInformation = systemInformationProvider.OsInformation;
 
-        var setup = new Components.Setup.Setup(secureStorage, settingsManager, _sessionCollection);
+        var setup = new Components.Setup.Setup(_secureStorage, settingsManager, _sessionCollection);
         AppSettings = new AppSettings(setup)
         {
             ClientType = clientType,
@@ -66,53 +66,49 @@ public class LogicFactory
                 Timestamp = DateTimeOffset.Now
             }
         };
-        SetupLogic = new SetupLogic(setup, secureStorage, settingsManager, _sessionCollection);
-        LogPackageHandler = new LogPackageHandler(logsDirectory);
-        StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, settingsManager, secureStorage,
+        var logPackageHandler = new LogPackageHandler(logsDirectory);
+        StatusProvider = new StatusProvider(new SetupLogic(setup, _secureStorage, settingsManager, _sessionCollection),
+            logPackageHandler, settingsManager, _secureStorage,
             systemInformationProvider, AppSettings, _sessionCollection);
         if (isWeb)
         {
             settingsManager.OnChanged += SendStoredSettings;
-            secureStorage.OnChanged += SendStoredSettings;
+            _secureStorage.OnChanged += SendStoredSettings;
         }
 
-        var sessionLogicFactory = new SessionLogicFactory(secureStorage, settingsManager, systemInformationProvider, setup,
-            AppSettings, LogPackageHandler, CreateVpnDriver(driver), _sessionCollection, StatusProvider,
-            Path.Combine(DataDirectory, "certificates"));
+        var sessionLogicFactory = new SessionLogicFactory(_secureStorage, settingsManager, systemInformationProvider, setup,
+            AppSettings, logPackageHandler, CreateVpnDriver(driver, Path.Combine(dataDirectory, "driver.sock")),
+            _sessionCollection, StatusProvider, Path.Combine(dataDirectory, "certificates"));
         _sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, _sessionCollection, new ClientIdleLogic());
         StatusProvider.SessionCollectionLogic = _sessionCollectionLogic;
 
         setup.LoadProfiles();
-        Log.Info($"Client data in '{DataDirectory}', {clientType} client, '{driver}' VPN driver.");
+        Log.Info($"Client data in '{dataDirectory}', {clientType} client, '{driver}' VPN driver.");
     }
 
-    public string DataDirectory { get; }
     public StatusProvider StatusProvider { get; }
     public IConfiguratorManager ConfiguratorManager { get; }
     public ISettingsManager SettingsManager { get; }
-    public ISecureStorage SecureStorage { get; }
     public AppSettings AppSettings { get; }
     public Os OsInformation { get; }
-    public SetupLogic SetupLogic { get; }
-    public LogPackageHandler LogPackageHandler { get; }
 
     public BusinessLogic CreateBusinessLogic(bool waitForReady)
     {
         return new BusinessLogic(_sessionCollectionLogic, StatusProvider, waitForReady);
     }
 
-    private IVpnDriver CreateVpnDriver(string driver)
+    private static IVpnDriver CreateVpnDriver(string driver, string driverSocket)
     {
         return driver switch
         {
             ProxyDriver => new ProxyVpnDriver(new NullProxyAutoConfig()),
-            ServiceDriver => new ServiceVpnDriver(new UnixSocketTextCommunicationFactory(Path.Combine(DataDirectory, "driver.sock"))),
+            ServiceDriver => new ServiceVpnDriver(new UnixSocketTextCommunicationFactory(driverSocket)),
             _ => throw new ArgumentException($"Unknown VPN driver '{driver}' (use '{ProxyDriver}' or '{ServiceDriver}').", nameof(driver))
         };
     }
 
     private void SendStoredSettings()
     {
-        StatusProvider.SendStoredSettings(((FileSecureStorage)SecureStorage).ToBlob());
+        StatusProvider.SendStoredSettings(_secureStorage.ToBlob());
     }
 }

@@ -21,10 +21,7 @@ namespace Shared.Client.Logic.Components.Controller
     /// </summary>
     public class ControllerCoreApi
     {
-        /// <summary>
-        /// The controller API version the client speaks unless reinitialized with another.
-        /// </summary>
-        public const int DefaultApiVersion = 1;
+        private const int DefaultApiVersion = 1;
 
         private readonly OverrideSrcIpProvider _overrideSrcIpProvider;
         private readonly int _connectionTimeout;

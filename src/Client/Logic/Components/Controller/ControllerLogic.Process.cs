@@ -249,7 +249,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             try
             {
-                return string.IsNullOrWhiteSpace(body) ? null : Serializer.ToObject<OnBoardingRestErrorContract>(body);
+                return Serializer.ToObject<OnBoardingRestErrorContract>(body);
             }
             catch (JsonException)
             {

@@ -42,8 +42,6 @@ public class Setup
     /// </summary>
     public event Action OnProfilesChanged;
 
-    public IReadOnlyList<Profile> Profiles => _sessionCollection.Profiles.ToList();
-
     /// <summary>
     /// Reads a profile URL (format in WIRE.md): evsatix://profile?controller=..&amp;fingerprint=..&amp;provider=..
     /// with optional name, group and weight. Throws ErrorMessageException when it is not valid.

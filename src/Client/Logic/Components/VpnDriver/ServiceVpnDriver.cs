@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -15,7 +14,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
     /// The VPN driver that a separate driver service provides, reached through VpnDriverCommunication. It also
     /// carries the gateway control channels (send-to).
     /// </summary>
-    public class ServiceVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication, IDisposable
+    public class ServiceVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
     {
         public event ErrorDelegate OnError;
         public event SiteStatusChangedDelegate OnSiteStatusChanged;
@@ -71,11 +70,6 @@ namespace Shared.Client.Logic.Components.VpnDriver
             }
 
             _communication.Close();
-        }
-
-        public void Dispose()
-        {
-            Close();
         }
 
         public void SetLogLevel(LogLevel logLevel)

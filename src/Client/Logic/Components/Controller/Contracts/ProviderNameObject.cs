@@ -15,9 +15,6 @@ namespace Shared.Client.Logic.Components.Controller.Contracts
         [JsonPropertyName("name")]
         public string Name { get; set; }
 
-        [JsonPropertyName("displayName")]
-        public string DisplayName { get; set; }
-
         [JsonPropertyName("type")]
         public string Type { get; set; }
 
@@ -35,7 +32,5 @@ namespace Shared.Client.Logic.Components.Controller.Contracts
 
         [JsonPropertyName("scope")]
         public string Scope { get; set; }
-
-        public override string ToString() => $"{Name} ({Type}, {Id})";
     }
 }

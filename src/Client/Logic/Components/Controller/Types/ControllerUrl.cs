@@ -20,9 +20,5 @@ namespace Shared.Client.Logic.Components.Controller.Types
         public Uri Url { get; }
 
         public override string ToString() => Url.GetLeftPart(UriPartial.Path).TrimEnd('/');
-
-        public override bool Equals(object obj) => obj is ControllerUrl other && Url.Equals(other.Url);
-
-        public override int GetHashCode() => Url.GetHashCode();
     }
 }

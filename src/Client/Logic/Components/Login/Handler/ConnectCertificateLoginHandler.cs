@@ -117,17 +117,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             }
             catch (OnBoardingOtpException e)
             {
-                LoginData.OnBoardingOtpMessage = e.OtpMessage;
-                try
-                {
-                    LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                    Finish(LoginState.OnBoardingOtp);
-                }
-                catch (ErrorMessageException ex)
-                {
-                    action.ErrorMessage = ex.ErrorMessage;
-                    RequestNewInput(action);
-                }
+                StartOnBoardingOtp(action, e);
                 return;
             }
             catch (ErrorMessageException e)

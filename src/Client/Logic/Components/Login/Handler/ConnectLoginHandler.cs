@@ -61,5 +61,23 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             return ControllerLoginApi.InitializeOnBoardingOtpSeed();
         }
+
+        /// <summary>
+        /// Goes on to the on-boarding OTP the controller asked for; a failed set-up is shown on the action.
+        /// </summary>
+        protected void StartOnBoardingOtp(T action, OnBoardingOtpException e)
+        {
+            LoginData.OnBoardingOtpMessage = e.OtpMessage;
+            try
+            {
+                LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
+                Finish(LoginState.OnBoardingOtp);
+            }
+            catch (ErrorMessageException ex)
+            {
+                action.ErrorMessage = ex.ErrorMessage;
+                RequestNewInput(action);
+            }
+        }
     }
 }

@@ -39,13 +39,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             action.Secret = (seed as SecretOtp)?.Secret;
             action.Barcode = (seed as SecretOtp)?.Barcode;
             action.OtpAuthUrl = (seed as SecretOtp)?.OtpAuthUrl;
-            action.InputType = seed switch
-            {
-                SecretOtp s => s.InputType,
-                RadiusChallenge r => r.InputType,
-                NoSeed n => n.InputType,
-                _ => null
-            };
+            action.InputType = seed?.InputType;
             action.Push = seed is PushOtp;
             action.FIDO2 = seed is FIDO2Otp;
             action.FIDO2PinRequired = false;

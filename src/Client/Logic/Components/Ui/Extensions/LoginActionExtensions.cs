@@ -4,9 +4,6 @@ namespace Shared.Client.Logic.Components.Ui.Extensions;
 
 public static class LoginActionExtensions
 {
-    /// <summary>
-    /// Only actions that carry the auto-login flag (IAuthenticationsAction) take it; others ignore it.
-    /// </summary>
     public static void SetAutoLoginOngoingIfApplicable(this ILoginAction action, bool autoLoginOngoing)
     {
         if (action is IAuthenticationsAction authenticationsAction)

@@ -17,10 +17,6 @@ public abstract class Action : IAction
     public event System.Action OnCancel;
     public event System.Action<ActionState> OnStateChange;
 
-    protected Action()
-    {
-    }
-
     /// <summary>
     /// The class name without "Action", in camelCase (CredentialsLoginAction -> "credentialsLogin").
     /// </summary>

@@ -55,13 +55,7 @@ public class OtpAction : UserAction
         Secret = (seed as SecretOtp)?.Secret;
         Barcode = (seed as SecretOtp)?.Barcode;
         OtpAuthUrl = (seed as SecretOtp)?.OtpAuthUrl;
-        InputType = seed switch
-        {
-            SecretOtp s => s.InputType,
-            RadiusChallenge r => r.InputType,
-            NoSeed n => n.InputType,
-            _ => null
-        };
+        InputType = seed?.InputType;
         Push = seed is PushOtp;
         FIDO2 = seed is FIDO2Otp;
         FIDO2PinRequired = false;

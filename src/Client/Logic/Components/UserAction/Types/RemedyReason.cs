@@ -1,16 +1,4 @@
 namespace Shared.Client.Logic.Components.UserAction.Types;
 
-public class RemedyReason
-{
-    public RemedyReason(string message, RemedyProperties remedyProperties, string actionIdentifier, string groupId)
-    {
-        Message = message;
-        RemedyProperties = remedyProperties;
-        remedyProperties.SetActionIdentifier(actionIdentifier);
-        GroupId = groupId;
-    }
-
-    public string Message { get; }
-    public RemedyProperties RemedyProperties { get; }
-    public string GroupId { get; }
-}
+public class RemedyReason(string message, RemedyProperties remedyProperties, string actionIdentifier, string groupId)
+    : RemedyRequest(message, remedyProperties, actionIdentifier, groupId);

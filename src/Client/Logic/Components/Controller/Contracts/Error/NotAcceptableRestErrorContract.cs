@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Controller.Contracts.Error
@@ -10,30 +8,19 @@ namespace Shared.Client.Logic.Components.Controller.Contracts.Error
     /// </summary>
     public class NotAcceptableRestErrorContract : RestErrorContract
     {
-        [JsonPropertyName("supportedVersions")]
-        public List<int> SupportedVersions { get; set; } = new();
-
         /// <summary>
         /// An empty or non-JSON body gives a contract with only the body as message.
         /// </summary>
         public static NotAcceptableRestErrorContract FromBody(string body)
         {
-            if (!string.IsNullOrWhiteSpace(body))
+            try
             {
-                try
-                {
-                    var contract = Serializer.ToObject<NotAcceptableRestErrorContract>(body);
-                    if (contract != null)
-                    {
-                        return contract;
-                    }
-                }
-                catch (JsonException)
-                {
-                }
+                return Serializer.ToObject<NotAcceptableRestErrorContract>(body) ?? new NotAcceptableRestErrorContract { Message = body };
             }
-
-            return new NotAcceptableRestErrorContract { Message = body };
+            catch (JsonException)
+            {
+                return new NotAcceptableRestErrorContract { Message = body };
+            }
         }
     }
 }

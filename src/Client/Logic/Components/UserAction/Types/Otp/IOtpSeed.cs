@@ -5,4 +5,8 @@ namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
 /// </summary>
 public interface IOtpSeed
 {
+    /// <summary>
+    /// The kind of code to type (code seeds only).
+    /// </summary>
+    string InputType => null;
 }

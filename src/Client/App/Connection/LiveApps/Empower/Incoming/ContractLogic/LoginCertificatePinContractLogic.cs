@@ -1,4 +1,4 @@
-using System.Security;
+using System.Net;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -20,15 +20,8 @@ public class LoginCertificatePinContractLogic(LoginCertificateContract contract)
                 return;
             }
 
-            var pin = new SecureString();
-            foreach (var c in Contract.Pin ?? "")
-            {
-                pin.AppendChar(c);
-            }
-
-            pin.MakeReadOnly();
             action.CancelPinUi = false;
-            action.Pin = pin;
+            action.Pin = new NetworkCredential("", Contract.Pin).SecurePassword;
         }, withProcessing: false);
     }
 }

@@ -1,22 +1,17 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Resources;
-using Shared.Utility.Url;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 /// <summary>
-/// Checks a profile URL without adding it: a safe URL (EvsatixUrlValidator) in the profile URL format.
+/// Checks a profile URL without adding it.
 /// </summary>
 public class ValidateUrlContractLogic(UrlContract contract) : ContractLogic<UrlContract>(contract)
 {
     public override object Execute(StatusProvider statusProvider)
     {
-        var error = EvsatixUrlValidator.IsSafeUrl(Contract.Url)
-            ? statusProvider.SetupLogic.ValidateUrl(Contract.Url)
-            : new ErrorMessage(DisplayMessages.InvalidProfileUrl);
+        var error = statusProvider.SetupLogic.ValidateUrl(Contract.Url);
         return new UrlValidationContract { Valid = error == null, ErrorMessage = error?.Message };
     }
 }
