@@ -31,12 +31,14 @@ public class TwoFactorTests
     }
 
     [Fact]
-    public async Task SecurityKeyAsksForItsPinThenSignsIn()
+    public async Task SecurityKeyAsksForItsPinRefusesAWrongOneThenSignsIn()
     {
         using var harness = new ClientHarness();
         await StartAsync(harness, "fido");
         await harness.Ui.CallAsync("loginMfaFido2");
         await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "onBoardingOtp") is { } a && (bool)a["fido2PinRequired"]);
+        await harness.Ui.CallAsync("loginMfaFido2Pin", new { pin = "4321" });
+        await harness.Ui.WaitForModelAsync(m => m.ToJsonString().Contains("The security key PIN is incorrect."));
         await harness.Ui.CallAsync("loginMfaFido2Pin", new { pin = "1234" });
         await harness.WaitForConnectedAsync();
         Assert.Equal("fido", (await harness.Hosts.WaitForAsync("controller.on-boarding")).User);

@@ -1,6 +1,6 @@
 // Stand-in for the controller (the server that signs users in and hands out tokens and
 // certificates): HTTPS on 127.0.0.1 with a certificate from the stand-in CA, the REST endpoints the
-// client's ControllerFetcher calls (WIRE.md "Controller"), answering from hosts.json and the request.
+// client's ControllerFetcher calls, answering from hosts.json and the request.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

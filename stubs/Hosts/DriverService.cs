@@ -1,6 +1,5 @@
 // Stand-in for the VPN driver service (a device's tunnel service) behind the client's
-// `--driver service`: newline-delimited JSON-RPC 2.0 on a Unix domain socket (WIRE.md "VPN driver
-// service"). It opens one TLS tunnel per deployed site to its gateway with the deployed client
+// `--driver service`: newline-delimited JSON-RPC 2.0 on a Unix domain socket. It opens one TLS tunnel per deployed site to its gateway with the deployed client
 // certificate and CA, relays control messages both ways (send-to) and reports site statuses.
 using System.Net.Security;
 using System.Net.Sockets;

@@ -1,6 +1,6 @@
 // Stand-in for the external identity providers (SAML and OIDC sign-in services): plain HTTP on
 // 127.0.0.1. The sign-in page checks a configured user's password and sends the browser back the way
-// the client's handler waits for it (WIRE.md "Identity providers"): SAML to returnUrl with a
+// the client's handler waits for it: SAML to returnUrl with a
 // SAMLResponse, OIDC to redirect_uri with a code that the token endpoint exchanges for an id_token.
 using System.Collections.Concurrent;
 using System.Net;

@@ -1,5 +1,4 @@
 using System;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using Shared.Utility.Json;
 
@@ -28,13 +27,6 @@ public class OidcRefreshToken
     /// </summary>
     public static OidcRefreshToken CreateFromJson(string json)
     {
-        try
-        {
-            return Serializer.ToObject<OidcRefreshToken>(json);
-        }
-        catch (JsonException e)
-        {
-            throw new FormatException(e.Message, e);
-        }
+        return Serializer.ToObject<OidcRefreshToken>(json);
     }
 }

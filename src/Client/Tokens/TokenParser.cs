@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Tokens;
 
@@ -104,17 +105,7 @@ public static class TokenParser
         return parts;
     }
 
-    private static T Deserialize<T>(byte[] json)
-    {
-        try
-        {
-            return JsonSerializer.Deserialize<T>(json);
-        }
-        catch (JsonException e)
-        {
-            throw new FormatException($"Invalid JWT content. {e.Message}", e);
-        }
-    }
+    private static T Deserialize<T>(byte[] json) => Serializer.ToObject<T>(Encoding.UTF8.GetString(json));
 
     private class JwtHeader
     {

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Shared.Service.Configurator;
 
 /// <summary>
-/// One configurator command, one JSON line (WIRE.md "Configurator protocol"): "set-profile-url" (url),
+/// One configurator command, one JSON line on the service socket: "set-profile-url" (url),
 /// "set-credentials" (username, password), "set-certificate" (path, password), "status".
 /// </summary>
 public class ConfiguratorCommand

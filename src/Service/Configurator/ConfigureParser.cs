@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using System.Text.Json;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Exceptions;
@@ -24,7 +23,7 @@ public class ConfigureParser(IConfiguratorManager configuratorManager, Setup set
         {
             return Serializer.ToObject<ConfiguratorCommand>(line);
         }
-        catch (JsonException e)
+        catch (FormatException e)
         {
             Log.Warn($"Unreadable configurator command: {e.Message}");
             return null;

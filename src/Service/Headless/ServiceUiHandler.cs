@@ -14,7 +14,7 @@ using Shared.Service.Exceptions;
 namespace Shared.Service.Headless;
 
 /// <summary>
-/// The headless service's stand-in for a user: whenever the session asks for a sign-in, the waiting login
+/// Answers for the user of the headless service: whenever the session asks for a sign-in, the waiting login
 /// action is answered from what the configurator set (LoginAction.ServiceResponse). An action whose last
 /// attempt failed waits for a new configuration. Nothing is answered while the platform says the client
 /// should not run; suspend and resume pause and unpause the platform tools.

@@ -24,7 +24,7 @@ namespace Shared.Utility.Json
 
         /// <summary>
         /// Null or blank text gives default (nothing stored yet); text that is not JSON of that
-        /// shape throws JsonException.
+        /// shape throws FormatException, as the callers expect.
         /// </summary>
         public static T ToObject<T>(string json)
         {
@@ -33,7 +33,14 @@ namespace Shared.Utility.Json
                 return default;
             }
 
-            return JsonSerializer.Deserialize<T>(json, Options);
+            try
+            {
+                return JsonSerializer.Deserialize<T>(json, Options);
+            }
+            catch (JsonException e)
+            {
+                throw new FormatException(e.Message, e);
+            }
         }
     }
 }

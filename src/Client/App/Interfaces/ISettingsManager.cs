@@ -49,7 +49,7 @@ public interface ISettingsManager
 
     /// <summary>
     /// Builds device claims from the stored managed app config. A missing or empty config gives an
-    /// empty dictionary. A FormatException or bad JSON is logged and the claims added so far are returned;
+    /// empty dictionary. A FormatException is logged and the claims added so far are returned;
     /// other exceptions propagate.
     /// </summary>
     public Dictionary<string, object> ManagedAppConfigDeviceClaims()
@@ -73,7 +73,7 @@ public interface ISettingsManager
                     deviceClaims.Add(key, appConfig[key]);
                 }
             }
-            catch (System.Exception e) when (e is System.FormatException or System.Text.Json.JsonException)
+            catch (System.FormatException e)
             {
                 Log.Error($"Error while loading managed app config: {e}");
             }

@@ -17,7 +17,7 @@ namespace Shared.Client.Logic.IdentityProviders;
 
 /// <summary>
 /// Sign-in with a user certificate (a PKCS#12 file; its password is the PIN): the provider signs
-/// "&lt;provider name&gt;|&lt;UTC time&gt;" with the certificate's key (WIRE.md).
+/// "&lt;provider name&gt;|&lt;UTC time&gt;" with the certificate's key.
 /// </summary>
 public class CertificateProvider(ProviderNameObject providerNameObject) : IdentityProvider(providerNameObject)
 {

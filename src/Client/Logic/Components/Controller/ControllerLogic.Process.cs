@@ -1,5 +1,4 @@
 using System;
-using System.Text.Json;
 using System.Threading.Tasks;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
@@ -251,7 +250,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 return Serializer.ToObject<OnBoardingRestErrorContract>(body);
             }
-            catch (JsonException)
+            catch (FormatException)
             {
                 return null;
             }

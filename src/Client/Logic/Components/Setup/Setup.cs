@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Web;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Profiles;
@@ -43,7 +42,7 @@ public class Setup
     public event Action OnProfilesChanged;
 
     /// <summary>
-    /// Reads a profile URL (format in WIRE.md): evsatix://profile?controller=..&amp;fingerprint=..&amp;provider=..
+    /// Reads a profile URL: evsatix://profile?controller=..&amp;fingerprint=..&amp;provider=..
     /// with optional name, group and weight. Throws ErrorMessageException when it is not valid.
     /// </summary>
     public static Profile ParseProfileUrl(string url)
@@ -222,7 +221,7 @@ public class Setup
         {
             stored = string.IsNullOrEmpty(json) ? null : Serializer.ToObject<StoredProfile>(json);
         }
-        catch (JsonException e)
+        catch (FormatException e)
         {
             Log.Warn($"Stored profile '{id}' cannot be read: {e.Message}");
         }

@@ -218,7 +218,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
                 return;
             }
 
-            // The reason goes to the controller like an OTP (WIRE.md: gateway "reason" remedy).
+            // The reason goes to the controller like an OTP.
             await _remedyActionHandler.ValidateOtpAsync(IdentityProvider,
                 new OtpRequestInformation(action.RemedyProperties, action.Reason), () => false);
             Done(action);

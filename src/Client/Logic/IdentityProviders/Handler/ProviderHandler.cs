@@ -12,7 +12,7 @@ namespace Shared.Client.Logic.IdentityProviders.Handler;
 
 /// <summary>
 /// Gets a new token from an external identity provider through the user's browser: the link goes to the UI
-/// and the provider's answer comes back to a listener on 127.0.0.1 (WIRE.md, Identity providers).
+/// and the provider's answer comes back to a listener on 127.0.0.1.
 /// </summary>
 public abstract class ProviderHandler
 {

@@ -10,7 +10,6 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Client.Logic.Provider;
@@ -112,14 +111,7 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
                 return new TOut();
             }
 
-            try
-            {
-                return Serializer.ToObject<TOut>(body);
-            }
-            catch (JsonException e)
-            {
-                throw new FormatException($"Unexpected answer to {method} {path}: {e.Message}", e);
-            }
+            return Serializer.ToObject<TOut>(body);
         }
 
         public void Upload(string location, string filePath, AuthorizationHeader header)

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Controller.Contracts.Error
@@ -17,7 +16,7 @@ namespace Shared.Client.Logic.Components.Controller.Contracts.Error
             {
                 return Serializer.ToObject<NotAcceptableRestErrorContract>(body) ?? new NotAcceptableRestErrorContract { Message = body };
             }
-            catch (JsonException)
+            catch (FormatException)
             {
                 return new NotAcceptableRestErrorContract { Message = body };
             }
