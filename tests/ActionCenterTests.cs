@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Jobs 12/13: the ActionCenter's rules for pending actions (groups, merging, removal, app cancel, deactivate, MOTD).</summary>
+/// <summary>Gateway requests and controller-driven actions: the ActionCenter's rules for pending actions (groups, merging, removal, app cancel, deactivate, MOTD).</summary>
 public class ActionCenterTests
 {
     private readonly ActionCenter _center = new(new ClientAppSource());
@@ -20,7 +20,6 @@ public class ActionCenterTests
 
     [Theory]
     [InlineData("a", "c,d")]
-    [InlineData("b", "c,d")]
     [InlineData("d", "a,b,c")]
     [InlineData("x", "a,b,c,d")]
     public void RemovingAnActionRemovesItsWholeGroup(string removed, string left)

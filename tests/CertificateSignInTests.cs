@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 6: sign in with a user certificate (thumbprint, PIN, PIN cancel, refresh of the list).</summary>
+/// <summary>Sign in with a user certificate (thumbprint, PIN, PIN cancel, refresh of the list).</summary>
 public class CertificateSignInTests
 {
     [Fact]

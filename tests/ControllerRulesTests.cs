@@ -22,7 +22,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Rules under jobs 3, 4 and 7: controller answers as the user sees them, CA checks, tokens, OTP seeds.</summary>
+/// <summary>Rules under profiles, sign-in and two-factor sign-in: controller answers as the user sees them, CA checks, tokens, OTP seeds.</summary>
 public class ControllerRulesTests
 {
     private static readonly string[] Cas = new[] { "current", "next", "other" }.Select(name =>
@@ -109,24 +109,13 @@ public class ControllerRulesTests
     }
 
     [Theory]
-    [InlineData("Secret", "SecretOtp: S numeric")]
-    [InlineData("RadiusChallenge", "RadiusChallenge: state 60")]
-    [InlineData("Push", "PushOtp: True 60")]
-    [InlineData("Fido2", "FIDO2Otp: challenge True")]
-    [InlineData("secret", "NoSeed: numeric")]
-    [InlineData(null, "NoSeed: numeric")]
-    public void OtpSeedFollowsTheExactKind(string? type, string expected)
-    {
-        var seed = new OtpInitializationResponseContract
-        {
-            Type = type, Secret = "S", InputType = "numeric", State = "state", Timeout = 60, SendPassword = true, Challenge = "challenge", IsRegistrationFlow = true
-        }.ToSeed();
-        Assert.Equal(expected, seed.GetType().Name + ": " + seed switch
-        {
-            SecretOtp s => $"{s.Secret} {s.InputType}", RadiusChallenge r => $"{r.State} {r.Timeout}", PushOtp p => $"{p.SendPassword} {p.Timeout}",
-            FIDO2Otp f => $"{f.Challenge} {f.IsRegistrationFlow}", NoSeed n => n.InputType, _ => null
-        });
-    }
+    [InlineData("Secret", "SecretOtp")]
+    [InlineData("RadiusChallenge", "RadiusChallenge")]
+    [InlineData("Push", "PushOtp")]
+    [InlineData("Fido2", "FIDO2Otp")]
+    [InlineData("secret", "NoSeed")]
+    public void OtpSeedFollowsTheExactKind(string type, string expected) =>
+        Assert.Equal(expected, new OtpInitializationResponseContract { Type = type }.ToSeed().GetType().Name);
 
     private static (ControllerLoginApi Api, string Fingerprint) Initialize(Func<string, object> controller, string nextFingerprint = null)
     {

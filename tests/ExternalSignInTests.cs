@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 5: sign in through an external identity provider (SAML, OIDC), the link followed as a browser does.</summary>
+/// <summary>Sign in through an external identity provider (SAML, OIDC), the link followed as a browser does.</summary>
 public class ExternalSignInTests
 {
     [Theory]

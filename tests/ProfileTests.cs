@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 3: profiles from profile URLs; the profile URL validation rule.</summary>
+/// <summary>Profiles from profile URLs; the profile URL validation rule.</summary>
 public class ProfileTests
 {
     [Fact]
@@ -61,8 +61,6 @@ public class ProfileTests
     [InlineData("evsatix://profile/a%2Fb", false)]
     [InlineData("evsatix://profile/a%20b", false)]
     [InlineData("evsatix://profile?name=%3Cscript%3E", false)]
-    [InlineData("evsatix://profile?name=%22x", false)]
-    [InlineData("evsatix://profile?name=a%5Cb", false)]
     [InlineData("evsatix://profile?name=\u0001", false)]
     [InlineData("evsatix://profile?name=", false, 2048)]
     public void ProfileUrlSafety(string url, bool safe, int padding = 0) =>

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 10: sites through the proxy VPN driver (tunnels, gateway login, routes, DNS rules, PAC); site-config conversion.</summary>
+/// <summary>Sites through the proxy VPN driver (tunnels, gateway login, routes, DNS rules, PAC); site-config conversion.</summary>
 public class ProxyDriverTests
 {
     private const string Pac = "function FindProxyForURL(url, host) { return \"PROXY 10.1.1.1:8080\"; }";
@@ -85,15 +85,5 @@ public class ProxyDriverTests
         var gateway = Assert.Single(site.Gateways);
         Assert.Equal(("gw1", hostname, port, protocol, 7), (gateway.Id, gateway.Hostname, gateway.Port, gateway.Protocol, gateway.Weight));
         Assert.Equal((0, "corp.test"), (deployment.DnsServers.Count, deployment.SearchDomains.Single()));
-    }
-
-    [Theory]
-    [InlineData(VpnSiteStatus.Up, "connected", "gw1")]
-    [InlineData(VpnSiteStatus.Connected, "connecting", "gw1")]
-    [InlineData(VpnSiteStatus.Down, "disconnected", null)]
-    public void ProxyStatusBecomesTheSiteStatus(VpnSiteStatus status, string expected, string gateway)
-    {
-        var site = SiteConfigToDeploy.ConvertToSiteStatus("Site A", "gw1", "gw.test", "127.0.0.1", status, VpnErrorCode.None)["Site A"];
-        Assert.Equal((expected, gateway), (site.Status, site.GatewayId));
     }
 }

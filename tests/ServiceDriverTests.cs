@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 11: sites through the VPN driver service (hello, deploy, status, send-to relay, undeploy).</summary>
+/// <summary>Sites through the VPN driver service (hello, deploy, status, send-to relay, undeploy).</summary>
 public class ServiceDriverTests
 {
     [Fact]

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 2: the headless service, configured over its configurator socket, signs in by itself.</summary>
+/// <summary>The headless service, configured over its configurator socket, signs in by itself.</summary>
 public class ServiceTests
 {
     [Fact]

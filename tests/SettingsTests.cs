@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 9: client settings (desktop and web); the managed app config device claims rule.</summary>
+/// <summary>Client settings (desktop and web); the managed app config device claims rule.</summary>
 public class SettingsTests
 {
     private static readonly string[] Switches = ["autoStart", "autoSaml", "keepCredentials", "pinCaching", "noIntroMessage"];

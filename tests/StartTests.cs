@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 1: start the client and serve the UI.</summary>
+/// <summary>Start the client and serve the UI.</summary>
 public class StartTests
 {
     [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 7: two-factor on-boarding sign-in (one-time code, push, FIDO2 key with PIN).</summary>
+/// <summary>Two-factor on-boarding sign-in (one-time code, push, FIDO2 key with PIN).</summary>
 public class TwoFactorTests
 {
     [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 10 rules in VpnProxySite: control-packet framing, fragments (over 64 KiB both ways), gateway selection.</summary>
+/// <summary>Rules of the sites through the proxy VPN driver in VpnProxySite: control-packet framing, fragments (over 64 KiB both ways), gateway selection.</summary>
 public class VpnProxySiteTests
 {
     private static readonly ProxyVpnDevice Device = new();
