@@ -60,18 +60,35 @@ public class ControllerActionTests
     [InlineData("respondClientUpdate", ActionState.Submitted, true)]
     [InlineData("respondReconnectFallbackProfile", ActionState.Submitted, true)]
     [InlineData("respondCancelReconnectFallbackProfile", ActionState.Cancelled, true)]
-    [InlineData("respondUnsupportedShortcut", ActionState.Finished, false)]
     public async Task ActionsWithoutATriggerAreAnsweredFromTheUi(string method, ActionState state, bool pending)
     {
         using var h = await SessionWithoutHostsAsync();
         var actionCenter = h.Factory.StatusProvider.ActionCenter;
-        UserAction action = method == "respondClientUpdate" ? new NewClientUpdateAction() : new DisplayMessageAction("notice", "Notice", null);
+        UserAction action = method == "respondClientUpdate" ? new NewClientUpdateAction() : new ReconnectFallbackProfileAction("fallback", "Reconnect?");
         actionCenter.RequestNewInput(action);
         await h.Ui.WaitForModelAsync(m => Pending(m, action.Type) != null);
         await Answer(h, method, action.Id);
         Assert.Equal(state, action.State);
         Assert.Equal(pending, actionCenter.GetPendingConsumerActions().Contains(action));
         Assert.Equal(method == "respondClientUpdate", (action as NewClientUpdateAction)?.IsInformed == true);
+    }
+
+    [Fact]
+    public async Task UnsupportedShortcutIsShownUntilReadAndAFallbackAnswerLeavesAReasonPending()
+    {
+        static JsonNode Unsupported(JsonNode m) => m["pendingActions"]!.AsArray().FirstOrDefault(a => (bool?)a!["notSupported"] == true);
+        using var h = new ClientHarness();
+        await h.SignInAtGatewayAsync();
+        await h.Hosts.SendToClientAsync("app-update", JsonNode.Parse("""{"apps":{"desk":{"name":"Desk","url":"rdp://desk.standin.test"}}}"""), "alice");
+        await h.Hosts.SendToClientAsync("reason", new JsonObject { ["message"] = "Why?", ["claimSuffix"] = "why", ["actionIdentifier"] = "why-1" }, "alice");
+        await h.Ui.WaitForModelAsync(m => m["appShortcuts"]?["desk"] != null && GatewayRequestTests.Has(m, "why-1"));
+        Assert.True((bool)(await h.Ui.CallAsync("appTriggered", new { id = "desk" }))["result"]);
+        var notice = Unsupported(await h.Ui.WaitForModelAsync(m => Unsupported(m) != null));
+        Assert.Contains("'Desk' cannot be opened", (string)notice["message"]);
+        await Answer(h, "respondUnsupportedShortcut", (string)notice["id"], m => Unsupported(m) == null);
+
+        Assert.False((bool)(await h.Ui.CallAsync("respondReconnectFallbackProfile", new { id = "why-1" }))["result"]);
+        Assert.Equal(ActionState.WaitingForUserInput, ((UserAction)h.Factory.StatusProvider.GetUserActionFromId("why-1")).State);
     }
 
     private static JsonNode Pending(JsonNode model, string type) =>

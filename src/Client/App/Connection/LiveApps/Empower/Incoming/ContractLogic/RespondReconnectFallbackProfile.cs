@@ -11,6 +11,6 @@ public class RespondReconnectFallbackProfile(RespondGenericContract contract) : 
 {
     public override object Execute(StatusProvider statusProvider)
     {
-        return Respond<UserAction>(statusProvider, Contract.Id);
+        return Respond<ReconnectFallbackProfileAction>(statusProvider, Contract.Id);
     }
 }
