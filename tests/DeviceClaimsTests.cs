@@ -1,3 +1,5 @@
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -28,7 +30,11 @@ public class DeviceClaimsTests
         await h.SignInAsync();
         var atController = (await h.Hosts.WaitForAsync("controller.authorization", r => r.Data["deviceClaims"] != null)).Data["deviceClaims"]!;
         var atGateway = (await h.Hosts.WaitForAsync("gateway.login", r => r.Data["deviceClaims"] != null)).Data["deviceClaims"]!;
-        Assert.Equal("1.0", (string)atController["clientVersion"]);
+        Assert.Equal(Environment.MachineName, (string)atController["machineName"]);
+        Assert.Equal(RuntimeInformation.OSDescription, (string)atController["os"]!["name"]);
+        var macAddresses = atController["macAddresses"]!.AsArray().Select(m => PhysicalAddress.Parse((string)m!));
+        Assert.All(NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet),
+            n => Assert.Contains(n.GetPhysicalAddress(), macAddresses));
         Assert.Equal("custom1", (string)atController["custom"]!["custom"]);
         Assert.True((bool)atController["onDemand"]!["hostsFile"]);
         Assert.True((bool)atGateway["onDemand"]!["hostsFile"]);

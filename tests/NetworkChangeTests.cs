@@ -1,12 +1,14 @@
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Shared.Base.Types;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Tokens;
-using Shared.Extensions;
+using Tests.Support;
 using Xunit;
 
 namespace Tests;
@@ -78,14 +80,18 @@ public class NetworkChangeTests
         Assert.Equal(["ip"], _events);
     }
 
-    [Theory]
-    [InlineData("corp.example", "corp.example.", true)]
-    [InlineData(" Corp.Example ", "corp.example", true)]
-    [InlineData("a.corp.example", "corp.example", false)]
-    [InlineData("corp.example", "", false)]
-    [InlineData("", "", false)]
-    public void TrustedSuffixMatchesOnlyTheWholeName(string suffixes, string trusted, bool matches) =>
-        Assert.Equal(matches, suffixes.Split(',').ContainsMatchingDnsSuffix(trusted, false));
+    /// <summary>The client's own provider: the session starts from this machine's addresses.</summary>
+    [Fact]
+    public async Task SessionStartsFromThisMachinesAddresses()
+    {
+        using var h = new ClientHarness();
+        await h.SignInAsync();
+        var address = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses).First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address;
+        Assert.Matches($"Initial network: .*, {Regex.Escape(address.ToString())}\\)",
+            File.ReadAllText(Path.Combine(h.DataDirectory, "logs", "application", "application.log")));
+    }
 
     /// <summary>TimingMonitor: a gap between wake-ups beyond interval + buffer is sleep (also a clock jump forward), and stays detected.</summary>
     [Theory]

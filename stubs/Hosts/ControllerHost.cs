@@ -366,6 +366,7 @@ internal sealed class ControllerHost : IAsyncDisposable
                 })])
             })]),
             ["ringfenceRules"] = new JsonArray(), ["proxyAutoConfigUrl"] = Config.ProxyAutoConfigUrl,
+            ["trustedNetworkCheckDnsSuffix"] = Config.TrustedNetworkCheckDnsSuffix,
             ["messageOfTheDay"] = user.MessageOfTheDay
         });
     }

@@ -25,6 +25,8 @@ public class HostsConfig
     public List<string> DnsSearchDomains { get; set; } = [];
     /// <summary>The on-demand claims the controller asks the client to evaluate after sign-in.</summary>
     public JsonArray OnDemandClaims { get; set; } = [];
+    /// <summary>The DNS suffix that marks a trusted network, where the client suspends (null = none).</summary>
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
     /// <summary>The PAC script URL the controller hands out (null = none).</summary>
     public string ProxyAutoConfigUrl { get; set; }
     public List<ProviderConfig> Providers { get; set; } = [];

@@ -29,7 +29,7 @@ public class LogicFactory
     private readonly SessionCollectionLogic _sessionCollectionLogic;
     private readonly FileSecureStorage _secureStorage;
 
-    /// <param name="dataDirectory">Holds the settings, the secure storage, the logs and the sockets.</param>
+    /// <param name="dataDirectory">Holds the settings, the secure storage, the device id, the logs and the sockets.</param>
     /// <param name="clientType">Web makes a web client (web system information, stored-settings blob).</param>
     /// <param name="driver">"proxy" (ProxyVpnDriver) or "service" (the VPN driver service on DIR/driver.sock).</param>
     public LogicFactory(string dataDirectory, ClientType clientType, string driver)
@@ -48,7 +48,7 @@ public class LogicFactory
             _secureStorage);
         ISystemInformationProvider systemInformationProvider = isWeb
             ? new WebSystemInformationProvider(logsDirectory)
-            : new NullSystemInformationProvider();
+            : new MachineSystemInformationProvider(Path.Combine(dataDirectory, "device-id"));
         OsInformation = systemInformationProvider.OsInformation;
 
         var setup = new Components.Setup.Setup(_secureStorage, settingsManager, _sessionCollection);
