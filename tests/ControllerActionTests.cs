@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 13: controller-driven actions answered from the UI.</summary>
+/// <summary>Controller-driven actions answered from the UI.</summary>
 public class ControllerActionTests
 {
     private static readonly string Fingerprint = new('a', 64);

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 16: device claims to the controller and the gateways; device scripts only when verified and unchanged.</summary>
+/// <summary>Device claims to the controller and the gateways; device scripts only when verified and unchanged.</summary>
 public class DeviceClaimsTests
 {
     private static readonly byte[] Script = Encoding.UTF8.GetBytes("echo ok\n");

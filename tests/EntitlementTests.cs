@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 14: entitlements and the gateway's app shortcuts reach the UI; appTriggered, appCancelled.</summary>
+/// <summary>Entitlements and the gateway's app shortcuts reach the UI; appTriggered, appCancelled.</summary>
 public class EntitlementTests
 {
     [Fact]

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 17: trusted-network suspend and resume, IP change and sleep detection (DeviceNetworkLogic, TimingMonitor).</summary>
+/// <summary>Trusted-network suspend and resume, IP change and sleep detection (DeviceNetworkLogic, TimingMonitor).</summary>
 public class NetworkChangeTests
 {
     private readonly Net _net = new();
