@@ -71,7 +71,11 @@ public class GatewayRequestTests
         var answer = await harness.Hosts.SendToClientAsync("send-logs", new JsonObject { ["id"] = "log-7", ["hostname"] = "127.0.0.1" }, "alice");
         Assert.Null(answer["error"]);
         var upload = await harness.Hosts.WaitForAsync("controller.logs", r => (string)r.Data["id"] == "log-7");
-        Assert.True(new FileInfo((string)upload.Data["path"]).Length > 0);
+        Assert.Contains("logs/application/application.log", LogTests.Entries((string)upload.Data["path"]));
+
+        var error = (await harness.Hosts.SendToClientAsync("send-logs", new JsonObject { ["hostname"] = "127.0.0.1" }, "alice"))["error"]!;
+        Assert.Equal(-32000, (int)error["code"]);
+        Assert.Equal("Failed to collect logs. HTTP 404 Not Found", (string)error["message"]);
     }
 
     internal static bool Has(JsonNode model, string id) => model["pendingActions"]!.AsArray().Any(a => (string)a!["id"] == id);

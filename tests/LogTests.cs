@@ -6,31 +6,28 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 15: log packages saved for the UI and uploaded on the gateway's send-logs; profile links in logs.</summary>
+/// <summary>Job 15: log packages saved for the UI (uploads on send-logs: GatewayRequestTests); profile links in logs.</summary>
 public class LogTests
 {
     [Fact]
-    public async Task SaveLogsAndSendLogsPackTheApplicationLog()
+    public async Task SaveLogsPacksTheApplicationLogAndTheAppShortcuts()
     {
         using var harness = new ClientHarness();
-        await harness.SignInAsync();
-        await harness.Hosts.WaitForAsync("gateway.login", r => r.Data?["error"] == null);
+        await harness.SignInAtGatewayAsync("erin");
+        await harness.Ui.WaitForModelAsync(m => m["appShortcuts"]?["wiki"] != null);
 
         var zip = (string)(await harness.Ui.CallAsync("saveLogs"))["result"];
         try
         {
             Assert.Contains("logs/application/application.log", Entries(zip));
+            using var archive = ZipFile.OpenRead(zip);
+            using var shortcuts = new StreamReader(archive.GetEntry("info/app-shortcuts.json")!.Open());
+            Assert.Equal("Wiki", (string)JsonNode.Parse(shortcuts.ReadToEnd())!["apps"]!["wiki"]!["name"]);
         }
         finally
         {
             File.Delete(zip);
         }
-
-        var answer = await harness.Hosts.SendToClientAsync("send-logs", new JsonObject { ["id"] = "logs-1", ["hostname"] = "127.0.0.1" });
-        Assert.Null(answer["error"]);
-        var upload = await harness.Hosts.WaitForAsync("controller.logs");
-        Assert.Equal("logs-1", (string)upload.Data!["id"]);
-        Assert.Contains("logs/application/application.log", Entries((string)upload.Data["path"]));
     }
 
     [Theory]
@@ -40,7 +37,7 @@ public class LogTests
     public void ProfileLinksAreTruncatedForTheLog(string link, string logged) =>
         Assert.Equal(logged, LogPackageHandler.TruncateProfileLink(link));
 
-    private static List<string> Entries(string zip)
+    internal static List<string> Entries(string zip)
     {
         using var archive = ZipFile.OpenRead(zip);
         return archive.Entries.Select(e => e.FullName).ToList();

@@ -2,12 +2,13 @@ using System.Collections.Generic;
 using System.IO;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Utility;
+using Shared.Utility.Json;
 
 namespace Shared.Debug
 {
     /// <summary>
     /// Raised while a log package is built; the handler writes its extra information into
-    /// systemTempDir, which goes into the package.
+    /// systemTempDir, which goes into the package, and returns the app shortcuts, written there as well.
     /// </summary>
     public delegate AppShortcutStore SaveLogsDelegate(string systemTempDir);
 
@@ -35,7 +36,7 @@ namespace Shared.Debug
             var infoDirectory = Filesystem.CreateTempDirectory();
             try
             {
-                OnSaveLogs?.Invoke(infoDirectory);
+                File.WriteAllText(Path.Combine(infoDirectory, "app-shortcuts.json"), Serializer.ToJson(OnSaveLogs?.Invoke(infoDirectory)));
 
                 var paths = new List<(string path, string label)> { (_logsDirectory, "logs") };
                 if (Directory.Exists(_logsDirectory))
