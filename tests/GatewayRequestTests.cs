@@ -64,6 +64,19 @@ public class GatewayRequestTests
     }
 
     [Fact]
+    public async Task TwoGatewaysAskingAtOnceAreBothAnswered()
+    {
+        using var harness = new ClientHarness();
+        await harness.SignInAtGatewayAsync();
+        for (var round = 0; round < 20; round++)
+        {
+            var answers = await Task.WhenAll(new[] { "Site A", "Site B" }.Select(site => harness.Hosts.SendToClientAsync("display-message",
+                new JsonObject { ["message"] = "Notice from " + site, ["actionIdentifier"] = $"{site}-{round}" }, "alice", site: site)));
+            Assert.All(answers, answer => Assert.Null(answer["error"]));
+        }
+    }
+
+    [Fact]
     public async Task SendLogsUploadsALogPackage()
     {
         using var harness = new ClientHarness();

@@ -87,11 +87,11 @@ internal sealed class GatewayHost : IDisposable
         _hosts.Record("gateway.disconnected", connection.User, new JsonObject { ["site"] = connection.Site });
     }
 
-    public async Task<JsonNode> SendToClientAsync(string method, JsonNode parameters, string username, TimeSpan timeout)
+    public async Task<JsonNode> SendToClientAsync(string method, JsonNode parameters, string username, TimeSpan timeout, string site)
     {
         Connection target;
         lock (_connections)
-            target = _connections.LastOrDefault(c => c.User != null && (username == null || c.User == username));
+            target = _connections.LastOrDefault(c => c.User != null && (username == null || c.User == username) && (site == null || c.Site == site));
         return target == null
             ? throw new InvalidOperationException("No client is signed in at the gateway" + (username == null ? "." : " as " + username + "."))
             : await target.SendRequestAsync(method, parameters, timeout);

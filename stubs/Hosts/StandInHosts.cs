@@ -108,11 +108,11 @@ public sealed class StandInHosts : IDisposable
 
     /// <summary>
     /// Makes the gateway send a JSON-RPC request (e.g. "display-message") to the client signed in
-    /// as username (any signed-in client when null) and returns the client's answer message
-    /// (holding "result" or "error").
+    /// as username (any signed-in client when null) through its tunnel to site (any when null) and returns the
+    /// client's answer message (holding "result" or "error").
     /// </summary>
-    public Task<JsonNode> SendToClientAsync(string method, JsonNode parameters, string username = null, TimeSpan? timeout = null) =>
-        _gateway.SendToClientAsync(method, parameters, username, timeout ?? TimeSpan.FromSeconds(30));
+    public Task<JsonNode> SendToClientAsync(string method, JsonNode parameters, string username = null, TimeSpan? timeout = null, string site = null) =>
+        _gateway.SendToClientAsync(method, parameters, username, timeout ?? TimeSpan.FromSeconds(30), site);
 
     /// <summary>The TOTP code (SHA-1, 30 s, 6 digits) of a base32 seed the controller handed out.</summary>
     public static string Totp(string base32Secret, int stepOffset = 0) => ControllerHost.Totp(base32Secret, stepOffset);

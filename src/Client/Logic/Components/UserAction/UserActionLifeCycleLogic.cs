@@ -46,6 +46,11 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     private readonly IRemedyActionHandler _remedyActionHandler;
     private readonly ProviderHandlerFactory _providerHandlerFactory;
     private readonly ISettingsManager _settingsManager;
+    /// <summary>
+    /// Gateway requests come on each gateway's JSON-RPC thread; under this lock they reach the ActionCenter one at
+    /// a time.
+    /// </summary>
+    private readonly object _actionCenterLock = new();
     private ProviderHandler _providerHandler;
 
     public UserActionLifeCycleLogic(IActionCenter actionCenter, IControllerApi controllerApi,
@@ -574,28 +579,34 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     /// </summary>
     private void Show(UiUserAction action, Func<Task> answer)
     {
-        if (IsPending(action))
+        lock (_actionCenterLock)
         {
-            _actionCenter.RequestNewInput(action.GroupIds.Count > 0 ? action : _actionCenter.GetUserActionFromId(action.Id));
-            return;
-        }
+            if (IsPending(action))
+            {
+                _actionCenter.RequestNewInput(action.GroupIds.Count > 0 ? action : _actionCenter.GetUserActionFromId(action.Id));
+                return;
+            }
 
-        action.OnUserInput += () => Run(action, answer);
-        action.OnCancel += () =>
-        {
-            (action as OtpAction)?.StopTask();
-            action.Deactivate();
-            action.RemoveErrorMessage();
+            action.OnUserInput += () => Run(action, answer);
+            action.OnCancel += () =>
+            {
+                (action as OtpAction)?.StopTask();
+                action.Deactivate();
+                action.RemoveErrorMessage();
+                _actionCenter.RequestNewInput(action);
+            };
             _actionCenter.RequestNewInput(action);
-        };
-        _actionCenter.RequestNewInput(action);
+        }
     }
 
     private bool IsPending(UiUserAction action)
     {
-        var existing = _actionCenter.GetUserActionFromId(action.Id);
-        return existing != null && existing != action &&
-               (action.GroupIds.Count > 0 || existing.GetType() == action.GetType());
+        lock (_actionCenterLock)
+        {
+            var existing = _actionCenter.GetUserActionFromId(action.Id);
+            return existing != null && existing != action &&
+                   (action.GroupIds.Count > 0 || existing.GetType() == action.GetType());
+        }
     }
 
     /// <summary>
@@ -603,13 +614,16 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     /// </summary>
     private void Notify(string id, string message)
     {
-        if (_actionCenter.GetUserActionFromId(id) is { } previous)
+        lock (_actionCenterLock)
         {
-            _actionCenter.RemoveRequest(previous);
-        }
+            if (_actionCenter.GetUserActionFromId(id) is { } previous)
+            {
+                _actionCenter.RemoveRequest(previous);
+            }
 
-        var action = new DisplayMessageAction(id, message, null);
-        Show(action, DoneOnSubmit(action));
+            var action = new DisplayMessageAction(id, message, null);
+            Show(action, DoneOnSubmit(action));
+        }
     }
 
     private void Run(UiUserAction action, Func<Task> answer)
