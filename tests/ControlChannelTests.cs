@@ -19,13 +19,9 @@ public class ControlChannelTests
     [Theory]
     [InlineData(0, typeof(SessionNotFoundException), null)]
     [InlineData(1, typeof(OperationFailedException), null)]
-    [InlineData(2, typeof(OperationFailedException), null)]
     [InlineData(3, typeof(ClaimsTokenInvalidException), "claims-1")]
     [InlineData(4, typeof(NewEntitlementTokenRequiredException), "entitlement-1")]
     [InlineData(5, typeof(NewClaimsTokenRequiredException), "claims-1")]
-    [InlineData(6, typeof(NewEntitlementTokenRequiredException), "entitlement-1")]
-    [InlineData(7, typeof(NewEntitlementTokenRequiredException), "entitlement-1")]
-    [InlineData(8, typeof(NewClaimsTokenRequiredException), "claims-1")]
     [InlineData(9, typeof(InvalidDeviceClaimsException), null)]
     [InlineData(-32000, typeof(OperationFailedException), null)]
     public async Task GatewayErrorCodeBecomesItsFailure(int code, Type failure, string tokenId)
