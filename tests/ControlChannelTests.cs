@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Jobs 10-12 rules: the gateway's error codes become the failures GatewayLogic handles; a lost channel is rebuilt.</summary>
+/// <summary>Rules under the sites and the gateway requests: the gateway's error codes become the failures GatewayLogic handles; a lost channel is rebuilt.</summary>
 public class ControlChannelTests
 {
     [Theory]

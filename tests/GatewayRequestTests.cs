@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 12: the gateway's requests reach the user as actions; the UI's answers go back.</summary>
+/// <summary>The gateway's requests reach the user as actions; the UI's answers go back.</summary>
 public class GatewayRequestTests
 {
     private const string MfaProvider = "6f1d2c4e-0b5a-4c1e-9a57-1a2b3c4d5e05";

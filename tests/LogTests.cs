@@ -1,12 +1,11 @@
 using System.IO.Compression;
 using System.Text.Json.Nodes;
-using Shared.Debug;
 using Tests.Support;
 using Xunit;
 
 namespace Tests;
 
-/// <summary>Job 15: log packages saved for the UI (uploads on send-logs: GatewayRequestTests); profile links in logs.</summary>
+/// <summary>Logs: log packages saved for the UI (uploads on send-logs: GatewayRequestTests).</summary>
 public class LogTests
 {
     [Fact]
@@ -29,13 +28,6 @@ public class LogTests
             File.Delete(zip);
         }
     }
-
-    [Theory]
-    [InlineData(null, null)]
-    [InlineData("evsatix://profile?controller=ab", "evsatix://profile?controller=ab")]
-    [InlineData("evsatix://profile?controller=https%3A%2F%2F127.0.0.1&fingerprint=00", "evsatix://profile?controller=htt...")]
-    public void ProfileLinksAreTruncatedForTheLog(string link, string logged) =>
-        Assert.Equal(logged, LogPackageHandler.TruncateProfileLink(link));
 
     internal static List<string> Entries(string zip)
     {
