@@ -1,3 +1,8 @@
+using System.Text.Json.Nodes;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Tokens;
 using Tests.Support;
 using Xunit;
 
@@ -20,7 +25,8 @@ public class SessionControlTests
         Assert.False((bool)(await harness.WaitForConnectedAsync())["suspended"]);
         harness.Ui.Forget();
         await harness.Ui.CallAsync("logout");
-        await harness.Ui.WaitForModelAsync(m => UiClient.HasPending(m, "credentialsLogin") && (string)m["connectionStatus"] == "Idle");
+        var model = await harness.Ui.WaitForModelAsync(m => UiClient.HasPending(m, "credentialsLogin") && (string)m["connectionStatus"] == "Idle");
+        Assert.Empty(model["sites"]!.AsArray());
         Assert.Equal(claimsTokenId, (string)(await harness.Hosts.WaitForAsync("controller.logout")).Data!["tokenId"]);
     }
 
@@ -42,6 +48,37 @@ public class SessionControlTests
     }
 
     [Fact]
+    public async Task CancelLoginAbandonsThePasswordSignInUnderWay()
+    {
+        using var harness = new ClientHarness();
+        using var controller = new SlowRelay(harness.Hosts);
+        await harness.OpenProfileAsync(profileUrl: controller.ProfileUrl);
+        await harness.Ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password" });
+        await harness.Hosts.WaitForAsync("controller.authentication");
+        harness.Ui.Forget();
+        await harness.Ui.CallAsync("cancelLogin");
+        await BackAtTheCredentialsAsync(harness);
+    }
+
+    [Fact]
+    public async Task CancelAutoLoginStopsTheAutomaticSignInUnderWay()
+    {
+        using var harness = new ClientHarness();
+        using var controller = new SlowRelay(harness.Hosts);
+        var directory = Directory.CreateDirectory(Path.Combine(harness.Root, "blob")).FullName;
+        var settings = new FileSettingsManager(Path.Combine(directory, "settings.json"), true, directory);
+        var storage = new FileSecureStorage(Path.Combine(directory, "secure-storage.json"), settings);
+        settings.Profile = new Setup(storage, settings, new SessionCollection()).AddProfile(controller.ProfileUrl).ExtractedId;
+        storage.StoreCredentials(new Credentials("alice", "alice-password"), settings.Profile);
+        await harness.Ui.CallAsync("ready", new { autoLogin = true, storedSettingsBlob = storage.ToBlob() });
+        await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "credentialsLogin") is { } a && (bool)a["autoLoginOngoing"]);
+        await harness.Hosts.WaitForAsync("controller.authentication");
+        harness.Ui.Forget();
+        Assert.True((bool)(await harness.Ui.CallAsync("cancelAutoLogin"))["result"]);
+        Assert.Equal("alice", (string)UiClient.Pending(await BackAtTheCredentialsAsync(harness), "credentialsLogin")!["username"]);
+    }
+
+    [Fact]
     public async Task CancelledAutomaticSignInIsNotStartedForTheNextProfile()
     {
         using var harness = new ClientHarness();
@@ -54,5 +91,21 @@ public class SessionControlTests
         await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "externalLogin") is { } a && (string)a["provider"] == "saml" && !(bool)a["processing"]);
         Assert.Empty(harness.Ui.Notifications("samlLink"));
         Assert.DoesNotContain(harness.Ui.Notifications("setModel"), n => n.ToJsonString().Contains("\"autoLoginOngoing\":true"));
+    }
+
+    /// <summary>
+    /// The cancelled sign-in still gets the controller's answer (the VPN certificate); the model is back at the
+    /// credentials with no error and no sites, and is never connected.
+    /// </summary>
+    private static async Task<JsonNode> BackAtTheCredentialsAsync(ClientHarness harness)
+    {
+        await harness.Hosts.WaitForAsync("controller.certificate");
+        await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "credentialsLogin") is { } a && !(bool)a["processing"]);
+        await Task.Delay(1000);
+        Assert.DoesNotContain(harness.Ui.Notifications("setModel"), n => n.ToJsonString().Contains("\"connectionStatus\":\"Connected\""));
+        var model = harness.Ui.LastModel;
+        Assert.Null(UiClient.Pending(model, "credentialsLogin")!["errorMessage"]);
+        Assert.Empty(model["sites"]!.AsArray());
+        return model;
     }
 }

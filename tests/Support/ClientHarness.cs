@@ -44,11 +44,11 @@ public sealed class ClientHarness : IDisposable
     public Task AppTask => _appTask;
     public App App => _app;
 
-    /// <summary>ready, then the stand-ins' profile URL with that identity provider: until its login action is pending.</summary>
-    public async Task<System.Text.Json.Nodes.JsonNode> OpenProfileAsync(string provider = "local", string pending = "credentialsLogin")
+    /// <summary>ready, then the stand-ins' (or that) profile URL with that identity provider: until its login action is pending.</summary>
+    public async Task<System.Text.Json.Nodes.JsonNode> OpenProfileAsync(string provider = "local", string pending = "credentialsLogin", string profileUrl = null)
     {
         await Ui.CallAsync("ready");
-        await Ui.CallAsync("setProvidedUrl", new { url = Hosts.ProfileUrl.Replace("provider=local", "provider=" + provider) });
+        await Ui.CallAsync("setProvidedUrl", new { url = (profileUrl ?? Hosts.ProfileUrl).Replace("provider=local", "provider=" + provider) });
         return await Ui.WaitForModelAsync(m => UiClient.HasPending(m, pending));
     }
 

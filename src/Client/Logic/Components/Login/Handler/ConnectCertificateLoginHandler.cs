@@ -52,13 +52,6 @@ namespace Shared.Client.Logic.Components.Login.Handler
             action.Refresh = false;
         }
 
-        protected override void HandleCancel(CertificateLoginAction action)
-        {
-            action.Pin = null;
-            action.ShowPinUi = false;
-            RequestNewInput(action);
-        }
-
         protected override void RemoveErrorMessages(CertificateLoginAction action)
         {
             // Only the base error is shown for this action.
@@ -66,6 +59,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected override async Task HandleInputAsync(CertificateLoginAction action)
         {
+            if (FinishIfCancelled(action))
+            {
+                return;
+            }
+
             if (action.Refresh)
             {
                 action.Refresh = false;
@@ -131,6 +129,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     action.ShowPinUi = true;
                 }
                 RequestNewInput(action);
+                return;
+            }
+
+            if (FinishIfCancelled(action))
+            {
                 return;
             }
 

@@ -49,12 +49,6 @@ namespace Shared.Client.Logic.Components.Login.Handler
             action.RememberMe = hasStored || AppSettings.KeepCredentials;
         }
 
-        protected override void HandleCancel(CredentialsLoginAction action)
-        {
-            action.Password = null;
-            RequestNewInput(action);
-        }
-
         protected override void RemoveErrorMessages(CredentialsLoginAction action)
         {
             // Only the base error is shown for this action.
@@ -62,6 +56,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected override async Task HandleInputAsync(CredentialsLoginAction action)
         {
+            if (FinishIfCancelled(action))
+            {
+                return;
+            }
+
             var credentials = action.UseStoredCredentials
                 ? _secureStorage.FetchCredentials(_profileId)
                 : new Credentials(action.Username, action.Password);
@@ -96,6 +95,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     action.UseStoredCredentials = false;
                 }
                 RequestNewInput(action);
+                return;
+            }
+
+            if (FinishIfCancelled(action))
+            {
                 return;
             }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -15,6 +16,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
     /// </summary>
     public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, ILoginAction, new()
     {
+        private volatile bool _cancelled;
+
         protected ConnectLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
             LoginData loginData, AppSettings appSettings)
             : base(actionCenter)
@@ -50,11 +53,43 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         /// <summary>
         /// Claims token, entitlement tokens and VPN certificate; throws ErrorMessageException (shown to the user)
-        /// or OnBoardingOtpException (the controller wants an on-boarding OTP).
+        /// or OnBoardingOtpException (the controller wants an on-boarding OTP). Once cancelled it throws nothing.
         /// </summary>
-        protected Task LoginAsync()
+        protected async Task LoginAsync()
         {
-            return ControllerLoginApi.LoginAsync(LoginData, AuthenticationMessages);
+            try
+            {
+                await ControllerLoginApi.LoginAsync(LoginData, AuthenticationMessages);
+            }
+            catch (Exception) when (_cancelled)
+            {
+                // The sign-in was cancelled meanwhile: its failure goes with it (FinishIfCancelled).
+            }
+        }
+
+        /// <summary>
+        /// Cancel (cancelLogin) abandons the sign-in under way, as the external providers do: back to the login
+        /// with no error.
+        /// </summary>
+        protected override void HandleCancel(T action)
+        {
+            _cancelled = true;
+            Finish(LoginState.Login);
+        }
+
+        /// <summary>
+        /// True once cancelled, so that a sign-in not yet sent is not sent and what the controller answered to one
+        /// under way is dropped. After cancelLogin the pass ends back at the login too; an automatic sign-in that
+        /// cancelAutoLogin stopped is left to the session.
+        /// </summary>
+        protected bool FinishIfCancelled(T action)
+        {
+            if (_cancelled)
+            {
+                Finish(LoginState.Login);
+            }
+
+            return _cancelled || AutoLoginOngoing && action is IAuthenticationsAction { AutoLoginOngoing: false };
         }
 
         protected IOtpSeed InitializeOnBoardingOtpSeed()

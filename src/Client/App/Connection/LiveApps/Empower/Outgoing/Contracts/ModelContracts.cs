@@ -30,8 +30,8 @@ public class ProfileModel
 }
 
 /// <summary>
-/// A site of the current session: every site the session is entitled to or the driver reports, with the
-/// driver's status ("disconnected", "connecting", "connected").
+/// A site of the current session: every site the session is entitled to, with the driver's status
+/// ("disconnected", "connecting", "connected"); what the driver still reports after sign-out is not listed.
 /// </summary>
 public class SiteModel
 {
@@ -47,7 +47,6 @@ public class SiteModel
         var statuses = details.SiteStatusProvider?.Sites?.Statuses ?? new Dictionary<string, SiteStatus>();
         var names = (details.TokenProvider?.AuthorizationData?.SiteEntitlements.Select(s => s.SiteName) ?? [])
             .Concat(details.SiteStatusProvider?.SiteConfig?.Sites.Select(s => s.Name) ?? [])
-            .Concat(statuses.Keys)
             .Where(name => !string.IsNullOrEmpty(name))
             .Distinct();
 
