@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Tests.Support;
 using Xunit;
+using static Tests.Support.UiClient;
 
 namespace Tests;
 
@@ -57,10 +58,10 @@ public class ControllerActionTests
 
     /// <summary>Nothing in the client or the stand-ins raises these actions: they are put into the session's ActionCenter.</summary>
     [Theory]
-    [InlineData("respondClientUpdate", ActionState.Submitted, true)]
-    [InlineData("respondReconnectFallbackProfile", ActionState.Submitted, true)]
-    [InlineData("respondCancelReconnectFallbackProfile", ActionState.Cancelled, true)]
-    public async Task ActionsWithoutATriggerAreAnsweredFromTheUi(string method, ActionState state, bool pending)
+    [InlineData("respondClientUpdate", ActionState.Submitted)]
+    [InlineData("respondReconnectFallbackProfile", ActionState.Submitted)]
+    [InlineData("respondCancelReconnectFallbackProfile", ActionState.Cancelled)]
+    public async Task ActionsWithoutATriggerAreAnsweredFromTheUi(string method, ActionState state)
     {
         using var h = await SessionWithoutHostsAsync();
         var actionCenter = h.Factory.StatusProvider.ActionCenter;
@@ -69,7 +70,7 @@ public class ControllerActionTests
         await h.Ui.WaitForModelAsync(m => Pending(m, action.Type) != null);
         await Answer(h, method, action.Id);
         Assert.Equal(state, action.State);
-        Assert.Equal(pending, actionCenter.GetPendingConsumerActions().Contains(action));
+        Assert.Contains(action, actionCenter.GetPendingConsumerActions());
         Assert.Equal(method == "respondClientUpdate", (action as NewClientUpdateAction)?.IsInformed == true);
     }
 
@@ -90,9 +91,6 @@ public class ControllerActionTests
         Assert.False((bool)(await h.Ui.CallAsync("respondReconnectFallbackProfile", new { id = "why-1" }))["result"]);
         Assert.Equal(ActionState.WaitingForUserInput, ((UserAction)h.Factory.StatusProvider.GetUserActionFromId("why-1")).State);
     }
-
-    private static JsonNode Pending(JsonNode model, string type) =>
-        model["pendingActions"]!.AsArray().FirstOrDefault(a => (string)a!["type"] == type);
 
     private static async Task Answer(ClientHarness h, string method, string id, Func<JsonNode, bool> then = null)
     {

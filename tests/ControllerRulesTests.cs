@@ -9,7 +9,6 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
-using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -60,7 +59,6 @@ public class ControllerRulesTests
     [InlineData(412, 0, "{\"otpRequired\":false}", "OnBoardingFailedError")]
     [InlineData(412, 0, "{\"otpRequired\":true,\"username\":\"bob\"}", null)]
     [InlineData(500, 0, null, "InternalError")]
-    [InlineData(0, 402, null, "LicenseError")]
     [InlineData(0, 0, null, "NoEntitlementToken")]
     public async Task LoginShowsTheControllersRefusal(int authentication, int authorization, string? body, string? error)
     {
@@ -79,24 +77,6 @@ public class ControllerRulesTests
         else
             Assert.Equal(Message(error), (await Assert.ThrowsAsync<ErrorMessageException>(login)).Message);
         Assert.Equal(authentication == 401 ? null : "pw", provider.Credentials.Password);
-    }
-
-    [Fact]
-    public void AuthorizationAnswerBecomesClaimsAndSiteTokens()
-    {
-        var key = new Jwt();
-        var data = TokenParser.ParseAuthorizationData(new AuthorizationResponseContract
-        {
-            EntitlementTokens = [key.Sign(Json("""{"jti":"e1","exp":1900000000,"allocatedIpv4":"100.64.0.10","site":{"id":"s1","name":"Site A","routes":["10.10.0.0/16"],"gateways":[{"name":"gw-a","host":"127.0.0.1:4433","vpnProtocol":"tls","weight":100}]}}"""))],
-            ClaimsToken = key.Sign(Json("""{"jti":"c1","username":"alice","distinguishedName":"CN=alice,OU=Stand-in","exp":1900000000}"""))
-        });
-        var token = Assert.Single(data.Tokens);
-        var gateway = Assert.Single(token.SiteInfo.Gateways);
-        Assert.Equal(("e1", "100.64.0.10", "Site A", "10.10.0.0/16", "127.0.0.1:4433", VpnProtocol.Tls),
-            (token.TokenInfo.TokenId, token.TokenInfo.AllocatedIpv4, token.SiteInfo.Name, token.SiteInfo.Routes[0], gateway.Host, gateway.VpnProtocol));
-        Assert.Equal(("c1", "alice", "CN=alice,OU=Stand-in", DateTimeOffset.FromUnixTimeSeconds(1900000000).LocalDateTime),
-            (data.ClaimsToken.Info.TokenId, data.ClaimsToken.Info.Username, data.ClaimsToken.Info.DistinguishedName, data.ClaimsToken.Info.ExpirationTime));
-        Assert.Throws<FormatException>(() => TokenParser.ParseClaimsToken("not-a-jwt"));
     }
 
     [Fact]

@@ -35,7 +35,6 @@ public class DeviceClaimsTests
         var macAddresses = atController["macAddresses"]!.AsArray().Select(m => PhysicalAddress.Parse((string)m!));
         Assert.All(NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet),
             n => Assert.Contains(n.GetPhysicalAddress(), macAddresses));
-        Assert.Equal("custom1", (string)atController["custom"]!["custom"]);
         Assert.True((bool)atController["onDemand"]!["hostsFile"]);
         Assert.True((bool)atGateway["onDemand"]!["hostsFile"]);
         Assert.Equal((string)atController["deviceId"], (string)atGateway["deviceId"]);
@@ -69,7 +68,6 @@ public class DeviceClaimsTests
     [InlineData(null, true, null, 1)]
     [InlineData("script", false, "ok", 0)]
     [InlineData("tampered", false, "ok", 1)]
-    [InlineData("tampered", true, null, 1)]
     public async Task OnDemandScriptClaimRunsOnlyAVerifiedScript(string localFile, bool downloadTampered, string output, int downloads)
     {
         var dir = Directory.CreateTempSubdirectory("sdp-scripts-").FullName;

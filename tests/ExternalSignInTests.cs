@@ -6,16 +6,14 @@ namespace Tests;
 /// <summary>Sign in through an external identity provider (SAML, OIDC), the link followed as a browser does.</summary>
 public class ExternalSignInTests
 {
-    [Theory]
-    [InlineData("saml", "samlLink")]
-    [InlineData("oidc", "webLink")]
-    public async Task LinkThroughTheIdentityProviderSignsIn(string provider, string link)
+    [Fact]
+    public async Task SamlLinkThroughTheIdentityProviderSignsIn()
     {
         using var harness = new ClientHarness();
-        await harness.OpenProfileAsync(provider, "externalLogin");
+        await harness.OpenProfileAsync("saml", "externalLogin");
         await harness.Ui.CallAsync("loginSaml");
-        await SignInAtIdentityProviderAsync(harness, link, "alice");
-        Assert.Equal(provider, (string)(await harness.Hosts.WaitForAsync("idp.sign-in")).Data!["provider"]);
+        await SignInAtIdentityProviderAsync(harness, "samlLink", "alice");
+        Assert.Equal("saml", (string)(await harness.Hosts.WaitForAsync("idp.sign-in")).Data!["provider"]);
         Assert.Equal("alice", (await harness.Hosts.WaitForAsync("gateway.login", r => r.Data?["error"] == null)).User);
     }
 

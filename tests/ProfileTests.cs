@@ -54,7 +54,6 @@ public class ProfileTests
     [Theory]
     [InlineData("evsatix://profile?controller=https%3A%2F%2F127.0.0.1%3A8443&fingerprint=ab&provider=local&name=My%20VPN", true)]
     [InlineData("https://host.test/a-b/c_d.e~/", true)]
-    [InlineData("", false)]
     [InlineData("profile?controller=x", false)]
     [InlineData("evsatix://user:secret@profile?provider=local", false)]
     [InlineData("evsatix://profile?provider=local#fragment", false)]

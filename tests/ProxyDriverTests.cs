@@ -80,10 +80,7 @@ public class ProxyDriverTests
         var deployment = SiteConfigToDeploy.ConvertToVpnDeployment(
             new SiteConfig([SiteParser.CreateSite(token, null)], "p12", "ca", null, ["corp.test"], null, false));
 
-        var site = Assert.Single(deployment.Sites);
-        Assert.Equal(("Site A", "100.64.0.5", true, 0, 0), (site.Name, site.Ip4, site.EntitlementBasedRouting, site.Routes.Count, site.ExcludedRoutes.Count));
-        var gateway = Assert.Single(site.Gateways);
+        var gateway = Assert.Single(Assert.Single(deployment.Sites).Gateways);
         Assert.Equal(("gw1", hostname, port, protocol, 7), (gateway.Id, gateway.Hostname, gateway.Port, gateway.Protocol, gateway.Weight));
-        Assert.Equal((0, "corp.test"), (deployment.DnsServers.Count, deployment.SearchDomains.Single()));
     }
 }

@@ -1,7 +1,5 @@
 using System.Text.Json.Nodes;
-using Shared.Client.App;
-using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Setup;
+using Hosts;
 using Shared.Client.Tokens;
 using Tests.Support;
 using Xunit;
@@ -50,9 +48,8 @@ public class SessionControlTests
     [Fact]
     public async Task CancelLoginAbandonsThePasswordSignInUnderWay()
     {
-        using var harness = new ClientHarness();
-        using var controller = new SlowRelay(harness.Hosts);
-        await harness.OpenProfileAsync(profileUrl: controller.ProfileUrl);
+        using var harness = SlowController();
+        await harness.OpenProfileAsync();
         await harness.Ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password" });
         await harness.Hosts.WaitForAsync("controller.authentication");
         harness.Ui.Forget();
@@ -63,14 +60,9 @@ public class SessionControlTests
     [Fact]
     public async Task CancelAutoLoginStopsTheAutomaticSignInUnderWay()
     {
-        using var harness = new ClientHarness();
-        using var controller = new SlowRelay(harness.Hosts);
-        var directory = Directory.CreateDirectory(Path.Combine(harness.Root, "blob")).FullName;
-        var settings = new FileSettingsManager(Path.Combine(directory, "settings.json"), true, directory);
-        var storage = new FileSecureStorage(Path.Combine(directory, "secure-storage.json"), settings);
-        settings.Profile = new Setup(storage, settings, new SessionCollection()).AddProfile(controller.ProfileUrl).ExtractedId;
-        storage.StoreCredentials(new Credentials("alice", "alice-password"), settings.Profile);
-        await harness.Ui.CallAsync("ready", new { autoLogin = true, storedSettingsBlob = storage.ToBlob() });
+        using var harness = SlowController();
+        var blob = harness.StoredSettingsBlob((settings, storage) => storage.StoreCredentials(new Credentials("alice", "alice-password"), settings.Profile));
+        await harness.Ui.CallAsync("ready", new { autoLogin = true, storedSettingsBlob = blob });
         await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "credentialsLogin") is { } a && (bool)a["autoLoginOngoing"]);
         await harness.Hosts.WaitForAsync("controller.authentication");
         harness.Ui.Forget();
@@ -93,15 +85,20 @@ public class SessionControlTests
         Assert.DoesNotContain(harness.Ui.Notifications("setModel"), n => n.ToJsonString().Contains("\"autoLoginOngoing\":true"));
     }
 
-    /// <summary>
-    /// The cancelled sign-in still gets the controller's answer (the VPN certificate); the model is back at the
-    /// credentials with no error and no sites, and is never connected.
-    /// </summary>
+    /// <summary>A controller that holds each answer for half a second.</summary>
+    private static ClientHarness SlowController()
+    {
+        var config = HostsConfig.Load(Path.Combine(AppContext.BaseDirectory, "hosts.json"));
+        config.ControllerDelayMilliseconds = 500;
+        return new ClientHarness(config: config);
+    }
+
+    /// <summary>After the controller's late answer: back at the credentials, no error, no sites, never connected.</summary>
     private static async Task<JsonNode> BackAtTheCredentialsAsync(ClientHarness harness)
     {
         await harness.Hosts.WaitForAsync("controller.certificate");
         await harness.Ui.WaitForModelAsync(m => UiClient.Pending(m, "credentialsLogin") is { } a && !(bool)a["processing"]);
-        await Task.Delay(1000);
+        await Task.Delay(2500);
         Assert.DoesNotContain(harness.Ui.Notifications("setModel"), n => n.ToJsonString().Contains("\"connectionStatus\":\"Connected\""));
         var model = harness.Ui.LastModel;
         Assert.Null(UiClient.Pending(model, "credentialsLogin")!["errorMessage"]);

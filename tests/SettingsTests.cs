@@ -3,8 +3,6 @@ using System.Text.Json.Nodes;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
-using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Factory;
 using Tests.Support;
 using Xunit;
@@ -54,16 +52,11 @@ public class SettingsTests
     {
         using var harness = new ClientHarness(isWeb: true);
         var ui = harness.Ui;
-        var blobDirectory = Path.Combine(harness.Root, "blob");
-        Directory.CreateDirectory(blobDirectory);
-        var blobSettings = new FileSettingsManager(Path.Combine(blobDirectory, "settings.json"), true, blobDirectory);
-        var storage = new FileSecureStorage(Path.Combine(blobDirectory, "secure-storage.json"), blobSettings);
-        var profile = new Setup(storage, blobSettings, new SessionCollection()).AddProfile(harness.Hosts.ProfileUrl);
-        blobSettings.AutoSaml = true;
-        blobSettings.Profile = profile.ExtractedId;
+        string profile = null;
+        var blob = harness.StoredSettingsBlob((settings, _) => (settings.AutoSaml, profile) = (true, settings.Profile));
 
-        await ui.CallAsync("ready", new { autoLogin = false, storedSettingsBlob = storage.ToBlob() });
-        await ui.WaitForModelAsync(m => (string)m["selectedProfile"] == profile.ExtractedId && (bool)m["settings"]!["autoSaml"] &&
+        await ui.CallAsync("ready", new { autoLogin = false, storedSettingsBlob = blob });
+        await ui.WaitForModelAsync(m => (string)m["selectedProfile"] == profile && (bool)m["settings"]!["autoSaml"] &&
             UiClient.HasPending(m, "credentialsLogin"));
         Assert.Null((await ui.CallAsync("portalBannerShown"))["error"]);
         await ui.WaitForModelAsync(m => (bool)m["portalBannerShown"]);

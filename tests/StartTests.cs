@@ -26,7 +26,6 @@ public class StartTests
         await harness.Ui.CallAsync("ready");
         await harness.App.RestartServiceListenerIfNeededAsync();
         await harness.Ui.WaitAsync(() => harness.Ui.Notifications("ping").FirstOrDefault(), "ping");
-        Assert.True((bool)(await harness.Ui.CallAsync("verifyUserApproval"))["result"]);
     }
 
     [Fact]

@@ -91,6 +91,7 @@ internal sealed class ControllerHost : IAsyncDisposable
         var result = auth && user == null
             ? Error(401, "The claims token is not valid.", "ClaimsToken")
             : await handler(new Req(ctx, body, user == null ? null : claims, user));
+        await Task.Delay(Config.ControllerDelayMilliseconds);
         await result.ExecuteAsync(ctx);
     }
 

@@ -11,6 +11,8 @@ public class HostsConfig
     public int ControllerPort { get; set; }
     public int GatewayPort { get; set; }
     public int IdentityProviderPort { get; set; }
+    /// <summary>How long the controller holds each answer (a slow controller); 0 = none.</summary>
+    public int ControllerDelayMilliseconds { get; set; }
     /// <summary>The driver service's socket; null = DIR/driver.sock.</summary>
     public string DriverSocket { get; set; }
     /// <summary>The identity provider the written profile URL names.</summary>

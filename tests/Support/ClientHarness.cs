@@ -1,6 +1,8 @@
 using Hosts;
 using Shared.Client.App;
 using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
 using Shared.Debug;
@@ -44,12 +46,23 @@ public sealed class ClientHarness : IDisposable
     public Task AppTask => _appTask;
     public App App => _app;
 
-    /// <summary>ready, then the stand-ins' (or that) profile URL with that identity provider: until its login action is pending.</summary>
-    public async Task<System.Text.Json.Nodes.JsonNode> OpenProfileAsync(string provider = "local", string pending = "credentialsLogin", string profileUrl = null)
+    /// <summary>ready, then the stand-ins' profile URL with that identity provider: until its login action is pending.</summary>
+    public async Task<System.Text.Json.Nodes.JsonNode> OpenProfileAsync(string provider = "local", string pending = "credentialsLogin")
     {
         await Ui.CallAsync("ready");
-        await Ui.CallAsync("setProvidedUrl", new { url = (profileUrl ?? Hosts.ProfileUrl).Replace("provider=local", "provider=" + provider) });
+        await Ui.CallAsync("setProvidedUrl", new { url = Hosts.ProfileUrl.Replace("provider=local", "provider=" + provider) });
         return await Ui.WaitForModelAsync(m => UiClient.HasPending(m, pending));
+    }
+
+    /// <summary>A stored-settings blob (as a web client keeps it) with the stand-ins' profile selected; edit adds to it.</summary>
+    public string StoredSettingsBlob(Action<FileSettingsManager, FileSecureStorage> edit)
+    {
+        var directory = Directory.CreateDirectory(Path.Combine(Root, "blob")).FullName;
+        var settings = new FileSettingsManager(Path.Combine(directory, "settings.json"), true, directory);
+        var storage = new FileSecureStorage(Path.Combine(directory, "secure-storage.json"), settings);
+        settings.Profile = new Setup(storage, settings, new SessionCollection()).AddProfile(Hosts.ProfileUrl).ExtractedId;
+        edit(settings, storage);
+        return storage.ToBlob();
     }
 
     /// <summary>The profile, then user name and password: until the sites are connected.</summary>
