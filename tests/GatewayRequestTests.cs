@@ -64,16 +64,22 @@ public class GatewayRequestTests
     }
 
     [Fact]
-    public async Task TwoGatewaysAskingAtOnceAreBothAnswered()
+    public async Task TwoGatewaysAskingWhileTheUiAnswersAreAllAnswered()
     {
         using var harness = new ClientHarness();
         await harness.SignInAtGatewayAsync();
-        for (var round = 0; round < 20; round++)
+        string[] answered = [];
+        for (var round = 0; round < 40; round++)
         {
-            var answers = await Task.WhenAll(new[] { "Site A", "Site B" }.Select(site => harness.Hosts.SendToClientAsync("display-message",
-                new JsonObject { ["message"] = "Notice from " + site, ["actionIdentifier"] = $"{site}-{round}" }, "alice", site: site)));
+            var notices = new[] { "Site A", "Site B" }.SelectMany(site => Enumerable.Range(0, 5).Select(n => (site, id: $"{site}-{round}-{n}"))).ToArray();
+            var answers = await Task.WhenAll(notices.Select(notice => harness.Hosts.SendToClientAsync("display-message",
+                    new JsonObject { ["message"] = "Notice from " + notice.site, ["actionIdentifier"] = notice.id }, "alice", site: notice.site))
+                .Concat(answered.Select(id => harness.Ui.CallAsync("respondMessage", new { id }))));
             Assert.All(answers, answer => Assert.Null(answer["error"]));
+            answered = notices.Select(notice => notice.id).ToArray();
         }
+        await harness.Ui.WaitAsync(() => harness.Ui.LastModel is { } m && answered.All(id => Has(m, id)) && m["pendingActions"]!.AsArray().Count(a => (string)a!["type"] == "displayMessage") == answered.Length
+            ? m : null, "model of the last notices");
     }
 
     [Fact]

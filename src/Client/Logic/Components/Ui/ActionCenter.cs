@@ -17,6 +17,11 @@ namespace Shared.Client.Logic.Components.Ui
     public class ActionCenter : IActionCenter, IActionCenterSession, IActionCenterConsumer, IAppLauncher
     {
         private readonly List<IAction> _actions;
+        /// <summary>
+        /// Guards every read and change of _actions: the UI, each gateway, the action tasks and the
+        /// session loop use the list at once. Events run outside it.
+        /// </summary>
+        private readonly object _actionsLock = new();
         private readonly IShortcutHandler _shortcutHandler;
         private AppShortcutStore _appShortcutStore;
         
@@ -56,14 +61,17 @@ namespace Shared.Client.Logic.Components.Ui
         {
             // OTP actions stop their task before the list is cleared. Other actions are dropped
             // without Finish being called.
-            foreach (var action in _actions.ToList())
+            lock (_actionsLock)
             {
-                if (action is OtpAction otpAction)
+                foreach (var action in _actions.ToList())
                 {
-                    otpAction.StopTask();
+                    if (action is OtpAction otpAction)
+                    {
+                        otpAction.StopTask();
+                    }
                 }
+                _actions.Clear();
             }
-            _actions.Clear();
             _appShortcutStore.Clear();
             NotifyOnPendingConsumerActionsUpdated();
         }
@@ -137,23 +145,26 @@ namespace Shared.Client.Logic.Components.Ui
         {
             // Only IUserAction entries are searched. The first with a matching id wins, and null
             // means none matched.
-            return _actions.Where(action => action is IUserAction).Cast<IUserAction>()
-                .FirstOrDefault(ua => ua.Id == id);
+            lock (_actionsLock)
+                return _actions.Where(action => action is IUserAction).Cast<IUserAction>()
+                    .FirstOrDefault(ua => ua.Id == id);
         }
         
         public List<IAction> GetPendingConsumerActions()
         {
             Log.Trace("Retrieve pending consumer actions");
             // Callers get a copy, so changing it never alters the pending list.
-            return _actions.ToList();
+            lock (_actionsLock)
+                return _actions.ToList();
         }
         
         public void RequestNewInput(IAction action)
         {
             // An action that already exists still waits for input again and triggers a
             // notification.
-            if (!ActionAlreadyExist(action))
-                AddAction(action);
+            lock (_actionsLock)
+                if (!ActionAlreadyExist(action))
+                    AddAction(action);
             
             Log.Debug($"Request new input for '{action.PrintClassName()}'");
             action.WaitForUserInput();
@@ -167,34 +178,37 @@ namespace Shared.Client.Logic.Components.Ui
                 var silently = silent ? "silently" : "";
                 Log.Debug($"RemoveRequest '{action.PrintClassName()}' {silently}");
             }
-            if (!ActionAlreadyExist(action))
+            lock (_actionsLock)
             {
-                Log.Debug("Action could not be found");
-                return;
-            }
-
-            try
-            {
-                // Try to remove them all
-                List<IAction> actionsToRemove = new List<IAction>();
-                // Removes every action that shares any group id with this one, then the action
-                // itself. An action with no group ids removes only itself.
-                foreach (var groupId in action.GroupIds)
+                if (!ActionAlreadyExist(action))
                 {
-                    actionsToRemove.AddRange(_actions.Where(a => a.GroupIds.Contains(groupId)).Distinct());
-                }
-                
-                foreach (var actionToRemove in actionsToRemove)
-                {
-                    _actions.Remove(actionToRemove);
+                    Log.Debug("Action could not be found");
+                    return;
                 }
 
-                _actions.Remove(action);
-            }
-            catch (ArgumentOutOfRangeException)
-            {
-                Log.Warn("Action already removed.");
-                return;
+                try
+                {
+                    // Try to remove them all
+                    List<IAction> actionsToRemove = new List<IAction>();
+                    // Removes every action that shares any group id with this one, then the action
+                    // itself. An action with no group ids removes only itself.
+                    foreach (var groupId in action.GroupIds)
+                    {
+                        actionsToRemove.AddRange(_actions.Where(a => a.GroupIds.Contains(groupId)).Distinct());
+                    }
+                    
+                    foreach (var actionToRemove in actionsToRemove)
+                    {
+                        _actions.Remove(actionToRemove);
+                    }
+
+                    _actions.Remove(action);
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    Log.Warn("Action already removed.");
+                    return;
+                }
             }
             // Finish runs once, after removal. Silent removal skips only the listener
             // notification.
@@ -257,7 +271,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         public void CancelAutoLogin()
         {
-            foreach (IAction currentAction in _actions.ToList())
+            foreach (IAction currentAction in GetPendingConsumerActions())
             {
                 if (currentAction is AuthenticationLoginAction authenticationLoginAction)
                 {

@@ -46,11 +46,6 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     private readonly IRemedyActionHandler _remedyActionHandler;
     private readonly ProviderHandlerFactory _providerHandlerFactory;
     private readonly ISettingsManager _settingsManager;
-    /// <summary>
-    /// Gateway requests come on each gateway's JSON-RPC thread; under this lock they reach the ActionCenter one at
-    /// a time.
-    /// </summary>
-    private readonly object _actionCenterLock = new();
     private ProviderHandler _providerHandler;
 
     public UserActionLifeCycleLogic(IActionCenter actionCenter, IControllerApi controllerApi,
@@ -579,34 +574,28 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     /// </summary>
     private void Show(UiUserAction action, Func<Task> answer)
     {
-        lock (_actionCenterLock)
+        if (IsPending(action))
         {
-            if (IsPending(action))
-            {
-                _actionCenter.RequestNewInput(action.GroupIds.Count > 0 ? action : _actionCenter.GetUserActionFromId(action.Id));
-                return;
-            }
-
-            action.OnUserInput += () => Run(action, answer);
-            action.OnCancel += () =>
-            {
-                (action as OtpAction)?.StopTask();
-                action.Deactivate();
-                action.RemoveErrorMessage();
-                _actionCenter.RequestNewInput(action);
-            };
-            _actionCenter.RequestNewInput(action);
+            _actionCenter.RequestNewInput(action.GroupIds.Count > 0 ? action : _actionCenter.GetUserActionFromId(action.Id));
+            return;
         }
+
+        action.OnUserInput += () => Run(action, answer);
+        action.OnCancel += () =>
+        {
+            (action as OtpAction)?.StopTask();
+            action.Deactivate();
+            action.RemoveErrorMessage();
+            _actionCenter.RequestNewInput(action);
+        };
+        _actionCenter.RequestNewInput(action);
     }
 
     private bool IsPending(UiUserAction action)
     {
-        lock (_actionCenterLock)
-        {
-            var existing = _actionCenter.GetUserActionFromId(action.Id);
-            return existing != null && existing != action &&
-                   (action.GroupIds.Count > 0 || existing.GetType() == action.GetType());
-        }
+        var existing = _actionCenter.GetUserActionFromId(action.Id);
+        return existing != null && existing != action &&
+               (action.GroupIds.Count > 0 || existing.GetType() == action.GetType());
     }
 
     /// <summary>
@@ -614,16 +603,13 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     /// </summary>
     private void Notify(string id, string message)
     {
-        lock (_actionCenterLock)
+        if (_actionCenter.GetUserActionFromId(id) is { } previous)
         {
-            if (_actionCenter.GetUserActionFromId(id) is { } previous)
-            {
-                _actionCenter.RemoveRequest(previous);
-            }
-
-            var action = new DisplayMessageAction(id, message, null);
-            Show(action, DoneOnSubmit(action));
+            _actionCenter.RemoveRequest(previous);
         }
+
+        var action = new DisplayMessageAction(id, message, null);
+        Show(action, DoneOnSubmit(action));
     }
 
     private void Run(UiUserAction action, Func<Task> answer)

@@ -67,21 +67,12 @@ public class EmpowerOutgoingContractLogic : IDisposable
         _statusProvider.OnSendSamlLink -= SendSamlLink;
     }
 
+    /// <summary>
+    /// The model is built under the send lock, so models go out in the order they were built.
+    /// </summary>
     private void SendCurrentState()
     {
-        SetModelContract model;
-        try
-        {
-            model = CreateModel();
-        }
-        catch (Exception e) when (e is InvalidOperationException or ArgumentException)
-        {
-            // A collection changed while it was read; the change raises another state push.
-            Log.Debug($"[{_logLineage}] Model not sent: {e.Message}");
-            return;
-        }
-
-        Send(() => _contractSender.SendSetModel(model));
+        Send(() => _contractSender.SendSetModel(CreateModel()));
     }
 
     private void SendStoredSettings(string secureStorageBlob)
