@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Sign in with a user certificate (thumbprint, PIN, PIN cancel, refresh of the list).</summary>
+/// <summary>Sign in with a user certificate (thumbprint, PIN, PIN cancel, refresh of the list, cached PIN).</summary>
 public class CertificateSignInTests
 {
     [Fact]
@@ -29,6 +29,7 @@ public class CertificateSignInTests
     {
         using var harness = new ClientHarness();
         await harness.OpenProfileAsync("certificate", "certificateLogin");
+        await harness.Ui.CallAsync("setPinCaching", new { pinCaching = true });
         File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(harness.DataDirectory, "certificates")).FullName, "erin.p12"),
             harness.Hosts.Pki.IssueUserPkcs12("erin", "1234"));
         await Step(harness, "loginCertificateRefresh", null, a => a["certificates"]!.AsArray().Count == 1);
@@ -39,6 +40,9 @@ public class CertificateSignInTests
         await harness.Ui.CallAsync("loginCertificatePin", new { pin = "1234" });
         await harness.WaitForConnectedAsync();
         Assert.Equal("erin", (await harness.Hosts.WaitForAsync("controller.authentication")).User);
+        await Step(harness, "logout", null, _ => true);
+        await Step(harness, "loginCertificate", new { thumbprint = "erin" }, a => !(bool)a["showPinUi"]);
+        await harness.WaitForConnectedAsync();
     }
 
     private static async Task Step(ClientHarness harness, string method, object parameters, Func<JsonNode, bool> until)

@@ -88,7 +88,8 @@ public class ControllerActionTests
         Assert.Contains("'Desk' cannot be opened", (string)notice["message"]);
         await Answer(h, "respondUnsupportedShortcut", (string)notice["id"], m => Unsupported(m) == null);
 
-        Assert.False((bool)(await h.Ui.CallAsync("respondReconnectFallbackProfile", new { id = "why-1" }))["result"]);
+        foreach (var method in new[] { "respondReconnectFallbackProfile", "respondCancelReconnectFallbackProfile", "respondUnsupportedShortcut" })
+            Assert.False((bool)(await h.Ui.CallAsync(method, new { id = "why-1" }))["result"]);
         Assert.Equal(ActionState.WaitingForUserInput, ((UserAction)h.Factory.StatusProvider.GetUserActionFromId("why-1")).State);
     }
 

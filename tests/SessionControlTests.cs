@@ -50,7 +50,8 @@ public class SessionControlTests
     {
         using var harness = SlowController();
         await harness.OpenProfileAsync();
-        await harness.Ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password" });
+        Assert.True((bool)(await harness.Ui.CallAsync("cancelLogin"))["result"]);
+        Assert.True((bool)(await harness.Ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password" }))["result"]);
         await harness.Hosts.WaitForAsync("controller.authentication");
         harness.Ui.Forget();
         await harness.Ui.CallAsync("cancelLogin");

@@ -19,7 +19,8 @@ public static class Program
     public static async Task<int> Main(string[] args)
     {
         var mode = args.FirstOrDefault();
-        if (mode is not ("ui" or "service"))
+        var driver = Option(args, "--driver") ?? LogicFactory.ProxyDriver;
+        if (mode is not ("ui" or "service") || driver is not (LogicFactory.ProxyDriver or LogicFactory.ServiceDriver))
         {
             Console.Error.WriteLine("usage: ui|service [--data DIR] [--web] [--driver proxy|service]");
             return 2;
@@ -30,7 +31,7 @@ public static class Program
         Log.Initialize(Path.Combine(dataDirectory, "logs", "application"));
         App.RegisterAppExceptionHandler();
         var clientType = mode == "service" ? ClientType.Service : isWeb ? ClientType.Web : ClientType.Desktop;
-        var logicFactory = new LogicFactory(dataDirectory, clientType, Option(args, "--driver") ?? LogicFactory.ProxyDriver);
+        var logicFactory = new LogicFactory(dataDirectory, clientType, driver);
         var statusProvider = logicFactory.StatusProvider;
         using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
         using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);

@@ -11,7 +11,8 @@ namespace Shared.Communication.Rpc
     /// <summary>
     /// Newline-delimited JSON-RPC 2.0 to the VPN driver service, with rpcService answering the service's calls.
     /// Calls block. A lost link surfaces as IOException (inside an AggregateException from Request); a remote
-    /// error as RemoteInvocationException (inside an AggregateException from Request, plain from Request&lt;T&gt;).
+    /// error as RemoteInvocationException (inside an AggregateException from Request, plain from Request&lt;T&gt;);
+    /// a reply of the wrong shape as FormatException from Request&lt;T&gt;.
     /// </summary>
     public class VpnRpc
     {
@@ -95,6 +96,10 @@ namespace Shared.Communication.Rpc
             catch (OperationCanceledException e) when (e is not TaskCanceledException)
             {
                 throw new TaskCanceledException(e.Message, e);
+            }
+            catch (System.Text.Json.JsonException e)
+            {
+                throw new FormatException(e.Message, e);
             }
         }
 

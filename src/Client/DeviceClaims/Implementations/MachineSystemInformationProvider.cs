@@ -15,8 +15,8 @@ namespace Shared.Client.DeviceClaims.Implementations
 {
     /// <summary>
     /// Device facts of the machine the client runs on, read through .NET. The device id is made once
-    /// and kept in the given file, so it stays the same across restarts. Custom claims and the
-    /// firewall, which .NET cannot tell, are answered as NullSystemInformationProvider answers them.
+    /// and kept in the given file, so it stays the same across restarts. This machine has no custom
+    /// claims; the firewall, which .NET cannot tell, is answered as NullSystemInformationProvider answers it.
     /// </summary>
     public class MachineSystemInformationProvider : ISystemInformationProvider
     {
@@ -63,7 +63,7 @@ namespace Shared.Client.DeviceClaims.Implementations
 
         public ComparableDictionary GetCustomClaims()
         {
-            return _nullProvider.GetCustomClaims();
+            return new ComparableDictionary(new Dictionary<string, object>());
         }
 
         public ComparableList GetMacAddresses()

@@ -17,6 +17,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
     public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, ILoginAction, new()
     {
         private volatile bool _cancelled;
+        private volatile bool _underWay;
 
         protected ConnectLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
             LoginData loginData, AppSettings appSettings)
@@ -57,6 +58,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// </summary>
         protected async Task LoginAsync()
         {
+            _underWay = true;
             try
             {
                 await ControllerLoginApi.LoginAsync(LoginData, AuthenticationMessages);
@@ -65,22 +67,32 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 // The sign-in was cancelled meanwhile: its failure goes with it (FinishIfCancelled).
             }
+            finally
+            {
+                _underWay = false;
+            }
         }
 
         /// <summary>
         /// Cancel (cancelLogin) abandons the sign-in under way, as the external providers do: back to the login
-        /// with no error.
+        /// with no error. With none under way the page stays as it is.
         /// </summary>
         protected override void HandleCancel(T action)
         {
+            if (!_underWay)
+            {
+                RequestNewInput(action);
+                return;
+            }
+
             _cancelled = true;
             Finish(LoginState.Login);
         }
 
         /// <summary>
-        /// True once cancelled, so that a sign-in not yet sent is not sent and what the controller answered to one
-        /// under way is dropped. After cancelLogin the pass ends back at the login too; an automatic sign-in that
-        /// cancelAutoLogin stopped is left to the session.
+        /// True once cancelled, so that what the controller answered to the sign-in under way is dropped. After
+        /// cancelLogin the pass ends back at the login too; an automatic sign-in that cancelAutoLogin stopped is left
+        /// to the session.
         /// </summary>
         protected bool FinishIfCancelled(T action)
         {

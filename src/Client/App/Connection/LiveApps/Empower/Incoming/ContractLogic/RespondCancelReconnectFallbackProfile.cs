@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -10,6 +11,6 @@ public class RespondCancelReconnectFallbackProfile(RespondGenericContract contra
 {
     public override object Execute(StatusProvider statusProvider)
     {
-        return CancelUserAction(statusProvider, Contract.Id);
+        return statusProvider.GetUserActionFromId(Contract.Id) is ReconnectFallbackProfileAction && CancelUserAction(statusProvider, Contract.Id);
     }
 }

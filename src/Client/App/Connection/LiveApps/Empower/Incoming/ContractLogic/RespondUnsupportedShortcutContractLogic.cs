@@ -11,6 +11,6 @@ public class RespondUnsupportedShortcutContractLogic(RespondGenericContract cont
     public override object Execute(StatusProvider statusProvider)
     {
         var action = statusProvider.GetUserActionFromId(Contract.Id);
-        return action != null && WithActionCenter(statusProvider, actionCenter => actionCenter.RemoveRequest(action));
+        return action is { NotSupported: true } && WithActionCenter(statusProvider, actionCenter => actionCenter.RemoveRequest(action));
     }
 }
