@@ -75,7 +75,7 @@ public class GatewayRequestTests
             var answers = await Task.WhenAll(notices.Select(notice => harness.Hosts.SendToClientAsync("display-message",
                     new JsonObject { ["message"] = "Notice from " + notice.site, ["actionIdentifier"] = notice.id }, "alice", site: notice.site))
                 .Concat(answered.Select(id => harness.Ui.CallAsync("respondMessage", new { id }))));
-            Assert.All(answers, answer => Assert.Null(answer["error"]));
+            Assert.All(answers, answer => Assert.True(answer["error"] == null, answer.ToJsonString()));
             answered = notices.Select(notice => notice.id).ToArray();
         }
         await harness.Ui.WaitAsync(() => harness.Ui.LastModel is { } m && answered.All(id => Has(m, id)) && m["pendingActions"]!.AsArray().Count(a => (string)a!["type"] == "displayMessage") == answered.Length

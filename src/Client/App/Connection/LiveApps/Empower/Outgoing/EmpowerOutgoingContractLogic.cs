@@ -68,11 +68,30 @@ public class EmpowerOutgoingContractLogic : IDisposable
     }
 
     /// <summary>
-    /// The model is built under the send lock, so models go out in the order they were built.
+    /// The model is built under the send lock, so models go out in the order they were built. A model read while
+    /// another thread changed one of its collections is built again rather than dropped.
     /// </summary>
     private void SendCurrentState()
     {
-        Send(() => _contractSender.SendSetModel(CreateModel()));
+        Send(() =>
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                SetModelContract model;
+                try
+                {
+                    model = CreateModel();
+                }
+                catch (Exception e) when (e is InvalidOperationException or ArgumentException && attempt < 3)
+                {
+                    Log.Debug($"[{_logLineage}] Model read while it changed: {e.Message}");
+                    continue;
+                }
+
+                _contractSender.SendSetModel(model);
+                return;
+            }
+        });
     }
 
     private void SendStoredSettings(string secureStorageBlob)
