@@ -29,7 +29,8 @@ public class CertificateSignInTests
     {
         using var harness = new ClientHarness();
         await harness.OpenProfileAsync("certificate", "certificateLogin");
-        await harness.Ui.CallAsync("setPinCaching", new { pinCaching = true });
+        Assert.True((bool)(await harness.Ui.CallAsync("setKeepCredentials", new { enabled = true }))["result"]);
+        Assert.True((bool)(await harness.Ui.CallAsync("setPinCaching", new { pinCaching = true }))["result"]);
         File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(harness.DataDirectory, "certificates")).FullName, "erin.p12"),
             harness.Hosts.Pki.IssueUserPkcs12("erin", "1234"));
         await Step(harness, "loginCertificateRefresh", null, a => a["certificates"]!.AsArray().Count == 1);
@@ -43,6 +44,9 @@ public class CertificateSignInTests
         await Step(harness, "logout", null, _ => true);
         await Step(harness, "loginCertificate", new { thumbprint = "erin" }, a => !(bool)a["showPinUi"]);
         await harness.WaitForConnectedAsync();
+        Assert.True((bool)(await harness.Ui.CallAsync("setPinCaching", new { pinCaching = false }))["result"]);
+        await Step(harness, "logout", null, _ => true);
+        await Step(harness, "loginCertificate", new { thumbprint = "erin" }, a => (bool)a["showPinUi"]);
     }
 
     private static async Task Step(ClientHarness harness, string method, object parameters, Func<JsonNode, bool> until)

@@ -56,6 +56,12 @@ public class SessionControlTests
         harness.Ui.Forget();
         await harness.Ui.CallAsync("cancelLogin");
         await BackAtTheCredentialsAsync(harness);
+        harness.Ui.Forget();
+        await harness.Ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password" });
+        await harness.Ui.CallAsync("cancelLogin");
+        await BackAtTheCredentialsAsync(harness);
+        await harness.Ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password" });
+        await harness.WaitForConnectedAsync();
     }
 
     [Fact]

@@ -470,7 +470,7 @@ public class StatusProvider : IActionCenterConsumer
         // certificate.
         if (!settings.PinCaching && _sessionCollection.SelectedProfile?.IdentityProvider is CertificateProvider provider)
         {
-            provider.SecureCertificate.RemoveCertificatePin();
+            provider.SecureCertificate?.RemoveCertificatePin();
         }
 
         SendCurrentState();

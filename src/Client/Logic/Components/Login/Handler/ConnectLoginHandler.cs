@@ -17,7 +17,6 @@ namespace Shared.Client.Logic.Components.Login.Handler
     public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, ILoginAction, new()
     {
         private volatile bool _cancelled;
-        private volatile bool _underWay;
 
         protected ConnectLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
             LoginData loginData, AppSettings appSettings)
@@ -58,7 +57,6 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// </summary>
         protected async Task LoginAsync()
         {
-            _underWay = true;
             try
             {
                 await ControllerLoginApi.LoginAsync(LoginData, AuthenticationMessages);
@@ -67,19 +65,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 // The sign-in was cancelled meanwhile: its failure goes with it (FinishIfCancelled).
             }
-            finally
-            {
-                _underWay = false;
-            }
         }
 
         /// <summary>
-        /// Cancel (cancelLogin) abandons the sign-in under way, as the external providers do: back to the login
-        /// with no error. With none under way the page stays as it is.
+        /// Cancel (cancelLogin) abandons the sign-in under way since the input was taken, as the external providers
+        /// do: back to the login with no error. With none under way the page stays as it is.
         /// </summary>
         protected override void HandleCancel(T action)
         {
-            if (!_underWay)
+            if (!InputUnderWay)
             {
                 RequestNewInput(action);
                 return;

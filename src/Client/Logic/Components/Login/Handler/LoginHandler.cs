@@ -21,6 +21,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private TaskCompletionSource<LoginHandlerResult> _taskSource;
 
         protected bool AutoLoginOngoing;
+        // From the input taken until the pass asks for input again or finishes.
+        protected volatile bool InputUnderWay;
 
         protected LoginHandler(IActionCenter actionCenter)
         {
@@ -124,6 +126,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             }
 
             Log.Debug("Process new action data");
+            InputUnderWay = true;
             RequestNewInput(_consumerLoginAction, true);
             RequireProcessing();
         }
@@ -183,6 +186,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// </summary>
         protected void RequestNewInput(T action, bool authenticating = false)
         {
+            InputUnderWay &= authenticating;
             if (AutoLoginOngoing && !authenticating)
             {
                 Log.Debug("No action data requested because autostart is ongoing");
