@@ -59,6 +59,7 @@ public class ProfileTests
     [InlineData("evsatix://profile?provider=local#fragment", false)]
     [InlineData("evsatix://profile/a%2Fb", false)]
     [InlineData("evsatix://profile/a%20b", false)]
+    [InlineData("evsatix://profile/a/%2E%2E%2F", false)]
     [InlineData("evsatix://profile?name=%3Cscript%3E", false)]
     [InlineData("evsatix://profile?name=\u0001", false)]
     [InlineData("evsatix://profile?name=", false, 2048)]

@@ -94,20 +94,31 @@ namespace Shared.Utility
                 }
             }
 
-            var stdout = await stdoutTask;
-            var stderr = await stderrTask;
+            string stdout, stderr;
+            try
+            {
+                stdout = await stdoutTask;
+                stderr = await stderrTask;
+            }
+            catch (OperationCanceledException) when (timedOut)
+            {
+                // A process that could not be killed keeps its output open past the final timeout.
+                stdout = stderr = "";
+            }
+
+            // ExitCode is null after a timeout, because the code of a killed process is not the
+            // command's own, and one that could not be killed has none yet.
+            var exitCode = timedOut ? null as int? : process.ExitCode;
             
             Log.Debug($"Process '''{fileName} {arguments}''' completed.\n" +
                       $"stdout: {stdout}\n" +
                       $"stderr: {stderr}\n" +
-                      $"exit code: {process.ExitCode}\n" +
+                      $"exit code: {exitCode}\n" +
                       $"timed out: {timedOut}");
             
-            // ExitCode is null after a timeout, because the code of a killed process is not the
-            // command's own.
             return new ProcessResult
             {
-                ExitCode = timedOut ? null as int? : process.ExitCode,
+                ExitCode = exitCode,
                 StandardOutput = stdout.Trim(),
                 StandardError = stderr.Trim(),
                 TimedOut = timedOut,

@@ -9,7 +9,7 @@ namespace Shared.Utility
         /// Returns every CN value in order. For example, "CN=a,OU=b,CN=c" gives ["a", "c"].
         /// </summary>
         public static List<string> GetCns(string dn) =>
-            (from pair in ParseDistinguishedName(dn) where pair.Key == "CN" select pair.Value).ToList();
+            (from pair in ParseDistinguishedName(dn) where pair.Key.Trim() == "CN" select pair.Value).ToList();
 
         public static List<KeyValuePair<string, string>> ParseDistinguishedName(string input)
         {

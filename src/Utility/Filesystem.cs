@@ -11,7 +11,7 @@ namespace Shared.Utility
         /// <summary>
         /// True when the path, or its containing directory when checkParent is set, is a reparse
         /// point such as a junction or symlink. An IOException, for example a missing path, counts
-        /// as not a link.
+        /// as not a link; the containing directory is still checked.
         /// </summary>
         public static bool IsLink(string path, bool checkParent = false)
         {
@@ -19,13 +19,14 @@ namespace Shared.Utility
             try
             {
                 isLink = (File.GetAttributes(path) & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;;
-                if (!isLink & checkParent)
-                {
-                    isLink = IsLink(new FileInfo(path).Directory.FullName, false);
-                }
             }
             catch (IOException)
             {
+            }
+
+            if (!isLink & checkParent)
+            {
+                isLink = IsLink(new FileInfo(path).Directory.FullName, false);
             }
 
             return isLink;
@@ -268,12 +269,14 @@ namespace Shared.Utility
 
             foreach (var dir in dirInfo.GetDirectories())
             {
-                // After the first failure, && skips RemoveFolder for the remaining subfolders. The
-                // non-recursive Delete is still attempted, and it fails while contents remain.
-                result = result && RemoveFolder(dir.FullName);
+                result = RemoveFolder(dir.FullName) && result;
                 try
                 {
                     dir.Delete();
+                }
+                catch (DirectoryNotFoundException)
+                {
+                    // Already removed with its contents by RemoveFolder.
                 }
                 catch (Exception e)
                 {

@@ -92,8 +92,8 @@ namespace Shared.Utility
 
             using var process = new Process { StartInfo = processInfo };
             // Each stream signals once at its end, when Data is null, so the count of 2 covers
-            // both streams.
-            using var complete = new CountdownEvent(2);
+            // both streams. Not disposed: a stream may still end after this method has returned.
+            var complete = new CountdownEvent(2);
 
             process.OutputDataReceived += (_, e) =>
             {

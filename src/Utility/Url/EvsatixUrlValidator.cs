@@ -94,6 +94,12 @@ namespace Shared.Utility.Url
 
                 var trimmedSegment = unescaped.Trim('/');
 
+                // A dot segment that the parser left in place, such as "%2E%2E%2F", navigates upwards.
+                if (trimmedSegment is "." or "..")
+                {
+                    return false;
+                }
+
                 // Segments that are empty after trimming, for example from "//", are allowed.
                 if (trimmedSegment.Length != 0 && !SafeToken.IsMatch(trimmedSegment))
                 {
