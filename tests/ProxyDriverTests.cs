@@ -7,6 +7,7 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Tokens;
 using Shared.Proxy;
+using Shared.Utility.Json;
 using Shared.Vpn;
 using Tests.Support;
 using Xunit;
@@ -60,6 +61,38 @@ public class ProxyDriverTests
             Assert.Equal("10.9.9.9,10.0.0.3", proxy.RewriterDnsServers);
             Assert.Equal(string.Join(",", config.DnsSearchDomains.GetRange(1, 4)), proxy.RewriterSearchDomains);
         }
+    }
+
+    /// <summary>A deployment with no sites ends and one that failed is deployed again; a changed deployment closes the
+    /// old tunnel; a renewed certificate with the same deployment is used at the next connect.</summary>
+    [Fact]
+    public async Task DeploymentsAreRetriedReplacedAndRenewed()
+    {
+        var driver = new ProxyVpnDriver(new NullProxyAutoConfig());
+        driver.Connect();
+        var unparsable = new SiteConfig([], "p12", "ca", null, ["dns.server.10.0.0.2"], null, false);
+        for (var i = 0; i < 2; i++)
+        {
+            var sync = Task.Run(() => driver.SynchronizeSiteConfig(unparsable));
+            await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => sync.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+        Assert.True(driver.OutOfSync);
+
+        using var hosts = StandInHosts.Start(Directory.CreateTempSubdirectory().FullName);
+        string P12(string user) => Convert.ToBase64String(hosts.Pki.IssueUserPkcs12(user, null));
+        string Deployment(string dns) => Serializer.ToJson(new VpnDeployment
+        {
+            DnsServers = [dns],
+            Sites = [new VpnSite { Name = "Site A", Ip4 = "100.64.0.9", Gateways = [new VpnGateway { Id = "gw-a", Hostname = "127.0.0.1", Port = hosts.GatewayPort, Protocol = "tls", Weight = 1 }] }]
+        });
+        var device = new ProxyVpnDevice();
+        device.Deploy(Deployment("10.0.0.1"), P12("alice"), hosts.CaPem);
+        await hosts.WaitForAsync("gateway.connected");
+        device.Deploy(Deployment("10.0.0.2"), P12("alice"), hosts.CaPem);
+        await hosts.WaitForAsync("gateway.disconnected", timeout: TimeSpan.FromSeconds(5));
+        device.Deploy(Deployment("10.0.0.2"), P12("bob"), hosts.CaPem);
+        device.Restart();
+        await hosts.WaitForAsync("gateway.connected", r => (string)r.Data["certificate"] == "CN=bob", TimeSpan.FromSeconds(10));
     }
 
     [Theory]

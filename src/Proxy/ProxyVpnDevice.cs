@@ -36,6 +36,7 @@ public class ProxyVpnDevice : IVpnDevice
   private readonly Sites _sites = new Sites();
   private readonly Dictionary<string, VpnProxySite> _vpnProxySites = new Dictionary<string, VpnProxySite>();
   private bool _redeploying = false;
+  private int _sitesAborted;
   private readonly object _redeployLock = new object();
 
   private readonly IntPtr _proxyPtr;
@@ -310,9 +311,12 @@ public class ProxyVpnDevice : IVpnDevice
     var settings = Serializer.ToObject<VpnDeployment>(deploymentJson);
     
 
-    //check if vpn deployment is the same.
+    //check if vpn deployment is the same. Renewed certificates are still kept for the next
+    //connect.
     if (settings!.Equals(_vpnDeployment))
     {
+      _p12 = p12;
+      _ca = ca;
       return;
     }
 
@@ -328,6 +332,13 @@ public class ProxyVpnDevice : IVpnDevice
       _jsonDeployment = deploymentJson;
       _vpnDeployment = settings;
       Redeploy();
+    }
+    catch
+    {
+      // A deployment that failed is not kept, so deploying it again is not skipped as done.
+      _jsonDeployment = null;
+      _vpnDeployment = null;
+      throw;
     }
     finally
     {
@@ -347,10 +358,13 @@ public class ProxyVpnDevice : IVpnDevice
 
     var res = false;
     // Locks the same Sites list Logout locks, so a send does not overlap site teardown. The
-    // indexer throws if the site is not registered.
+    // entry is read under the lock the connect threads write under; the indexer throws if the
+    // site is not registered.
     lock (_vpnDeployment!.Sites)
     {
-      var proxyVpnSite = _vpnProxySites[contract.SiteId];
+      VpnProxySite proxyVpnSite;
+      lock (_vpnProxySites)
+        proxyVpnSite = _vpnProxySites[contract.SiteId];
 
       Log.Debug(
         $"SendToServer / {proxyVpnSite.Name} : {json}");
@@ -511,12 +525,19 @@ public class ProxyVpnDevice : IVpnDevice
     String? allocateIp4 = null, allocateIp6 = null;
 
     _keepConnecting = true;
+    lock (_vpnProxySites)
+      _sitesAborted = 0;
     
     // Native gateways and routes are reset only if some site was registered, so every site gets a
-    // new gateway id below.
+    // new gateway id below. The old sites' tunnels are closed with them.
     if (_vpnProxySites.Count > 0)
     {
       SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+      foreach (var oldSite in _vpnProxySites.Values)
+      {
+        oldSite.Logout();
+        oldSite.CloseTunnel(false);
+      }
       _vpnProxySites.Clear();
     }
     
@@ -551,12 +572,12 @@ public class ProxyVpnDevice : IVpnDevice
     _proxyPacUpdateDisabled = true;
     var hasSiteConnected = true;
     // Loops while no site is registered. It ends once a ConnectSite thread has added at least one
-    // site to _vpnProxySites.
+    // site to _vpnProxySites, or when every site has given up on an unrecoverable error.
     do
     {
       lock (_vpnProxySites)
       {
-        hasSiteConnected = _vpnProxySites.Count == 0;
+        hasSiteConnected = _vpnProxySites.Count == 0 && _sitesAborted < _vpnDeployment.Sites.Count;
       }
       Thread.Sleep(500); // wait for one sites to connect
     } while (hasSiteConnected);
@@ -826,6 +847,8 @@ public class ProxyVpnDevice : IVpnDevice
         case VpnErrorCode.CrlCertRevoked:
           Log.Warn("Unrecoverable SSL Error while connecting with site. Aborting site connection");
           // Can't proceed with deploy
+          lock (_vpnProxySites)
+            _sitesAborted++;
           return;
         default:
           Thread.Sleep(2000); // Wait before try again

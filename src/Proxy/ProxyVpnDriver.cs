@@ -111,7 +111,6 @@ namespace Shared.Proxy
                 return;
             }
 
-            _siteConfig = siteConfig;
             Log.Debug($"Site Config received to deploy '{siteConfig}'");
 
             var vpnDeployment = Shared.Vpn.SiteConfigToDeploy.ConvertToVpnDeployment(siteConfig);
@@ -120,10 +119,12 @@ namespace Shared.Proxy
 
             _proxyVpnDevice.Deploy(
                 json,
-                _siteConfig.ClientCertificateP12,
-                _siteConfig.CaCert
+                siteConfig.ClientCertificateP12,
+                siteConfig.CaCert
             );
-            // Cleared only after Deploy returns without throwing.
+            // Kept and cleared only after Deploy returns without throwing, so a failed config is
+            // deployed again on the next sync.
+            _siteConfig = siteConfig;
             OutOfSync = false;
         }
 

@@ -114,14 +114,14 @@ namespace Shared.Proxy
         public static void sdp_proxy_stop(IntPtr proxy) => Proxy(proxy)?.Stopped.Set();
 
         /// <summary>
-        /// Drops every gateway (closing its tunnel), route and DNS setting.
+        /// Drops every gateway, route and DNS setting. As with sdp_proxy_del_gateway, the tunnels stay
+        /// open for their owner to close.
         /// </summary>
         public static void sdp_proxy_reset(IntPtr proxy) => Update(proxy, state =>
         {
             foreach (var gateway in state.Gateways.Values)
             {
                 gateway.Removed = true;
-                SslWrapper.shim_disconnect(gateway.Tunnel);
             }
 
             state.Gateways.Clear();
