@@ -80,9 +80,10 @@ public class SessionCollectionLogic : IDisposable
     /// </summary>
     public DateTimeOffset GetFirstUnavailableAtAtInGroup()
     {
-        var currentProfile = CurrentSessionLogic!.Profile;
-        // MinValue is returned when the collection holds no sessions for the current profile.
-        if (!_sessionCollection.TryGetSessionLogics(currentProfile, out var sessionLogics))
+        var currentProfile = CurrentSessionLogic?.Profile;
+        // MinValue is returned without a current session, or when the collection holds no
+        // sessions for the current profile.
+        if (currentProfile == null || !_sessionCollection.TryGetSessionLogics(currentProfile, out var sessionLogics))
         {
             return DateTimeOffset.MinValue;
         }

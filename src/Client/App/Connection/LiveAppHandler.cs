@@ -39,11 +39,15 @@ public class LiveAppHandler
 
     /// <summary>
     /// _disposing is set first, so disconnects raised while connections are killed skip teardown
-    /// and schedule no shutdown.
+    /// and schedule no shutdown. A shutdown already scheduled is cancelled.
     /// </summary>
     public void Dispose(bool killConnections)
     {
         _disposing = true;
+        lock (_lock)
+        {
+            _delayTimer?.Dispose();
+        }
 
         if (killConnections)
         {
@@ -99,12 +103,12 @@ public class LiveAppHandler
 
     private void StartConnectionWorker(EmpowerLiveApp liveApp)
     {
-        liveApp.Start();
         liveApp.OnDisconnect += () =>
         {
             Log.Info("UI connection has disconnected.");
             TearDownLiveApp(liveApp);
         };
+        liveApp.Start();
     }
 
     private void TearDownLiveApp(EmpowerLiveApp liveApp)

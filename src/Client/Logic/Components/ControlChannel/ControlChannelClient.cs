@@ -145,39 +145,39 @@ namespace Shared.Client.Logic.Components.ControlChannel
             data.Version = _apiVersion;
             var handler = new ControlChannelRequestHandler(_debugName);
 
-            using (var timeout = CommunicationHelper.GetTimeoutTokenSource())
-            {
-                // CancellationToken.None makes the continuation always run, so the handler is
-                // always completed. TaskScheduler.Default keeps it off the caller's
-                // synchronization context.
-                _rpc
-                    .InvokeWithParameterObjectAsync<T>(method, data, timeout.Token)
-                    .ContinueWith(
-                        task =>
+            // Disposed only when the call has completed, so the timeout can still cancel it.
+            var timeout = CommunicationHelper.GetTimeoutTokenSource();
+            // CancellationToken.None makes the continuation always run, so the handler is
+            // always completed. TaskScheduler.Default keeps it off the caller's
+            // synchronization context.
+            _rpc
+                .InvokeWithParameterObjectAsync<T>(method, data, timeout.Token)
+                .ContinueWith(
+                    task =>
+                    {
+                        timeout.Dispose();
+                        Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Request '{method}' completed."));
+                        if (task.IsFaulted)
                         {
-                            Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Request '{method}' completed."));
-                            if (task.IsFaulted)
-                            {
-                                // Faults arrive wrapped in an AggregateException. Unwrapping lets
-                                // the type switch below see RpcException or
-                                // RemoteInvocationException.
-                                var e = task.Exception.InnerException ?? task.Exception;
-                                handler.CreateRequest()(new Types.AsyncRequestResult<bool>(false, ConvertFromErrorCode(e)), method);
-                            }
-                            else if (task.IsCanceled)
-                            {
-                                // Cancellation is reported the same way as a lost connection.
-                                handler.CreateRequest()(new Types.AsyncRequestResult<bool>(false, new IOException()), method);
-                            }
-                            else
-                            {
-                                handler.CreateRequest()(new Types.AsyncRequestResult<bool>(true, null), method);
-                            }
-                        },
-                        CancellationToken.None,
-                        TaskContinuationOptions.None,
-                        TaskScheduler.Default);
-            }
+                            // Faults arrive wrapped in an AggregateException. Unwrapping lets
+                            // the type switch below see RpcException or
+                            // RemoteInvocationException.
+                            var e = task.Exception.InnerException ?? task.Exception;
+                            handler.CreateRequest()(new Types.AsyncRequestResult<bool>(false, ConvertFromErrorCode(e)), method);
+                        }
+                        else if (task.IsCanceled)
+                        {
+                            // Cancellation is reported the same way as a lost connection.
+                            handler.CreateRequest()(new Types.AsyncRequestResult<bool>(false, new IOException()), method);
+                        }
+                        else
+                        {
+                            handler.CreateRequest()(new Types.AsyncRequestResult<bool>(true, null), method);
+                        }
+                    },
+                    CancellationToken.None,
+                    TaskContinuationOptions.None,
+                    TaskScheduler.Default);
 
             return handler;
         }

@@ -472,12 +472,15 @@ namespace Shared.Client.Logic.Components.Controller
 
                 var key = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificateProvider.CaCertificate, identityProvider, _systemInformationProvider.DeviceInfo);
                 // When the user cancels after the server already accepted the OTP, the on-boarding
-                // cookie is still kept so the device counts as on-boarded. The method then returns
-                // null and sets no tokens.
-                if (isCanceled() && key != null)
+                // cookie, where the provider has a key for it, is still kept so the device counts as
+                // on-boarded. The method then returns null and sets no tokens.
+                if (isCanceled())
                 {
-                    Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the authentication response but storing the on-boarding cookie.");
-                    _secureStorage.StoreOnBoardingCookie(key, authenticationData.OnBoardingCookie);
+                    Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the authentication response.");
+                    if (key != null)
+                    {
+                        _secureStorage.StoreOnBoardingCookie(key, authenticationData.OnBoardingCookie);
+                    }
                     return null;
                 }
 

@@ -250,9 +250,12 @@ namespace Shared.Client.Logic.Components.Gateway
                 // interval.
                 _reconnectRetryTimer.RestartTimer(currentTime);
                 var result = ProcessInternal(currentTime);
-                // Any cycle that does not throw restores the single claims-token refresh allowed
-                // below.
-                _invalidClaimsTokenDetected = false;
+                // Any cycle that does not throw, other than one that only waits for the refreshed
+                // claims token, restores the single claims-token refresh allowed below.
+                if (!_waitingClaimsTokenUpdate)
+                {
+                    _invalidClaimsTokenDetected = false;
+                }
                 switch (result)
                 {
                     // The timer is not reset, so the next attempt waits for the retry timeout.
@@ -263,10 +266,7 @@ namespace Shared.Client.Logic.Components.Gateway
                         _reconnectRetryTimer.Reset();
                         if (result == Success)
                         {
-                            if (_controlChannelClient?.Connection == Connected)
-                            {
-                                IsConnected = true;
-                            }
+                            IsConnected = _controlChannelClient?.Connection == Connected;
                         }
                         return;
                 }

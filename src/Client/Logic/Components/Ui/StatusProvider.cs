@@ -155,7 +155,7 @@ public class StatusProvider : IActionCenterConsumer
 
     public bool ShouldAutoLogin { get; set; }
 
-    public bool IsProfileGroup => CurrentSessionLogic.Profile.Grouping != null;
+    public bool IsProfileGroup => CurrentSessionLogic?.Profile.Grouping != null;
 
     public SessionDetailsHandler SessionDetailsHandler
     {
@@ -244,7 +244,7 @@ public class StatusProvider : IActionCenterConsumer
 
         if (SessionDetailsHandler != null)
         {
-            SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+            SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
         }
 
         // With no session the provider stays detached, and the getters return their defaults.
@@ -254,7 +254,7 @@ public class StatusProvider : IActionCenterConsumer
             return;
         }
 
-        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
         // Raised at once so the UI picks up the new session's web status without waiting for that
         // session's next update.
         OnWebStatusUpdated?.Invoke();
@@ -527,6 +527,11 @@ public class StatusProvider : IActionCenterConsumer
 
                 SendCurrentState();
             }
+    }
+
+    private void NotifyOnWebStatusUpdated()
+    {
+        OnWebStatusUpdated?.Invoke();
     }
 
     private void NotifyOnPendingConsumerActionsUpdated()

@@ -152,6 +152,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
        
         public void Dispose()
         {
+            _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+            _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+            _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
             try
             {
                 // Cancel comes first so blocked readers get the "lost" IOException rather than

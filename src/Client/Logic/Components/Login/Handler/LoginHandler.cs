@@ -59,9 +59,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
             DefaultActionData(_consumerLoginAction);
             _consumerLoginAction.SetAutoLoginOngoingIfApplicable(true);
             RequestNewInput(_consumerLoginAction, true);
-            await HandleInputAsync(_consumerLoginAction);
-            AutoLoginOngoing = false;
-            _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
+            try
+            {
+                await HandleInputAsync(_consumerLoginAction);
+            }
+            finally
+            {
+                AutoLoginOngoing = false;
+                _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
+            }
 
             if (!_taskSource.Task.IsCompleted)
             {
