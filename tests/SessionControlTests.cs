@@ -64,6 +64,24 @@ public class SessionControlTests
         await harness.WaitForConnectedAsync();
     }
 
+    /// <summary>The on-boarding code cancelled right after it was sent: back at the credentials, never connected.</summary>
+    [Fact]
+    public async Task CancelLoginAbandonsTheOnBoardingCodeJustSent()
+    {
+        using var harness = SlowController();
+        await harness.OpenProfileAsync();
+        await harness.Ui.CallAsync("loginCredentials", new { username = "bob", password = "bob-password" });
+        var action = UiClient.Pending(await harness.Ui.WaitForModelAsync(m => UiClient.HasPending(m, "onBoardingOtp")), "onBoardingOtp");
+        await harness.Ui.CallAsync("loginMfaCode", new { pin = StandInHosts.Totp((string)action["secret"]) });
+        harness.Ui.Forget();
+        await harness.Ui.CallAsync("cancelLogin");
+        await harness.Hosts.WaitForAsync("controller.on-boarding");
+        await harness.Ui.WaitForModelAsync(m => UiClient.HasPending(m, "credentialsLogin"));
+        await Task.Delay(2500);
+        Assert.DoesNotContain(harness.Ui.Notifications("setModel"), n => n.ToJsonString().Contains("\"connectionStatus\":\"Connected\""));
+        Assert.True(UiClient.HasPending(harness.Ui.LastModel, "credentialsLogin"), harness.Ui.LastModel.ToJsonString());
+    }
+
     [Fact]
     public async Task CancelAutoLoginStopsTheAutomaticSignInUnderWay()
     {

@@ -295,6 +295,11 @@ namespace Shared.Client.Logic.Components.Controller
           loginData.OnBoardingOtpSeed,
           otp,
           isCanceled).ConfigureAwait(false);
+        if (postAuthenticationResponse == null)
+        {
+          // The user canceled the OTP: no tokens were set, so there is nothing to fetch with.
+          return;
+        }
 
         AddPasswordWarningUserActionIfNeeded(loginData, postAuthenticationResponse?.PasswordWarning);
 

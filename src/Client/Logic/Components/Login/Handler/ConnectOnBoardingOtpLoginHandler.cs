@@ -71,10 +71,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
             try
             {
                 await ControllerLoginApi.LoginWithOnBoardingOtpAsync(LoginData, otp, () => _cancelled);
-                if (!_cancelled)
-                {
-                    Finish(LoginState.LoggingIn);
-                }
+                // A cancel that came before this pass started finished the earlier task, so this
+                // pass's task is finished here too.
+                Finish(_cancelled ? LoginState.Login : LoginState.LoggingIn);
             }
             catch (OnBoardingLoginException e)
             {
