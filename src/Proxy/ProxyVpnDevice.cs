@@ -533,12 +533,15 @@ public class ProxyVpnDevice : IVpnDevice
     if (_vpnProxySites.Count > 0)
     {
       SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-      foreach (var oldSite in _vpnProxySites.Values)
+      lock (_vpnProxySites)
       {
-        oldSite.Logout();
-        oldSite.CloseTunnel(false);
+        foreach (var oldSite in _vpnProxySites.Values)
+        {
+          oldSite.Logout();
+          oldSite.CloseTunnel(false);
+        }
+        _vpnProxySites.Clear();
       }
-      _vpnProxySites.Clear();
     }
     
     // Connect all new sites
