@@ -14,7 +14,7 @@ namespace Shared.Client.App
         private readonly IServiceListenerFactory _serviceListenerFactory;
         private IServiceListener _serviceListener;
 
-        public App(LogicFactory logicConfig, IServiceListenerFactory serviceListenerFactory) : base(logicConfig)
+        public App(LogicFactory logicFactory, IServiceListenerFactory serviceListenerFactory) : base(logicFactory)
         {
             _serviceListenerFactory = serviceListenerFactory;
         }
