@@ -30,14 +30,14 @@ public class EmpowerContractSender(JsonRpc jsonRpc)
         SendContract("storedSettings", storedSettingsContract);
     }
 
-    public void SendWeblink(WeblinkContract clientActionDataContract)
+    public void SendWeblink(WeblinkContract weblinkContract)
     {
-        SendContract("webLink", clientActionDataContract);
+        SendContract("webLink", weblinkContract);
     }
 
-    public void SendSamlLink(WeblinkContract clientActionDataContract)
+    public void SendSamlLink(WeblinkContract weblinkContract)
     {
-        SendContract("samlLink", clientActionDataContract);
+        SendContract("samlLink", weblinkContract);
     }
 
     /// <summary>
