@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace Shared.Service.Interfaces;
 
 /// <summary>
-/// A client that runs as a system service (lifted from ServiceApp).
+/// A client that runs as a system service.
 /// </summary>
 public interface ISystemService : IDisposable
 {

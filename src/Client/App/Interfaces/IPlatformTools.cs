@@ -1,7 +1,7 @@
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
-/// What the host platform offers the client (lifted from NullPlatformTools and AlwaysOnHeadlessPlatformTools).
+/// What the host platform offers the client.
 /// </summary>
 public interface IPlatformTools
 {
