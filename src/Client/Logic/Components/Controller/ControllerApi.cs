@@ -389,9 +389,9 @@ namespace Shared.Client.Logic.Components.Controller
                     return true;
                 }
             }
-            catch (IOException response)
+            catch (IOException exception)
             {
-                Log.Error($"Connection to controller during OTP seed initialization has failed. Reason: {response.Message}");
+                Log.Error($"Connection to controller during OTP seed initialization has failed. Reason: {exception.Message}");
             }
             catch (HttpException exception)
             {
@@ -418,10 +418,10 @@ namespace Shared.Client.Logic.Components.Controller
 
                 return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
             }
-            catch (IOException response)
+            catch (IOException exception)
             {
-                Log.Error($"Connection to controller during on-boarding OTP seed initialization has failed. Reason: {response.Message}");
-                throw new ErrorMessageException(response.Message);
+                Log.Error($"Connection to controller during on-boarding OTP seed initialization has failed. Reason: {exception.Message}");
+                throw new ErrorMessageException(exception.Message);
             }
             catch (HttpException exception)
             {
@@ -587,10 +587,10 @@ namespace Shared.Client.Logic.Components.Controller
 
                 throw new ErrorMessageException(DisplayMessages.InternalError);
             }
-            catch (IOException response)
+            catch (IOException ex)
             {
-                Log.Error($"Connection to controller during OTP authentication has failed. Reason: {response.Message}");
-                throw new ErrorMessageException(response.Message);
+                Log.Error($"Connection to controller during OTP authentication has failed. Reason: {ex.Message}");
+                throw new ErrorMessageException(ex.Message);
             }
             catch (HttpException ex)
             {
@@ -676,10 +676,10 @@ namespace Shared.Client.Logic.Components.Controller
 
                 errorMessage = new ErrorMessage(message);
             }
-            catch (IOException response)
+            catch (IOException ex)
             {
-                Log.Error($"Connection to controller during Password authentication has failed. Reason: {response.Message}");
-                errorMessage = new ErrorMessage(response.Message);
+                Log.Error($"Connection to controller during Password authentication has failed. Reason: {ex.Message}");
+                errorMessage = new ErrorMessage(ex.Message);
             }
             catch (InvalidClaimsTokenException ex)
             {
