@@ -276,8 +276,8 @@ namespace Shared.Client.Logic.Components.Controller
             // claims token. A cookie is stored only when both the key and a new cookie exist.
             if (onBoardingKey == null)
             {
-                var providerName = authenticationData.ClaimsToken.Info.Username;
-                onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificateProvider.CaCertificate, providerName, _systemInformationProvider.DeviceInfo);
+                var username = authenticationData.ClaimsToken.Info.Username;
+                onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificateProvider.CaCertificate, username, _systemInformationProvider.DeviceInfo);
             }
 
             var response = new PostAuthenticationResponse();

@@ -29,16 +29,16 @@ namespace Shared.Client.Logic.Components.Controller
         /// <summary>
         /// "onboarding:&lt;CA fingerprint&gt;:&lt;user&gt;:&lt;device id&gt;"; null without a user or a CA.
         /// </summary>
-        public static string DistinguishedOnBoardingCookieKey(string caCertificate, string providerName,
+        public static string DistinguishedOnBoardingCookieKey(string caCertificate, string username,
             DeviceInfo deviceInfo)
         {
             var prefix = GetOnBoardingPrefix(caCertificate);
-            if (string.IsNullOrEmpty(providerName) || prefix == null)
+            if (string.IsNullOrEmpty(username) || prefix == null)
             {
                 return null;
             }
 
-            return $"{prefix}{providerName.ToLowerInvariant()}:{deviceInfo?.DeviceId}";
+            return $"{prefix}{username.ToLowerInvariant()}:{deviceInfo?.DeviceId}";
         }
 
         public static string GetOnBoardingPrefix(string caCertificate)
