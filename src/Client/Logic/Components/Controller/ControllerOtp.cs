@@ -9,11 +9,11 @@ namespace Shared.Client.Logic.Components.Controller
     {
         /// <param name="isPush">The answer was a push approval.</param>
         /// <param name="isFido2">The answer was a FIDO2 assertion.</param>
-        /// <param name="flag">The controller rejected the input itself (on-boarding: the user may
+        /// <param name="isInvalidInput">The controller rejected the input itself (on-boarding: the user may
         /// have missed the prompt); otherwise the check could not be made.</param>
-        public static string GetOtpErrorMessage(bool isPush, bool isFido2, bool flag)
+        public static string GetOtpErrorMessage(bool isPush, bool isFido2, bool isInvalidInput)
         {
-            if (!flag)
+            if (!isInvalidInput)
             {
                 return DisplayMessages.OtpCheckFailed;
             }
