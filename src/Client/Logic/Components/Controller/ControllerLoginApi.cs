@@ -446,17 +446,17 @@ namespace Shared.Client.Logic.Components.Controller
         // A 412 response carries an on-boarding error body. When an OTP is required, the caller
         // gets OnBoardingOtpException with the message and username, and is expected to continue
         // with LoginWithOnBoardingOtpAsync.
-        OnBoardingRestErrorContract anError = ex.Body.ToObject<OnBoardingRestErrorContract>();
-        if (anError.OtpRequired)
+        OnBoardingRestErrorContract error = ex.Body.ToObject<OnBoardingRestErrorContract>();
+        if (error.OtpRequired)
         {
           throw new OnBoardingOtpException
           {
-            OtpMessage = anError.OtpMessage,
-            Username = anError.Username
+            OtpMessage = error.OtpMessage,
+            Username = error.Username
           };
         }
 
-        Log.Warn($"On-boarding failed on the controller '{_controllerUrl}'. " + anError.Message);
+        Log.Warn($"On-boarding failed on the controller '{_controllerUrl}'. " + error.Message);
         throw new ErrorMessageException(DisplayMessages.OnBoardingFailedError);
       }
       catch (HttpException e)
