@@ -76,8 +76,7 @@ namespace Shared.Client.Logic.Components.Controller
     private static string CreateAuthorizationBearer(AuthTokenContract claimsTokenContract)
     {
       var contract = JsonSerializer.SerializeToUtf8Bytes(claimsTokenContract);
-      var authorization = "Bearer " + Convert.ToBase64String(contract);
-      return authorization;
+      return "Bearer " + Convert.ToBase64String(contract);
     }
 
     // This method ensures that we catch the 406 and turn it into an
@@ -358,8 +357,7 @@ namespace Shared.Client.Logic.Components.Controller
         var response =
           Request<AuthorizationResponseContract, AuthTokenContract>("GET:" + UriAuthorization, null, header,
             extraTimeout);
-        var authorization = TokenParser.ParseAuthorizationData(response);
-        return authorization;
+        return TokenParser.ParseAuthorizationData(response);
       }
       catch (ArgumentNullException)
       {
