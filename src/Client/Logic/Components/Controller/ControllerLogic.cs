@@ -65,7 +65,7 @@ namespace Shared.Client.Logic.Components.Controller
                                                              RetryTimer.Behavior.Inactive);
             // The device-claims interval comes straight from updateDeviceClaimsFrequencySeconds,
             // e.g. 300 gives a 300-second interval.
-            _updateDeviceClaimsRetryTimer = new RetryTimer((TimePassed)(double)updateDeviceClaimsFrequencySeconds,
+            _updateDeviceClaimsRetryTimer = new RetryTimer((TimePassed)updateDeviceClaimsFrequencySeconds,
                                                            RetryTimer.Behavior.Normal);
             _certificateProvider = certificateProvider;
         }
