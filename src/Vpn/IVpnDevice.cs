@@ -3,7 +3,7 @@ using Shared.Client.Logic.Components.VpnDriver.Contracts;
 namespace Shared.Vpn
 {
     /// <summary>
-    /// A tunnel device that deploys sites and carries their gateway control messages (lifted from ProxyVpnDevice).
+    /// A tunnel device that deploys sites and carries their gateway control messages.
     /// </summary>
     public interface IVpnDevice
     {

@@ -5,7 +5,7 @@ using Shared.Client.Tokens;
 namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
 {
     /// <summary>
-    /// The JSON-RPC control channel to one gateway (lifted from ControlChannelClient).
+    /// The JSON-RPC control channel to one gateway.
     /// </summary>
     public interface IControlChannelClient : IDisposable
     {

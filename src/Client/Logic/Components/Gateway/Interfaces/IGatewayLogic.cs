@@ -5,7 +5,7 @@ using Shared.Base.Types;
 namespace Shared.Client.Logic.Components.Gateway.Interfaces
 {
     /// <summary>
-    /// Keeps the control channel to one gateway (lifted from GatewayLogic).
+    /// Keeps the control channel to one gateway.
     /// </summary>
     public interface IGatewayLogic : IDisposable
     {

@@ -3,7 +3,7 @@ using Shared.Client.Logic.Components.ClientApps;
 namespace Shared.Client.Logic.Components.Gateway.Interfaces
 {
     /// <summary>
-    /// Makes the GatewayLogic of each gateway of a site (lifted from GatewayLogicFactory).
+    /// Makes the GatewayLogic of each gateway of a site.
     /// </summary>
     public interface IGatewayLogicFactory
     {

@@ -6,7 +6,7 @@ using Shared.Debug;
 namespace Shared.Client.Logic.Components.VpnDriver.Interfaces
 {
     /// <summary>
-    /// A VPN driver as VpnDriverLogic drives it (lifted from ProxyVpnDriver).
+    /// A VPN driver as VpnDriverLogic drives it.
     /// </summary>
     public interface IVpnDriver
     {
