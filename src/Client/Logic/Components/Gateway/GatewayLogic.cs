@@ -129,7 +129,7 @@ namespace Shared.Client.Logic.Components.Gateway
             // elsewhere is left alone.
             if (_unreachableSiteTimer.TimeoutBehavior == RetryTimer.Behavior.Normal)
             {
-                _unreachableSiteTimer.AddTimeoutBuffer((TimePassed)3d);
+                _unreachableSiteTimer.AddTimeoutBuffer(3d);
             }
         }
 
