@@ -55,14 +55,14 @@ namespace Shared.Client.Logic.Components.Gateway.Factory
             // value.
             ControlChannelFactory controlChannelFactory = new ControlChannelFactory(siteEntitlementToken.SiteInfo.ApiVersion, siteId, gatewayName, debugName, textMessageCommunicationFactory, remedyConsumer, siteStatusProvider, tokenProvider, clientAppSource, _logPackageHandler);
 
-            // Both timers start inactive. Reconnect and ping get separate increasing ranges: 1 to
-            // 30 and 3 to 10.
+            // Both timers start inactive. Reconnect and unreachable sites get separate increasing
+            // ranges: 1 to 30 and 3 to 10.
             var retryTimerReconnect = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
-            var retryTimerPing = new RetryTimerIncreasing(3, 10, RetryTimer.Behavior.Inactive);
+            var retryTimerUnreachableSites = new RetryTimerIncreasing(3, 10, RetryTimer.Behavior.Inactive);
 
             Log.Info(debugName.CreateCallerLog($"Connected to '{gatewayName}'"));
 
-            return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, tokenProvider, deviceTokenConsumer, retryTimerReconnect, retryTimerPing);
+            return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, tokenProvider, deviceTokenConsumer, retryTimerReconnect, retryTimerUnreachableSites);
         }
 
         /// <summary>
