@@ -44,11 +44,11 @@ namespace Shared.Client.Logic.Components.VpnDriver
             {
                 return;
             }
-            string s = message.ToJson();
+            string json = message.ToJson();
             try
             {
                 // After Dispose the channel is completed and the message is dropped.
-                _incomingMessages.Writer.TryWrite(s);
+                _incomingMessages.Writer.TryWrite(json);
             }
             catch (InvalidOperationException)
             {
@@ -127,12 +127,12 @@ namespace Shared.Client.Logic.Components.VpnDriver
                     return;
                 }
 
-                var str = _sendBuffer;
+                var bufferedText = _sendBuffer;
                 // The buffer is cleared before parsing, so text that fails to parse is discarded
                 // and does not corrupt the next message.
                 _sendBuffer = "";
 
-                var jsonMessage = System.Text.Json.JsonDocument.Parse(str);
+                var jsonMessage = System.Text.Json.JsonDocument.Parse(bufferedText);
 
                 var msg = new VpnDriverControlChannelMessageContract
                 {
