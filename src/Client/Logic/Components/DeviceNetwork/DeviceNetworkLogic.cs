@@ -215,12 +215,12 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
             HashSet<string> dnsSuffixes = _systemInformationProvider.GetFilteredDnsSuffixes();
             return dnsSuffixes.ContainsMatchingDnsSuffix(trustedDnsSuffix, logWhatYouFind);
         }
-        catch (Exception ignore)
+        catch (Exception e)
         {
             //This can happen when no network is active on the device so it's expected that it
             //will happen a little much and could crash the service
             var error =
-                $"Error when trying to check if DnsSuffix is set to verify if running in a trusted network. {ignore.Message}";
+                $"Error when trying to check if DnsSuffix is set to verify if running in a trusted network. {e.Message}";
             // Each distinct message is warned once, and repeats go to debug. Either way the result
             // is false, so a failure counts as an untrusted network and can trigger a resume.
             if (error != _loggedErrorMessage)
