@@ -194,7 +194,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     {
                         _blockRetry = false;
                         CleanProviderHandler();
-                        if ((await ValidateLoginAsync(action)))
+                        if (await ValidateLoginAsync(action))
                         {
                             return;
                         }
