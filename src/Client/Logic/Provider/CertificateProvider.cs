@@ -77,10 +77,8 @@ public class CertificateProvider : ICertificateProvider
         ISecureStorage storage,
         bool throwIfNotStoredInSystem)
     {
-        string? caCert;
-
         // Reads from the storage argument, not from the injected secure storage.
-        caCert = storage.FetchCaCertificate(controllerUrl.Url.Host, throwIfNotStoredInSystem);
+        string? caCert = storage.FetchCaCertificate(controllerUrl.Url.Host, throwIfNotStoredInSystem);
 
         if (!string.IsNullOrEmpty(caCert))
         {
