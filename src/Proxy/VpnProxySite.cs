@@ -24,7 +24,7 @@ namespace Shared.Proxy
     /// </summary>
     public class VpnProxySite
     {
-        private ProxyVpnDevice oc;
+        private ProxyVpnDevice _proxyVpnDevice;
         private const string _debugName = "VPN Proxy Site";
 
         // Vpn tunnel message header
@@ -76,7 +76,7 @@ namespace Shared.Proxy
 #pragma warning restore CA1002
 
         public VpnProxySite(VpnSite site, ProxyVpnDevice vpn) {
-            oc = vpn;
+            _proxyVpnDevice = vpn;
             _dynamicRoutes = new List<string>();
             _dynamicExcludedRoutes = new List<string>();
 
@@ -281,14 +281,14 @@ namespace Shared.Proxy
                 p12, ca, SpaConfigWithMode?.Mode.ToLower(), SpaConfigWithMode?.Name, SpaConfigWithMode?.Key, null, Shared.Utility.Version.ApplicationVersion.Current().Version, out err);
             if (_tunnel == 0 || err.VpnErrorCode != VpnErrorCode.None) {
                 _currentVpnGateway.DeadAt = DateTime.Now;
-                oc.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, err.VpnErrorCode);
+                _proxyVpnDevice.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, err.VpnErrorCode);
                 Log.Info(LogExtensions.CreateCallerLog(_debugName, $"Connection to {_currentHost} ({_currentIP}) failed: {err.ToLogString()}"));
                 if (_tunnel != 0) {
                     SslWrapper.shim_disconnect(_tunnel);
                     _tunnel = 0;
                 }
             } else {
-                oc.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
+                _proxyVpnDevice.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
                 Log.Info(LogExtensions.CreateCallerLog(_debugName, $"Connection opened with {_currentHost} ({_currentIP})"));
             }
             return err.VpnErrorCode;
@@ -302,7 +302,7 @@ namespace Shared.Proxy
 
         public void CloseTunnel(bool sendStatus = true) {
             if (sendStatus)
-                oc.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
+                _proxyVpnDevice.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
             _tunnelRulesReady = false;
             if (_tunnel == 0)
                 return;
@@ -372,7 +372,7 @@ namespace Shared.Proxy
                     // Why is this important?  Because if we don't have gateway rules in place, and SpaConfigWithMode
                     // is set, we'll report we're "connected" before we can talk to the VPN gateway since our local
                     // ports are all blocked until the tunnel rules are in place.
-                    oc.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
+                    _proxyVpnDevice.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
                     break;
 
                 case VpnSubTypeStatistics:  // Statistics
@@ -501,21 +501,21 @@ namespace Shared.Proxy
                         return;
                     }
 
-                    byte compression2 = packet[4];
-                    Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Compression '{compression2}'"));
+                    byte rpcCompression = packet[4];
+                    Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Compression '{rpcCompression}'"));
 
                     byte[] refs = packet;
                     int tail = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
                     int bodylen = payloadLength - 1;
 
-                    switch (compression2) {
+                    switch (rpcCompression) {
                         case Uncompressed:
                             break;
                         case ZlibCompression:
                             {
                                 Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Got compressed SendTo"));
                                 var unpackBuf = new byte[bodylen * 64];    // shot in the dark
-                                bodylen = SslWrapper.shim_unpack(compression2, refs, tail, bodylen, unpackBuf, unpackBuf.Length);
+                                bodylen = SslWrapper.shim_unpack(rpcCompression, refs, tail, bodylen, unpackBuf, unpackBuf.Length);
                                 if (bodylen < 0) {
                                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Failed to unpack SendTo"));
                                     return;
@@ -529,7 +529,7 @@ namespace Shared.Proxy
                             return;
                     }
 
-                    oc.SendTo(Name, System.Text.Encoding.UTF8.GetString(refs, tail, bodylen));
+                    _proxyVpnDevice.SendTo(Name, System.Text.Encoding.UTF8.GetString(refs, tail, bodylen));
                     break;
 
                 case VpnSubTypeFragment:  // packet fragment
@@ -617,7 +617,7 @@ namespace Shared.Proxy
                             if (!CheckAppHealth())
                             {
                                 // Reconnect to a more healthy gateway
-                                oc.ReconnectSite(this);
+                                _proxyVpnDevice.ReconnectSite(this);
                             }
                         }
                         else
@@ -684,9 +684,9 @@ namespace Shared.Proxy
                 if (!routes.Exists(x => x.Equals(route))) {
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Route '{route}' was removed, removing from SdpProxy"));
                     if (excluded) {
-                        oc.RemoveSiteExcludedRoute(ProxySiteId, route);
+                        _proxyVpnDevice.RemoveSiteExcludedRoute(ProxySiteId, route);
                     } else {
-                        oc.RemoveSiteRoute(ProxySiteId, route);
+                        _proxyVpnDevice.RemoveSiteRoute(ProxySiteId, route);
                     }
                 }
             }
@@ -698,9 +698,9 @@ namespace Shared.Proxy
                 if (!cached.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route))) {
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Route '{route}' was added, updating in SdpProxy"));
                     if (excluded) {
-                        oc.AddSiteExcludedRoute(ProxySiteId, route);
+                        _proxyVpnDevice.AddSiteExcludedRoute(ProxySiteId, route);
                     } else {
-                        oc.AddSiteRoute(ProxySiteId, route);
+                        _proxyVpnDevice.AddSiteRoute(ProxySiteId, route);
                     }
                 }
             }
