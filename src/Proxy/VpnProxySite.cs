@@ -412,7 +412,7 @@ namespace Shared.Proxy
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Compression '{compression}'"));
 
                     byte[] routerefs = packet;
-                    int routetail = 5;
+                    int routetail = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
                     int routelen = (payloadLength > 0) ? payloadLength - 1 : 0;
 
                     switch (compression) {
@@ -778,7 +778,7 @@ namespace Shared.Proxy
                     chunk[7] = (byte)((remain >> 16) & 0xff);
                     chunk[8] = (byte)((remain >> 8) & 0xff);
                     chunk[9] = (byte)((remain & 0xff));
-                    Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + offset, chunk, 6 + CTRL_MSG_HDR_SIZE, sz);
+                    Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + offset, chunk, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, sz);
                     // A short write stops the loop and returns false. Chunks already written stay
                     // sent.
                     if (SslWrapper.shim_write(_tunnel, chunk, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + sz, 0) != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + sz) {
