@@ -458,7 +458,7 @@ namespace Shared.Proxy
                             var addrIp4 = new byte[4];
                             Array.Copy(routerefs, routetail, addrIp4, 0, 4);
                             if (Ip4 != null && mask > 0 && IsIP4Routeable(addrIp4)) {
-                                newroute = $"{new IPAddress(addrIp4)?.ToString()}/{((int)mask).ToString()}";
+                                newroute = $"{new IPAddress(addrIp4).ToString()}/{mask.ToString()}";
                             }
                             routetail += 4;
                         } else if (family == IpRouteInet6 && mask < 129) {
@@ -469,7 +469,7 @@ namespace Shared.Proxy
                             var addrIp6 = new byte[16];
                             Array.Copy(routerefs, routetail, addrIp6, 0, 16);
                             if (Ip6 != null && mask > 0 && IsIP6Routeable(addrIp6)) {
-                                newroute = $"{new IPAddress(addrIp6)?.ToString()}/{((int)mask).ToString()}";
+                                newroute = $"{new IPAddress(addrIp6).ToString()}/{mask.ToString()}";
                             }
                             routetail += 16;
                         }
