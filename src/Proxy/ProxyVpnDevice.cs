@@ -573,17 +573,17 @@ public class ProxyVpnDevice : IVpnDevice
     // PAC URL changes from the proxy are only recorded until DNS is set up. The last recorded URL
     // is applied after the DNS setup below.
     _proxyPacUpdateDisabled = true;
-    var hasSiteConnected = true;
+    var waitForSite = true;
     // Loops while no site is registered. It ends once a ConnectSite thread has added at least one
     // site to _vpnProxySites, or when every site has given up on an unrecoverable error.
     do
     {
       lock (_vpnProxySites)
       {
-        hasSiteConnected = _vpnProxySites.Count == 0 && _sitesAborted < _vpnDeployment.Sites.Count;
+        waitForSite = _vpnProxySites.Count == 0 && _sitesAborted < _vpnDeployment.Sites.Count;
       }
       Thread.Sleep(500); // wait for one sites to connect
-    } while (hasSiteConnected);
+    } while (waitForSite);
 
     // Configure DNS, needs to be done last after all sites have been configured.
 
