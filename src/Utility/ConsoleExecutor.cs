@@ -20,14 +20,14 @@ namespace Shared.Utility
         public static async Task<ProcessResult> ExecuteShellAsync(string arguments, int timeoutMilliseconds = 10_000)
         {
             var cmd = "/bin/sh";
-            var check = "-c";
+            var commandSwitch = "-c";
             if (PlatformInformation.DetectOs() == Shared.Debug.OperatingSystem.Windows)
             {
                 cmd = "cmd.exe";
-                check = "/C";
+                commandSwitch = "/C";
             }
 
-            return await ExecuteAsync(cmd, $"{check} \"{arguments}\"", timeoutMilliseconds);
+            return await ExecuteAsync(cmd, $"{commandSwitch} \"{arguments}\"", timeoutMilliseconds);
         }
 
         public static async Task<ProcessResult>

@@ -49,7 +49,7 @@ namespace Shared.Utility
         {
             try
             {
-                var process = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     FileName = browserPath,
                     ArgumentList = { url },
@@ -60,11 +60,11 @@ namespace Shared.Utility
 
                 foreach (var argument in arguments)
                 {
-                    process.ArgumentList.Add(argument);
+                    startInfo.ArgumentList.Add(argument);
                 }
 
-                var proc = Process.Start(process);
-                return proc != null;
+                var process = Process.Start(startInfo);
+                return process != null;
             }
             catch (Win32Exception e)
             {
