@@ -18,7 +18,7 @@ namespace Shared.Utility
             var isLink = false;
             try
             {
-                isLink = (File.GetAttributes(path) & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;;
+                isLink = (File.GetAttributes(path) & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
             }
             catch (IOException)
             {
@@ -118,13 +118,13 @@ namespace Shared.Utility
 
             foreach (var directory in Directory.GetDirectories(sourceDir))
             {
-                var dirPath = Path.GetFileName(directory);
-                if (string.IsNullOrEmpty(dirPath))
+                var dirName = Path.GetFileName(directory);
+                if (string.IsNullOrEmpty(dirName))
                 {
                     continue;
                 }
 
-                CopyFiles(directory, Path.Combine(targetDir, dirPath));
+                CopyFiles(directory, Path.Combine(targetDir, dirName));
             }
         }
 
