@@ -35,8 +35,7 @@ namespace Shared.Utility.Url
                     Log.Info($"Resolved IPs: {ips.ToArrayString()}");
                 }
 
-                var uri = new UriBuilder(url) { Host = host }.Uri;
-                return uri;
+                return new UriBuilder(url) { Host = host }.Uri;
             }
             catch (AggregateException e)
             {
