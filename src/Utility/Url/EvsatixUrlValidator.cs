@@ -18,9 +18,9 @@ namespace Shared.Utility.Url
         private const int MaxPayloadLength = MaxUrlLength;
 
         /// <summary>
-        /// The cast to object makes this a reference null check rather than Uri's overloaded ==.
+        /// "is not null" makes this a reference null check rather than Uri's overloaded ==.
         /// </summary>
-        public static bool IsSafeUrl(System.Uri uri) => (object)uri != null && IsSafeUrl(uri.ToString());
+        public static bool IsSafeUrl(System.Uri uri) => uri is not null && IsSafeUrl(uri.ToString());
 
         /// <summary>
         /// Return true if a URL is safe to use to fetch information from the system
