@@ -78,7 +78,7 @@ public class SessionCollectionLogic : IDisposable
     /// as <see cref="CurrentSessionLogic"/> profile.
     /// Returns <see cref="DateTimeOffset.MinValue"/> if there is no active <see cref="ISessionLogic"/>.
     /// </summary>
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         var currentProfile = CurrentSessionLogic?.Profile;
         // MinValue is returned without a current session, or when the collection holds no

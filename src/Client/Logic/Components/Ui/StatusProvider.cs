@@ -119,9 +119,9 @@ public class StatusProvider : IActionCenterConsumer
         return _sessionCollectionLogic.IsFallbackSession();
     }
 
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
-        return _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+        return _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
     }
 
     /// <summary>
